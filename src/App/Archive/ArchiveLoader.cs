@@ -1,0 +1,321 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+namespace App.Archive
+{
+    class ArchiveLoader : XgXuKcPHQ6WkrWki9N9
+    {
+        #region Fields
+
+        private readonly IFolderIndexGenerator folderIndexGenerator;
+
+        private readonly ArchiveLayer storageDrive;
+
+        private readonly IndexState indexState;
+
+        private readonly ArchiveSet archiveSet;
+
+        /// <summary>
+        /// Purge intervals passed on to the archive set and to maintenance.
+        /// </summary>
+        private readonly PurgeIntervals purgeIntervals = new PurgeIntervals(new List<double> { 30, 90, 365, 730 });
+        private readonly IFilesKeeper filesKeeper;
+        private readonly bool encrypt;
+
+        #endregion
+
+        public ArchiveLoader(ArchiveLayer storageDrive, IFolderIndexGenerator folderIndexGenerator, IFilesKeeper filesKeeper, ICacheManager cacheManager, bool encrypt)
+        {
+            if (storageDrive == null)
+            {
+                throw new ArgumentNullException("storageDrive");
+            }
+
+            if (folderIndexGenerator == null)
+            {
+                throw new ArgumentNullException("folderIndexGenerator");
+            }
+
+            if (filesKeeper == null)
+            {
+                throw new ArgumentNullException("filesKeeper");
+            }
+
+            this.storageDrive = storageDrive;
+            this.folderIndexGenerator = folderIndexGenerator;
+            this.filesKeeper = filesKeeper;
+            this.encrypt = encrypt;
+            this.indexState = new IndexState();
+            this.archiveSet = new sRyYOdjKsSOCELZiT4N(this.storageDrive, folderIndexGenerator, new zFyTqHjjhCq0byIVxFe(this.indexState.oLKPr1NdLD, this.indexState.Yu2PyQxkmV), this.filesKeeper, cacheManager, this.purgeIntervals);
+        }
+
+        /// <summary>
+        /// Пройтись по всем архивам и сохранить их в память.
+        /// </summary>
+        public ArchiveSet LoadArchive(ICacheManager cacheManager, out List<System.IntPtr> addedFiles, out RdbrBIj7lN7sinHxjxf archiveMaintenance)
+        {
+            archiveMaintenance = null;
+
+            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
+
+            MemoryCleaner.CollectGarbage();
+            log.iy5cdoZfqu(string.Format("Start downloading archive on the way {0}.", storageDrive.iEKfJDdkwK().StoragePath));
+
+            //загрузка данных
+            LoadData(cacheManager);
+
+            // Maintenance is only built, and orphaned indexes only deleted, when mfaf6KULJu()
+            // returns false; the same check is made twice, so both steps follow one answer.
+            if (!storageDrive.mfaf6KULJu())
+            {
+                RemoveIndexesWithoutFiles();
+            }
+
+            if (storageDrive.mfaf6KULJu() == false)
+            {
+                archiveMaintenance = new RdbrBIj7lN7sinHxjxf(indexState, folderIndexGenerator, storageDrive, archiveSet, purgeIntervals, encrypt);
+            }
+
+            // Pointers to files whose links count was exactly one after loading, so each stored
+            // file appears once even when several indexes point at it.
+            addedFiles = indexState.HUsPv8tZAN;
+
+            archiveSet.fpYmwW73cs();
+
+            log.LwTfmCacH5($"Finish load archive from {storageDrive.iEKfJDdkwK().StoragePath}. Was load {addedFiles.Count} files.");
+            MemoryCleaner.CollectGarbage();
+
+            return archiveSet;
+        }
+
+        /// <summary>
+        /// Удаление индексов без файлов
+        /// </summary>
+        private void RemoveIndexesWithoutFiles()
+        {
+            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
+            log.iy5cdoZfqu("Start deleting indexes without files.");
+
+            int removedCount = 0;
+
+            // Only indexes in which no file matched a stored file were collected here; each one is
+            // removed from the drive, and removedCount counts only the deletions the drive reports
+            // as done.
+            foreach (c4XWJsjexxa3wCht9he index in indexState.mGeP74M0NA)
+            {
+                if (storageDrive.odlfvFp0Iw(index.zFhjCh3Jdb))
+                {
+                    removedCount++;
+                }
+            }
+
+            log.LwTfmCacH5($"Finish remove indexes (without files). Was indexes {indexState.mGeP74M0NA.Count} count, was removes {removedCount} indexes.");
+        }
+
+        /// <summary>
+        /// Загрузить файлы в оперативку
+        /// </summary>
+        private void LoadData(ICacheManager cacheManager)
+        {
+            MemoryCleaner.CollectGarbage();
+            //заполнение файлами
+            kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> loadedFileInitializersMap = LoadFileInitializers();
+
+            //проход по индексам
+            foreach (c4XWJsjexxa3wCht9he index in LoadAllIndexes())
+            {
+                TryLoadIndex(index, loadedFileInitializersMap, cacheManager);
+            }
+
+            // Whatever stays in the map after every index was read is a stored file that no index
+            // mentions.
+            foreach (KeyValuePair<FileInitializerInfo, jXRQry9NpOEeptVTONa> pair in loadedFileInitializersMap.omZJWmykis())
+            {
+                indexState.OaEPYVhvYL.Add(pair.Value);
+            }
+
+            MemoryCleaner.CollectGarbage();
+        }
+
+        /// <summary>
+        /// Попытка загрузить индексы в память
+        /// /// </summary>
+        private void TryLoadIndex(c4XWJsjexxa3wCht9he index, kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> loadedFileInitializersMap,
+            ICacheManager cacheManager)
+        {
+            RptOKYv0DjIqBMCUnDp timerHelper = new RptOKYv0DjIqBMCUnDp(1000);
+            var isAddedToIndex = false;
+            List<IntPtr> ptrlist = new List<IntPtr>();
+            timerHelper.iy5cdoZfqu("");
+            foreach (IntPtr ptr in index.NRwj2RZg24())
+            {
+                AWd5FoJrA4kGrbKGnUo file = AWd5FoJrA4kGrbKGnUo.OivJYj1eif(ptr);
+                cacheManager.pmBmcK7F1a(new ArchiveFile(file, ptr), filesKeeper.N9Gm4yg8bh(ptr));
+                jXRQry9NpOEeptVTONa fileInitializer = file.FileInitializer;
+                
+                // A file counts only if its initializer was found among the files on the drive;
+                // pointers to files absent from the drive are dropped from the rebuilt index.
+                if (loadedFileInitializersMap.vDwJ01BgTg(fileInitializer, out jXRQry9NpOEeptVTONa loadedInitializer))
+                {
+                    if (!indexState.oLKPr1NdLD.vDwJ01BgTg(fileInitializer, out bH8pnQj9sqOX2uwSaf2 fileLinks))
+                    {
+                        // A default links value stands in when the file has no entry yet, so the
+                        // first index to reference it starts its links.
+                        fileLinks = default(bH8pnQj9sqOX2uwSaf2);
+                    }
+                    
+                    fileLinks.BWoj6uAkHI(index);
+                    indexState.oLKPr1NdLD.a4TJVY83no(fileInitializer, fileLinks);
+                    
+                    // A count of one means this is the first index to reference the file, so its
+                    // pointer is recorded as added only once.
+                    if (fileLinks.YNtjxtkWrt() == 1)
+                    {
+                        indexState.HUsPv8tZAN.Add(ptr);
+                    }
+                    
+                    // Taking the initializer out of the map marks the file as referenced; what is
+                    // left afterwards becomes the unreferenced set.
+                    loadedFileInitializersMap.juHJNUapD0(fileInitializer);
+                    isAddedToIndex = true;
+                    ptrlist.Add(ptr);
+                }
+            }
+            
+            timerHelper.LwTfmCacH5(string.Format("ArchiveLoader.TryLoadIndex.AddFiles filesCnt={0}", index.NRwj2RZg24().Length));
+            // An index with no matching file goes on the list later deleted from the drive;
+            // otherwise a new index is built holding only the matched pointers.
+            if (!isAddedToIndex)
+            {
+                indexState.mGeP74M0NA.Add(index);
+            }
+            else
+            {
+                c4XWJsjexxa3wCht9he newIndex = new c4XWJsjexxa3wCht9he(index.zFhjCh3Jdb, ptrlist.ToArray());
+                indexState.Yu2PyQxkmV.Add(newIndex);
+            }
+        }
+
+
+        /// <summary>
+        /// Загрузить файлы в память
+        /// </summary>
+        private kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> LoadFileInitializers()
+        {
+            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
+
+            MemoryCleaner.CollectGarbage();
+            log.iy5cdoZfqu("Start downloading files.");
+            var filesCount = 0;
+            kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> storedIndexComponents = new kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa>();
+            // Walks source, archive type, group, folder and file in that order to build one
+            // initializer per stored file, keyed by itself.
+            foreach (Guid sourceId in storageDrive.zCkf7fYraL())
+            {
+                foreach (LongTermArchiveService.Archive.NewArchive.ArchiveTypes archiveType in storageDrive.BxufyWKJ4I(sourceId))
+                {
+                    foreach (xuQSIQY9oo7Brsgyjvi group in storageDrive.B7RfRn1fro(sourceId, archiveType))
+                    {
+                        foreach (Guid folderId in storageDrive.uR3fiAvbhF(sourceId, archiveType, group))
+                        {
+                            foreach (Guid fileId in storageDrive.lF7fMZFmE1(sourceId, archiveType, group, folderId))
+                            {
+                                FrameSource2 frameSource = new FrameSource2(archiveType, group.AYhY6gOS7x, sourceId,
+                                    group.XoKYxUqw4Q);
+                                FileInitializerInfo fileInitializer = new FileInitializerInfo(frameSource, storageDrive.iEKfJDdkwK().DriveId, folderId, fileId);
+                                storedIndexComponents.a4TJVY83no(fileInitializer, fileInitializer);
+                                filesCount++;
+                            }
+                        }
+                    }
+                }
+            }
+            
+            
+            log.LwTfmCacH5(string.Format("End of file download.Total {0} Files are loaded.", filesCount));
+            MemoryCleaner.CollectGarbage();
+            return storedIndexComponents;
+        }
+
+        /// <summary>
+        /// Получение индексов из папки
+        /// </summary>
+        private IEnumerable<c4XWJsjexxa3wCht9he> LoadAllIndexes()
+        {
+            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
+
+            MemoryCleaner.CollectGarbage();
+            log.iy5cdoZfqu("Start loading indexes.");
+
+            var indexesCount = 0;
+            
+            foreach (Guid folderId in storageDrive.IA6fQCX3F9())
+            {
+                foreach (Guid indexId in storageDrive.GetIndexes(folderId))
+                {
+                    bB8kwGPzKS3sYM0NeNp indexInitializer = new bB8kwGPzKS3sYM0NeNp(indexId, folderId);
+                    if (TryLoadIndex(indexInitializer, out c4XWJsjexxa3wCht9he result))
+                    {
+                        indexesCount++;
+
+                        yield return result;
+                    }
+                }
+            }
+
+            MemoryCleaner.CollectGarbage();
+            log.LwTfmCacH5(string.Format("End of loading indexes.Total {0} Indexes are loaded.", indexesCount));
+        }
+
+        /// <summary>
+        /// Попытка загрузки индекса
+        /// /// </summary>
+        private bool TryLoadIndex(bB8kwGPzKS3sYM0NeNp indexInitializer, out c4XWJsjexxa3wCht9he result)
+        {
+            var timerHelper = new RptOKYv0DjIqBMCUnDp(1000);
+            timerHelper.iy5cdoZfqu("");
+            result = null;
+
+            try
+            {
+                using (tSmwmu7gqqHYtXNWCNH stream = storageDrive.Go8fg422aT(indexInitializer))
+                {
+                    var timerHelperRead = new RptOKYv0DjIqBMCUnDp(1000);
+                    timerHelperRead.iy5cdoZfqu("");
+                    // The whole stream is read in one call, so its length is cast to int and must
+                    // fit in that range.
+                    byte[] bytes = stream.Oo1myqRpmN((int)stream.hjgsiQQFBD());
+                    timerHelperRead.LwTfmCacH5("TryLoadIndex.streamRead");
+                    timerHelperRead.iy5cdoZfqu("");
+                    
+                    fQavvxq7NOUA7HeKCRN.jWZJGwXxsm(bytes, 0, storageDrive.iEKfJDdkwK().DriveId, out result, out LKPfjOJz6wnP5rB5rX9[] fileLinks);
+                    timerHelperRead.LwTfmCacH5("TryLoadIndex.FromBytes");
+                    timerHelperRead.iy5cdoZfqu("");
+                    long sumLinksSize = 0;
+                    // fileLinks is indexed in step with the result's pointers, so both must come
+                    // out of the parse with the same length.
+                    for (int i = 0; i < result.NRwj2RZg24().Length; i++)
+                    {
+                        IntPtr ptr = result.NRwj2RZg24()[i];
+
+                        filesKeeper.d1WmfMg82E(ptr, fileLinks[i]);
+                        sumLinksSize += fileLinks[i].XU09bf2gkY();
+                    }
+                    timerHelperRead.LwTfmCacH5($"TryLoadIndex.SetFileLinks filesCnt={result.NRwj2RZg24().Length}, sumLinksSize={sumLinksSize}");
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLogs.Ahivm7PD88.O4WsCFv6KA(ex, "Could not load an archive index from the disk.");
+                storageDrive.odlfvFp0Iw(indexInitializer);
+                return false;
+            }
+
+            timerHelper.LwTfmCacH5("TryLoadIndex");
+            return true;
+        }
+    }
+}

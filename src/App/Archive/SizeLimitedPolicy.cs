@@ -1,0 +1,36 @@
+namespace App.Archive
+{
+    class SizeLimitedPolicy : NnLcXeqSwUpNdWKjBIX
+    {
+        private long currentSize;
+
+        private readonly long maxSize;
+
+        public SizeLimitedPolicy(IFilesKeeper filesKeeper, long maxSize)
+            : base(filesKeeper)
+        {
+            this.maxSize = maxSize;
+        }
+
+        /// <summary>
+        /// A link is accepted only if the total would stay at or under maxSize; for example with
+        /// 900 used and a max of 1000, a link of 100 fits and one of 101 does not.
+        /// </summary>
+        protected override bool CanAdd(ArchiveFile file, LKPfjOJz6wnP5rB5rX9 link)
+        {
+            return currentSize + link.XU09bf2gkY() <= maxSize;
+        }
+
+        protected override void UpdateSize(int size, bool isAdded)
+        {
+            if (isAdded)
+            {
+                currentSize += (long)size;
+            }
+            else
+            {
+                currentSize -= (long)size;
+            }
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+
+namespace LongTermArchiveService.Archive.Cached {
+	public class FilledDataReference<T, TInfo> : IReusable<T, TInfo>, IDataReference<T>
+		where T : class, IFillable<TInfo>, IDisposable, new() {
+		private readonly DataReference<FilledData<T, TInfo>> _dataReference;
+
+		private FilledDataReference(DataReference<FilledData<T, TInfo>> dataReference) {
+			_dataReference = dataReference;
+		}
+
+		public bool TryFill(TInfo filledData) {
+			// Filling goes to the shared FilledData, so every copy of this reference sees the new
+			// content.
+			return _dataReference.GetData().TryFill(filledData);
+		}
+
+		public FilledDataReference() {
+			var dataContainer = new FilledData<T, TInfo>();
+			_dataReference = new DataReference<FilledData<T, TInfo>>(dataContainer);
+		}
+
+		public IDataReference<T> CreateReferencedCopy() {
+			// No counter is added here, so the copy and the original release the same single
+			// reference.
+			return new FilledDataReference<T, TInfo>(_dataReference);
+		}
+
+		public T GetData() {
+			return _dataReference.GetData().GetData();
+		}
+
+		public void Dispose() {
+			// Disposing any copy drops the shared count, and that frees the FilledData for
+			// refilling.
+			_dataReference.Dispose();
+		}
+	}
+}

@@ -1,0 +1,5 @@
+namespace LongTermArchiveService.Archive.Config;
+
+public class SecChannel
+{
+}

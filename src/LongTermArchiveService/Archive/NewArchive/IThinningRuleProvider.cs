@@ -1,0 +1,12 @@
+using LongTermArchiveService.Archive.MediaSource.Dtos;
+
+namespace LongTermArchiveService.Archive.NewArchive
+{
+    internal interface IThinningRuleProvider
+    {
+        /// <summary>
+        /// One rule per description, chosen globally rather than per file.
+        /// </summary>
+        ThinningRule GetThinningRule(MediaDescriptionInternal mediaDescription);
+    }
+}

@@ -1,0 +1,5 @@
+namespace LongTermArchiveService.Archive.RealTimeFrameProviding;
+
+public class CoreEvent
+{
+}

@@ -1,0 +1,6 @@
+internal class Module
+{
+    internal static void Placeholder()
+    {
+    }
+}
