@@ -1,6 +1,6 @@
 namespace ArchiveCatalog
 {
-    public class Measure : MeasureBase
+    public class Measure
     {
         public int GetWidth()
         {
@@ -37,7 +37,7 @@ namespace ArchiveCatalog
         /// True when either dimension exceeds the other's, so a measure wider but shorter still
         /// counts as larger; this is not an area comparison.
         /// </summary>
-        public bool IsLargerThan(MeasureBase other)
+        public bool IsLargerThan(Measure other)
         {
             return this.GetWidth() > other.GetWidth() || this.GetHeight() > other.GetHeight();
         }
@@ -45,7 +45,7 @@ namespace ArchiveCatalog
         /// <summary>
         /// Adds both dimensions in place; sums are plain int additions with no overflow check.
         /// </summary>
-        public void Add(MeasureBase other)
+        public void Add(Measure other)
         {
             this.SetWidth(this.GetWidth() + other.GetWidth());
             this.SetHeight(this.GetHeight() + other.GetHeight());

@@ -25,6 +25,6 @@ public static class ReusableArrayExtensions
             newLength = reusableArray.Length;
 
         Buffer.BlockCopy(reusableArray.Data, reusableArray.Offset, newArray, 0, newLength);
-        return new ReusableArray<byte>(newArray, sizeToCount: reusableArray.Length);
+        return new ReusableArray<byte>(newArray, 0, newLength);
     }
 }

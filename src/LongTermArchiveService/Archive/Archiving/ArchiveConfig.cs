@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
-using TestEnvironment;
 
 namespace LongTermArchiveService.Archive.Archiving
 {

@@ -92,7 +92,7 @@ namespace LongTermArchiveService.Archive.Archiving
             if (speed <= 1 || !onlyKeys || !canSkipFrames)
                 skipTimeBetweenIndependentMs = 0;
 
-            var mt = FrameType == FrameTypes.Sound ? MediaTypes.Audio : MediaTypes.Video;
+            var mt = FrameType == FrameTypes.Sound ? MediaTypes.Sound : MediaTypes.Video;
             var md = new MediaDescription(_archiveType, mt, _channelId);
 
             RawFrameWrapper[] frames;
@@ -112,7 +112,7 @@ namespace LongTermArchiveService.Archive.Archiving
 
                 MediaStreamStatuses rs;
                 var rdframes = _rawFramesStream.Read(new MediaReadParams() { ReadCount = 1, ReadForward = isForward, OnlyIndependent = onlyKeys, SkipTimeBetweenIndependentMs = skipTimeBetweenIndependentMs }, out rs);
-                if (rs != MediaStreamStatuses.Ok)
+                if (rs != MediaStreamStatuses.Success)
                     return null;
 
 	            var rawWithDetails = rdframes[0];

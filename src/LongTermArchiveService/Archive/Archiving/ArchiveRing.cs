@@ -298,8 +298,8 @@ namespace LongTermArchiveService.Archive.Archiving
                 return false;
             }
 
-            // Duplicate drives are typed DuplicateData, and all others VideoAndPacketData.
-            var archiveLogicDrive = new ArchiveLogicDrive(archiveLogicDriveConfig, minFreeSize, maxArchiveSize, enableDatabaseOnDrive, archiveTypes: isDuplicateDrive ? ArchiveTypes.DuplicateData : ArchiveTypes.VideoAndPacketData);
+            // Duplicate drives are typed Duplicate, and all others Main.
+            var archiveLogicDrive = new ArchiveLogicDrive(archiveLogicDriveConfig, minFreeSize, maxArchiveSize, enableDatabaseOnDrive, archiveTypes: isDuplicateDrive ? ArchiveTypes.Duplicate : ArchiveTypes.Main);
             filesInfoRepository.AddLogicDrive(archiveLogicDrive);
             
             return true;

@@ -1,3 +1,4 @@
+using LongTermArchiveService.Archive.NewArchive;
 namespace LongTermArchiveService.Archive.Archiving
 {
     /// <summary>

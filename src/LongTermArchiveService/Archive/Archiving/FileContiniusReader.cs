@@ -1,4 +1,5 @@
 using System;
+using LongTermArchiveService.Archive.NewArchive;
 
 namespace LongTermArchiveService.Archive.Archiving
 {

@@ -1,4 +1,5 @@
 using System.Linq;
+using LongTermArchiveService.Archive.NewArchive;
 
 namespace LongTermArchiveService.Archive.Archiving
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Gardalor.Math.unsafe1;
 using System.Collections.Generic;
 
 namespace LongTermArchiveService.Archive.Archiving

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.Archiving
 {
@@ -89,7 +90,7 @@ namespace LongTermArchiveService.Archive.Archiving
             foreach (var driveSetting in drivesSettings)
             {
                 // драйв записи
-                if (driveSetting.EnableArchiveOnDrive && driveSetting.DriveStatus == ArchiveDriveStatus.Normal && driveSetting.DriveId != Guid.Empty)
+                if (driveSetting.EnableArchiveOnDrive && driveSetting.DriveStatus == ArchiveDriveStatus.Ok && driveSetting.DriveId != Guid.Empty)
                 {
                     var minFreeSpace = driveSetting.MinFreeSpace;
                     // Both MinFreeSpace and MaxArchiveSize are given in megabytes and are raised
@@ -572,14 +573,14 @@ namespace LongTermArchiveService.Archive.Archiving
                                                 if (fHeader.Version < 1.1)
                                                 {
                                                     ArchiveFile archiveFile = filesInfoRepository.GetFile(fileId);
-                                                    var buf = archiveFile?.FileHeader;
+                                                    var buf = archiveFile;
                                                 }
                                                 // Headers older than 1.11 are bumped to 1.11 and
                                                 // rewritten in place.
                                                 if (fHeader.Version < 1.11)
                                                 {
                                                     ArchiveFile archiveFile = filesInfoRepository.GetFile(fileId);
-                                                    var buf = archiveFile?.FileHeader;
+                                                    var buf = archiveFile;
                                                     if (buf != null && buf.FileHeader != null)
                                                     {
                                                         buf.FileHeader.Version = 1.11;
@@ -594,7 +595,7 @@ namespace LongTermArchiveService.Archive.Archiving
                                                 if (fHeader.Version < 1.24)
                                                 {
                                                     ArchiveFile archiveFile = filesInfoRepository.GetFile(fileId);
-                                                    var buf = archiveFile?.FileHeader;
+                                                    var buf = archiveFile;
                                                     if (buf != null && buf.FileHeader != null)
                                                     {
                                                         if (archiveLogicDriveConfig.CurId == Guid.Empty)
@@ -653,19 +654,19 @@ namespace LongTermArchiveService.Archive.Archiving
                                                     {
                                                         CynobexLogMgr.GetLogger("ArchiveActions").LogInfo(
                                                             $"An archive file is detected {file} - Delete this file (DriveID = {archiveLogicDriveConfig.ArchiveLogicDriveId}, archiveId = {archiveLogicDriveConfig.ArchiveId})");
-                                                        if (File.Exists(file))
+                                                        if (System.IO.File.Exists(file))
                                                         {
-                                                            File.Delete(file);
+                                                            System.IO.File.Delete(file);
                                                         }
                                                         FileTransactionUtils.DeleteFileIfExists(string.Format("{0}.{1}", file, "hdr"));
                                                         FileTransactionUtils.DeleteFileIfExists(string.Format("{0}.{1}", file, "copy.hdr"));
-                                                        if (File.Exists(string.Format("{0}.{1}", file, "db3")))
+                                                        if (System.IO.File.Exists(string.Format("{0}.{1}", file, "db3")))
                                                         {
-                                                            File.Delete(string.Format("{0}.{1}", file, "db3"));
+                                                            System.IO.File.Delete(string.Format("{0}.{1}", file, "db3"));
                                                         }
-                                                        if (File.Exists(string.Format("{0}.{1}", file, "db3 - journal")))
+                                                        if (System.IO.File.Exists(string.Format("{0}.{1}", file, "db3 - journal")))
                                                         {
-                                                            File.Delete(string.Format("{0}.{1}", file, "db3 - journal"));
+                                                            System.IO.File.Delete(string.Format("{0}.{1}", file, "db3 - journal"));
                                                         }
                                                     }
                                                     catch (Exception exception)

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 
 using LongTermArchiveService.Archive.NewArchive;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.Archiving
 {

@@ -1,5 +1,4 @@
 using System;
-using LongTermArchiveService.Archive.Interfaces.Archive;
 
 namespace LongTermArchiveService.Archive.Archiving
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using LongTermArchiveService.Archive.Util;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

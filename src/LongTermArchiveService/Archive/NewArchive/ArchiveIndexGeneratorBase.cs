@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LongTermArchiveService.Archive.NewArchive.ResultsAndExceptions;
+using LongTermArchiveService.Domain.Logging;
+using LongTermArchiveService.Archive.Archiving.Helpers;
 
 namespace LongTermArchiveService.Archive.NewArchive {
 	[KostilBigFileTestIgnore]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive {
 	class ArchiveLoader : IArchiveLoader {

@@ -3,7 +3,7 @@ using System;
 namespace LongTermArchiveService.Archive.NewArchive
 {
   /// <summary>
-  /// Flags: values combine, e.g. Main | Reserved is 3. No member has the value 4.
+  /// Flags: values combine, e.g. Main | Reserved is 3.
   /// </summary>
   [Flags]
   public enum ArchiveTypes
@@ -11,6 +11,7 @@ namespace LongTermArchiveService.Archive.NewArchive
     None = 0,
     Main = 1,
     Reserved = 2,
+    Court = 4,
     SdCards = 8,
     Duplicate = 16
   }

@@ -1,5 +1,5 @@
 using System;
-using CommonUtils;
+using LongTermArchiveService.Domain.Logging;
 using LongTermArchiveService.Archive.Archiving;
 
 namespace LongTermArchiveService.Archive.NewArchive

@@ -522,9 +522,9 @@ namespace LongTermArchiveService.Archive.NewArchive
             localOffset += FromBytes(bytes, localOffset, out Guid mediaContainerId);
 
             localOffset += FromBytes(bytes, localOffset, out string channelName);
-            // Cache strings are not stored, so every info read here has null cache strings.
-            CacheStrings cacheStrings = null;
-            mediaDescriptionInfo = new MediaDescriptionInfo(deepnessInfo, mediaContainerId, channelName, cacheStrings);
+            // The thinning rule is not stored, so every info read here has a null rule.
+            ThinningRule thinningRule = null;
+            mediaDescriptionInfo = new MediaDescriptionInfo(deepnessInfo, mediaContainerId, channelName, thinningRule);
             return serializationVersion;
         }
 

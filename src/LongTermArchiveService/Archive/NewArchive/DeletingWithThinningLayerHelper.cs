@@ -1,4 +1,3 @@
-using ArchiveApi;
 
 namespace LongTermArchiveService.Archive.NewArchive;
 

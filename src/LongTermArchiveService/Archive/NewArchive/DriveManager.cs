@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using LongTermArchiveService.Archive.NewArchive.FolderIndexGenerator;
-using LongTermArchiveService.LogAndPerf;
-using LongTermArchiveService.PerfLog;
-using LongTermArchiveService.Utils;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {
@@ -92,7 +89,7 @@ namespace LongTermArchiveService.Archive.NewArchive
                 ArchiveIndex index = null;
                 try
                 {
-                    IPerfLog clientLog = new PerfLog.PerfLog(ArchiveLogger.InfoLog, true);
+                    IPerfLog clientLog = new PerfLog(ArchiveLogger.InfoLog, true);
                     clientLog.Start("Getting started index from disk");
                     byte[] indexIniBytes;
                     // The whole stream is read in one call, so the index length must fit in an

@@ -1,4 +1,5 @@
 using System;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

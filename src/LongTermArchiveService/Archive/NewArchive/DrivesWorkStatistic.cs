@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using LongTermArchiveService.Loggers;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,6 +1,7 @@
 using System;
 using LongTermArchiveService.Archive.Archiving;
 using LongTermArchiveService.Archive.Util;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive;
 

@@ -1,5 +1,4 @@
-using ArchiveApi;
-using ArchiveApi.ArchiveLogger;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive;
 

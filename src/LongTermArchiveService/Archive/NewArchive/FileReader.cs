@@ -1,11 +1,6 @@
-using LongTermArchiveService.Common;
-using LongTermArchiveService.Common.Logger;
-using MediaStorageProvider;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using MediaStorageProvider.MediaWriteRead;
-using MediaStorageProvider.Utils;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LongTermArchiveService.Common;
-using LongTermArchiveService.Common.Logger;
-using MediaStorageProvider.MediaWriteRead;
-using MediaStorageProvider.Utils;
+using LongTermArchiveService.Archive.Archiving;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

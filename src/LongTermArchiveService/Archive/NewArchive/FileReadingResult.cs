@@ -1,3 +1,4 @@
+using LongTermArchiveService.Archive.Archiving;
 namespace LongTermArchiveService.Archive.NewArchive
 {
     /// <summary>

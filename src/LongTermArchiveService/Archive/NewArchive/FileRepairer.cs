@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,5 +1,6 @@
 using System;
 using LongTermArchiveService.Archive.Util;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

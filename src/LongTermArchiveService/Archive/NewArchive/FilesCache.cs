@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using LongTermArchiveService.Archive;
 using LongTermArchiveService.Archive.Archiving;
+using LongTermArchiveService.Domain.Logging;
+using LongTermArchiveService.Archive.Archiving.Helpers;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,3 +1,4 @@
+using LongTermArchiveService.Domain.Logging;
 namespace LongTermArchiveService.Archive.NewArchive;
 
 internal class FindFileUtils

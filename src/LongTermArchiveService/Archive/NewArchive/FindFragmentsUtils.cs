@@ -1,10 +1,6 @@
-using LongTermArchiveService.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MediaStorageProvider;
-using MediaStorageProvider.MediaWriteRead;
-using MediaStorageProvider.Utils;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using LongTermArchiveService.Archive.Archiving.Helpers;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

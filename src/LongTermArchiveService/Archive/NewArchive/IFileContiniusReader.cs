@@ -1,4 +1,5 @@
 using System;
+using LongTermArchiveService.Archive.Archiving;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

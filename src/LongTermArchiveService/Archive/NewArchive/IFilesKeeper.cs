@@ -1,5 +1,4 @@
 using System;
-using LongTermArchiveService.Archive.MediaSource.Dtos;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

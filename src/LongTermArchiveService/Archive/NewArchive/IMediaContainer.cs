@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LongTermArchiveService.Archive.Archiving;
-using LongTermArchiveService.Archive.Base.Helpers;
-using LongTermArchiveService.Archive.MediaSource.Dtos;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

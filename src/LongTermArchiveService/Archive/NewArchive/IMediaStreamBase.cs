@@ -1,5 +1,4 @@
 using System;
-using DalsaZa;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LongTermArchiveService.Archive.Archiving;
-using LongTermArchiveService.Archive.MediaSource.Dtos;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LongTermArchiveService.Archive.Archiving.Helpers;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

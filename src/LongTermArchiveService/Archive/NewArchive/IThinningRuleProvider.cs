@@ -1,4 +1,3 @@
-using LongTermArchiveService.Archive.MediaSource.Dtos;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,7 +1,5 @@
 using LongTermArchiveService.Archive.Archiving;
-using LongTermArchiveService.Archive.ReadableMedia;
 using LongTermArchiveService.Archive.RealTimeFrameProviding;
-using LongTermArchiveService.Archive.WritableMedia;
 using Serilog;
 
 namespace LongTermArchiveService.Archive.NewArchive

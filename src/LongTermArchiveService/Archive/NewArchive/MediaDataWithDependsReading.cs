@@ -1,4 +1,5 @@
 using System.Linq;
+using LongTermArchiveService.Archive.Archiving;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using LongTermArchiveService.Archive.Archiving;
+using LongTermArchiveService.Domain.Logging;
+using LongTermArchiveService.Archive.Archiving.Helpers;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

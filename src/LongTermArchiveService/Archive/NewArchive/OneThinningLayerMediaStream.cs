@@ -1,5 +1,4 @@
 using JetBrains.Annotations;
-using LongTermArchive.Extensions;
 using LongTermArchiveService.Archive.Archiving;
 using Serilog;
 using System;

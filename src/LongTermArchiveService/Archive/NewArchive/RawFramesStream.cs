@@ -76,7 +76,7 @@ namespace LongTermArchiveService.Archive.NewArchive
                     }
                 }
                 
-            } while (readCount < readParams.ReadCount && !Utils.DateTimeUtils.IsTimeOverRef(ref lastTicks, 60000d));
+            } while (readCount < readParams.ReadCount && !DateTimeUtils.IsTimeOverRef(ref lastTicks, 60000d));
             
 
             // Overrides whatever status the last read gave when no frame was produced at all.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {
@@ -85,7 +86,7 @@ namespace LongTermArchiveService.Archive.NewArchive
                             {
                                 _fileStream.Dispose();
                             }
-                            File.Delete(fileName);
+                            System.IO.File.Delete(fileName);
                         }
                         catch (Exception ex1)
                         {

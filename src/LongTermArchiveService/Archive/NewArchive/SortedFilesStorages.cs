@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {

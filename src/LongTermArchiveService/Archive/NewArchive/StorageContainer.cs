@@ -1,4 +1,5 @@
-using LongTermArchiveService.Archive.SyncFramework;
+using LongTermArchiveService.Domain.Logging;
+using LongTermArchiveService.Archive.Archiving.Helpers;
 using LongTermArchiveService.Archive.Util;
 using System;
 using System.Collections.Generic;
@@ -908,7 +909,7 @@ namespace LongTermArchiveService.Archive.NewArchive
 
                         if (lastFile != null)
                         {
-                            if (File.GetFile(lastFile.IntPtr).FileStatus == FileStatuses.New)
+                            if (File.GetFile(lastFile.IntPtr).FileStatus == FileStatuses.WritingAndReading)
                             {
                                 SetFileStatusAsReading(lastFile);
                             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using LongTermArchiveService.Archive.Archiving;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive
 {
@@ -107,7 +108,7 @@ namespace LongTermArchiveService.Archive.NewArchive
             delayLog.Start("");
             // Only a file still in normal status is switched to reading; files in other statuses
             // keep their status.
-            if (prevFile != null && File.GetFile(prevFile.IntPtr).FileStatus == FileStatus.FileStatusNormal)
+            if (prevFile != null && File.GetFile(prevFile.IntPtr).FileStatus == FileStatuses.WritingAndReading)
             {
                 SetFileStatusAsReading(prevFile);
             }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using LongTermArchiveService.Archive.Archiving;
+using LongTermArchiveService.Archive.Archiving.Helpers;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive;
 
@@ -120,14 +122,14 @@ internal class StorageDriveHdd : IStorageDrive
             log.Start("");
             fileName = StorageDriveHddUtils.GetFullName(fileInitializer, _storageDriveInfo.StoragePath);
             //если файл уже отсутствует - то возвращается TRUE
-            if (!File.Exists(fileName))
+            if (!System.IO.File.Exists(fileName))
             {
                 // A missing file counts as success but fileDeletedNow stays false, so callers can
                 // tell an actual deletion from an already-absent file.
                 return true;
             }
             //удаление файла
-            File.Delete(fileName);
+            System.IO.File.Delete(fileName);
             fileDeletedNow = true;
             log.Stop("StorageDriveHdd.TryDeleteFile");
         }
@@ -150,9 +152,9 @@ internal class StorageDriveHdd : IStorageDrive
         {
             fileName = StorageDriveHddUtils.GetFullName(indexInitializer, _storageDriveInfo.StoragePath);
             // A missing index is treated as success.
-            if (File.Exists(fileName))
+            if (System.IO.File.Exists(fileName))
             {
-                File.Delete(fileName);
+                System.IO.File.Delete(fileName);
             }
         }
         catch (Exception ex)
@@ -170,9 +172,9 @@ internal class StorageDriveHdd : IStorageDrive
         try
         {
             var fileName = StorageDriveHddUtils.GetFullName(folderIndexInitializer, _storageDriveInfo.StoragePath);
-            if (!File.Exists(fileName)) return true;
+            if (!System.IO.File.Exists(fileName)) return true;
 
-            File.Delete(fileName);
+            System.IO.File.Delete(fileName);
             return true;
         }
         catch (Exception ex)
@@ -451,7 +453,7 @@ internal class StorageDriveHdd : IStorageDrive
 
             // The folder index file, if present, is read instead of listing the folder; the
             // directory listing is only the fallback.
-            if (File.Exists(fileName))
+            if (System.IO.File.Exists(fileName))
             {
                 var folderIndexInitializer = new FolderIndexInitializer(
                     new MediaDescriptionInternal(archiveType, mediaTypeWithThinningLayer.MediaTypes, sourceId,

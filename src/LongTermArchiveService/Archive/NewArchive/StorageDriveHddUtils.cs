@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using LongTermArchiveService.Archive.Archiving;
+using LongTermArchiveService.Archive.Archiving.Helpers;
+using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Archive.NewArchive;
 

@@ -1,6 +1,4 @@
 using System;
-using LongTermArchive.Common;
-using LongTermArchive.Common.MediaHeaders;
 using LongTermArchiveService.Archive.Archiving;
 
 namespace LongTermArchiveService.Archive.NewArchive

@@ -6,12 +6,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using DataBaseFile;
-using KeyvaValueStorage;
-using LongTermArchive.Archive.RecordManager;
+using LongTermArchiveService.Domain.Logging;
 using LongTermArchiveService.Archive;
-using LongTermArchiveService.Archive.GenetecArchiveWriter;
-using SnapshotsCache;
 using LongTermArchiveService.Archive.Util;
 
 namespace LongTermArchiveService.Archive.NewArchive
@@ -384,7 +380,7 @@ namespace LongTermArchiveService.Archive.NewArchive
                     delayLog.Stop($"Lock FilesCache.TryGetLastFile");
                     // Writes only when the cached last file is still open for writing and a writer
                     // exists; otherwise UndefinedError, which makes the caller create a new file.
-                    if (fileWithPtr != null && File.GetFile(fileWithPtr.IntPtr).FileStatus == ArchiveWritingStatusEnum.OpenedForWriting && writerSynchronizer.FileWriter != null)
+                    if (fileWithPtr != null && File.GetFile(fileWithPtr.IntPtr).FileStatus == FileStatuses.WritingAndReading && writerSynchronizer.FileWriter != null)
                     {
                         bool writerWasException = false;
                         var writingResult = new WritingResult();

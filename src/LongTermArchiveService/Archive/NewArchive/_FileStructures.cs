@@ -1,4 +1,3 @@
-using LongTermArchive.Common;
 using System;
 using System.Runtime.InteropServices;
 

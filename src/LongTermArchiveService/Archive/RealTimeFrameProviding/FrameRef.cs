@@ -41,7 +41,7 @@ namespace LongTermArchiveService.Archive.RealTimeFrameProviding
             if (rawFrame == null) throw new ArgumentNullException(nameof(rawFrame));
             // Take the reference before storing the frame, so Dispose always has a matching
             // release.
-            rawFrame.UndecodedRefData.AddConsumers(1);
+            ((IReleasable)rawFrame.UndecodedRefData).AddConsumers(1);
             this._rawFrames = new[] { rawFrame };
             this.SrcId = srcId;
         }
@@ -54,7 +54,7 @@ namespace LongTermArchiveService.Archive.RealTimeFrameProviding
             if (rawFrames.Length < 1) throw new ArgumentException(nameof(rawFrames));
             foreach (var rawFrame in rawFrames)
             {
-                rawFrame.UndecodedRefData.AddConsumers(1);
+                ((IReleasable)rawFrame.UndecodedRefData).AddConsumers(1);
             }
             this._rawFrames = rawFrames;
             this.SrcId = srcId;
@@ -70,7 +70,7 @@ namespace LongTermArchiveService.Archive.RealTimeFrameProviding
                 {
                     foreach (var p in _rawFrames)
                     {
-                        p.UndecodedRefData.DelConsumers(1);
+                        ((IReleasable)p.UndecodedRefData).DelConsumers(1);
                     }
 
                     _rawFrames = null;
@@ -102,7 +102,7 @@ namespace LongTermArchiveService.Archive.RealTimeFrameProviding
 
             // Complete only when the first frame in the chain does not depend on an earlier one.
             return FrameWithDepends != null && 
-                   !RawFramesExtensions.IsDependentFrame(FrameWithDepends[0]);
+                   !RawUndecodedFramesExtensions.IsDependentFrame(FrameWithDepends[0].Frame);
         }
     }
 }

@@ -16,6 +16,14 @@ namespace LongTermArchiveService.Archive.ReusableStorages
 
         }
 
+        public ReferencedImageUnsafeBytes(IReferencedBytes referencedBytes, int offset)
+        {
+            _referencedBytes = referencedBytes;
+            _offset = offset;
+            _pinnedArray = GCHandle.Alloc(referencedBytes.Buffer, GCHandleType.Pinned);
+            Ptr = _pinnedArray.AddrOfPinnedObject() + referencedBytes.Offset + offset;
+        }
+
         /// <summary>
         /// The pin is freed before the reference is released, so the buffer is unpinned before its
         /// consumer count drops.

@@ -188,4 +188,20 @@ public partial class UnmanagedArrayDictionary<TKey, TArrayItem> : IDisposable wh
         if (_disposed)
             throw new ObjectDisposedException("UnmanagedArrayDictionary");
     }
+
+    private static IntPtr ConvertArrayOfStructuresToIntPtr(TArrayItem[] arrayOfStructures)
+    {
+        var pointer = Marshal.AllocHGlobal(IntMarshalLength + arrayOfStructures.Length * StructureMarshalLength);
+        Marshal.WriteInt32(pointer, arrayOfStructures.Length);
+        for (var i = 0; i < arrayOfStructures.Length; i++)
+            Marshal.StructureToPtr(arrayOfStructures[i], pointer + IntMarshalLength + i * StructureMarshalLength, false);
+        return pointer;
+    }
+
+    private static void ConvertIntPtrToArrayOfStructures(IntPtr pointer, out TArrayItem[] arrayOfStructures)
+    {
+        arrayOfStructures = new TArrayItem[Marshal.ReadInt32(pointer)];
+        for (var i = 0; i < arrayOfStructures.Length; i++)
+            arrayOfStructures[i] = Marshal.PtrToStructure<TArrayItem>(pointer + IntMarshalLength + i * StructureMarshalLength);
+    }
 }

@@ -1,4 +1,4 @@
-using McLogger;
+using LongTermArchiveService.Archive;
 
 namespace LongTermArchiveService.Domain.Logging
 {

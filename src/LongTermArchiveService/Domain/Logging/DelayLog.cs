@@ -1,5 +1,5 @@
 using System;
-using McLogger;
+using LongTermArchiveService.Archive;
 using LongTermArchiveService.Domain.Logging;
 
 namespace LongTermArchiveService.Domain.Logging

@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using McLogger;
+using LongTermArchiveService.Archive;
 
 namespace LongTermArchiveService.Domain.Logging
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LongTermArchiveService.Archive.NewArchive;
 
 namespace LongTermArchiveService.Archive.Archiving.Helpers
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LongTermArchiveService.Archive.NewArchive;
 
 namespace LongTermArchiveService.Archive.Archiving.Helpers
 {

@@ -1,0 +1,6 @@
+namespace LongTermArchiveService.Archive.NewArchive
+{
+    public interface IMediaStream : IMediaStreamBase<MediaChunkWithDependencies>
+    {
+    }
+}
