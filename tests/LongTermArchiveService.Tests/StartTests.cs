@@ -1,5 +1,3 @@
-using LongTermArchiveService.Archive.Archiving;
-using LongTermArchiveService.Archive.NewArchive;
 using LongTermArchiveService.Stubs;
 using Xunit;
 
@@ -14,23 +12,24 @@ namespace LongTermArchiveService.Tests
             var host = ArchiveHost.Open(folder.Path);
             var camera = new CameraStandIn(Guid.NewGuid());
             host.AddChannel(camera.Id, "Camera");
-            var stream = host.Archive.CreateFramesWriterStream(ArchiveTypes.Main, camera.Id);
             host.Archive.Start();
 
-            var start = DateTime.UtcNow;
-            for (var i = 0; i < 50; i++)
-                Assert.Equal(ArchvieFrameWriteStatus.Ok, stream.TryWriteAsync(camera.NextVideoFrame(start.AddMilliseconds(40 * i))));
-            await stream.WaitWritingLastFrameAsync(new CancellationTokenSource(30000).Token);
-            stream.CloseStream();
+            var frames = await Recording.RecordVideo(host, camera, DateTime.UtcNow, 50);
             Assert.True(host.Close());
 
             var channelFolder = Path.Combine(host.ArchiveFolder, "media", camera.Id.ToString("N"));
             var dataFiles = Directory.GetFiles(channelFolder, "*", SearchOption.AllDirectories)
                 .Where(f => Path.GetExtension(f) == "").ToList();
             Assert.NotEmpty(dataFiles);
-            Assert.True(dataFiles.Sum(f => new FileInfo(f).Length) >= 50 * 4000);
+            Assert.True(dataFiles.Sum(f => new FileInfo(f).Length) >= frames.Sum(f => f.UndecodedRefData.Length));
             Assert.True(File.Exists(Path.Combine(folder.Path, "ArchiveSystem.xml")));
             Assert.True(File.Exists(Path.Combine(host.ArchiveFolder, "ArchiveLogicDrive.xml")));
+
+            var reopened = ArchiveHost.Open(folder.Path);
+            reopened.Archive.Start();
+            var read = Recording.ReadVideo(reopened, camera.Id, frames[0].TimeStamp);
+            Assert.True(reopened.Close());
+            Assert.Equal(frames.Select(f => f.TimeStamp), read.Select(f => f.Chunk.TimeStamp));
         }
     }
 }
