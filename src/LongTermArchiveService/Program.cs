@@ -11,6 +11,8 @@ namespace LongTermArchiveService
         {
             Log.Logger = new LoggerConfiguration().MinimumLevel.Information().WriteTo.Console().CreateLogger();
             var host = ArchiveHost.Open(Directory.GetCurrentDirectory());
+            foreach (var channel in host.Archive.GetChannelToNameMap())
+                Log.Information("Channel {ChannelId} ({ChannelName}) found on disk.", channel.Key, channel.Value);
 
             var camera = new CameraStandIn(new Guid("3F2A7C1E-5B8D-4E6F-9A0B-1C2D3E4F5A6B"));
             host.AddChannel(camera.Id, "Camera 1");
