@@ -160,13 +160,20 @@ namespace LongTermArchiveService.Archive.Archiving
                         // rewritten.
                         if (afile.IsCorrectFileHeader())
                         {
-                            if (!afile.ReadFileHeader())
+                            if (!afile.ReadFileHeader() && afile.FileHeader != null)
                             {
                                 if (!afile.WriteFileHeader(true))
                                 {
                                     isSuccessAdd = false;
                                 }
                             }
+                        }
+
+                        // A file that fails the check, or whose side files are both unreadable,
+                        // has no header and is refused.
+                        if (afile.FileHeader == null)
+                        {
+                            isSuccessAdd = false;
                         }
 
                         // The reader opened for checking is closed so no idle handle is left open

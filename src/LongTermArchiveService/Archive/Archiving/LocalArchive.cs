@@ -1741,13 +1741,16 @@ namespace LongTermArchiveService.Archive.Archiving
                 positions[pos] = new FrameLink(data.header.srcId, data.frame.TimeStamp, linkPrim.ToByteArray());
                 if (nextReadFramesNum > 0)
                 {
+                    // Forward, the following frames come after the anchor; backward, the earlier
+                    // frames sit between the dependencies and the anchor, which ends the result.
+                    var nextStart = forward ? pos + 1 : readFramesNum;
                     if (nextReadFrames != null)
                     {
-                        Array.Copy(nextReadFrames, 0, frames, pos + 1, nextReadFramesNum);
+                        Array.Copy(nextReadFrames, 0, frames, nextStart, nextReadFramesNum);
                     }
                     if (nextReadPositions != null)
                     {
-                        Array.Copy(nextReadPositions, 0, positions, pos + 1, nextReadFramesNum);
+                        Array.Copy(nextReadPositions, 0, positions, nextStart, nextReadFramesNum);
                     }
                 }
                 return frames.Length;
@@ -1772,7 +1775,14 @@ namespace LongTermArchiveService.Archive.Archiving
                 if (pos == null)
                     return null;
                 var filei = filesInfoRepository.GetFile(pos.FileId);
-                return filei?.ReadArchiveData(_frameDecodingService, pos.FilePos);
+                var data = filei?.ReadArchiveData(_frameDecodingService, pos.FilePos);
+                // A record does not keep the id of the frame it depends on: for a dependent frame
+                // that is the record before it in the chain.
+                if (data?.frame != null && data.frame.DependenciesCount > 0 && data.header.PrevArchivePos != null)
+                {
+                    data.frame.PrevFrameId = GetArchiveDataHeader(data.header.PrevArchivePos)?.frameId;
+                }
+                return data;
             }
             catch (Exception exception)
             {
