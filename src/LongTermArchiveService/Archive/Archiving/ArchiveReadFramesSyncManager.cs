@@ -215,11 +215,19 @@ namespace LongTermArchiveService.Archive.Archiving
             while (!archiveReadingCancellationToken.IsCancellationRequested)
             {
                 IReadFramesStream activeStream;
-                if (soundStream.Status == ArchiveReadFramesStatus.Downloading)
+                if (soundStream.Status == ArchiveReadFramesStatus.Downloading &&
+                    videoStream.Status == ArchiveReadFramesStatus.Downloading)
                 {
                     activeStream = videoStream.FramesPortion.FrameTime <= soundStream.FramesPortion.FrameTime
                         ? videoStream
                         : soundStream;
+                }
+                else if (soundStream.Status == ArchiveReadFramesStatus.Downloading)
+                {
+                    // Video reached its end first: a Finished stream keeps its last portion, so it
+                    // must not be compared again, or its last frame would be sent over and over.
+                    // The sound left after it goes out until it ends too.
+                    activeStream = soundStream;
                 }
                 else
                 {
