@@ -1,6 +1,8 @@
+using LongTermArchiveService.Archive;
 using LongTermArchiveService.Archive.Archiving;
 using LongTermArchiveService.Archive.NewArchive;
 using LongTermArchiveService.Archive.RealTimeFrameProviding;
+using LongTermArchiveService.Archive.ReusableStorages;
 using LongTermArchiveService.Stubs;
 using Xunit;
 
@@ -29,13 +31,74 @@ namespace LongTermArchiveService.Tests
         }
 
         /// <summary>
-        /// Every frame of the channel from fromUtc on, with its dependencies, until the end of the
-        /// archive; null when the archive has no reader for the channel.
+        /// Starts the archive and waits until its worker thread has begun: the worker decides as it
+        /// begins whether writing is allowed (LocalArchive.WorkFunc), and a frame written before
+        /// that is refused as NotEnoughSpace.
+        /// </summary>
+        public static void StartWriting(ArchiveHost host)
+        {
+            host.Archive.Start();
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            while (host.Archive.LastProcessTime == 0)
+            {
+                Assert.True(waited.ElapsedMilliseconds < 10000, "The archive's worker thread did not start.");
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
+        /// Writes count video frames intervalMs apart from startUtc and a sound frame half way
+        /// between each two, each of which the archive must accept; returns what was written.
+        /// </summary>
+        public static (List<RecordedFrame> Video, List<RecordedFrame> Sound) RecordVideoAndSound(
+            IArchiveFramesWriterStream stream, CameraStandIn camera, DateTime startUtc, int count, int intervalMs = 40)
+        {
+            var video = new List<RecordedFrame>();
+            var sound = new List<RecordedFrame>();
+            for (var i = 0; i < count; i++)
+            {
+                video.Add(Write(stream, camera.NextVideoFrame(startUtc.AddMilliseconds(intervalMs * i))));
+                sound.Add(Write(stream, camera.NextSoundFrame(startUtc.AddMilliseconds(intervalMs * i + intervalMs / 2))));
+            }
+            return (video, sound);
+        }
+
+        /// <summary>
+        /// Writes one frame, which the archive must accept, and returns it as it was written.
+        /// </summary>
+        public static RecordedFrame Write(IArchiveFramesWriterStream stream, RawFrameWrapper frame)
+        {
+            var recorded = RecordedFrame.Of(frame);
+            Assert.Equal(ArchvieFrameWriteStatus.Ok, stream.TryWriteAsync(frame));
+            return recorded;
+        }
+
+        /// <summary>
+        /// Waits until the archive has saved every frame the stream accepted, then closes it.
+        /// </summary>
+        public static async Task FinishWriting(IArchiveFramesWriterStream stream)
+        {
+            await stream.WaitWritingLastFrameAsync(new CancellationTokenSource(30000).Token);
+            stream.CloseStream();
+        }
+
+        /// <summary>
+        /// Every video frame of the channel from fromUtc on, with its dependencies, until the end
+        /// of the archive; null when the archive has no reader for the channel.
         /// </summary>
         public static List<RawFrameWithDependencies> ReadVideo(ArchiveHost host, Guid channelId, DateTime fromUtc,
             SearchTypes searchType = SearchTypes.GreaterOrEqual)
         {
-            var description = new MediaDescription(ArchiveTypes.Main, MediaTypes.Video, channelId);
+            return Read(host, new MediaDescription(ArchiveTypes.Main, MediaTypes.Video, channelId), fromUtc, searchType);
+        }
+
+        /// <summary>
+        /// Every frame of the description from fromUtc on, with its dependencies, until the end of
+        /// the archive; null when the archive has no reader for it.
+        /// </summary>
+        public static List<RawFrameWithDependencies> Read(ArchiveHost host, MediaDescription description,
+            DateTime fromUtc, SearchTypes searchType = SearchTypes.GreaterOrEqual)
+        {
             using var reader = host.Archive.TryCreateNewArchiveMediaReader(description);
             if (reader == null)
                 return null;
@@ -48,6 +111,33 @@ namespace LongTermArchiveService.Tests
                 result.AddRange(frames.Read(readParams, out status));
             } while (status != MediaStreamStatuses.ReachEndOfArchive);
             return result;
+        }
+    }
+
+    /// <summary>
+    /// A frame as it was handed to the archive, copied before the write: what a read must give
+    /// back.
+    /// </summary>
+    public record RecordedFrame(FrameId Id, DateTime TimeStamp, FrameTypes FrameType,
+        FrameEncodingFormats EncodingFormat, byte[] Payload)
+    {
+        public static RecordedFrame Of(RawFrameWrapper frame)
+        {
+            return new RecordedFrame(frame.Id, frame.TimeStamp, frame.FrameType, frame.EncodingFormat,
+                frame.UndecodedRefData.GetBytesCopy());
+        }
+
+        /// <summary>
+        /// Checks that a frame read back is this one: id (number and place in its chain), time,
+        /// type, format and payload bytes.
+        /// </summary>
+        public void AssertSameAs(RawFrameWrapper read)
+        {
+            Assert.Equal(Id, read.Id);
+            Assert.Equal(TimeStamp, read.TimeStamp);
+            Assert.Equal(FrameType, read.FrameType);
+            Assert.Equal(EncodingFormat, read.EncodingFormat);
+            Assert.Equal(Payload, read.UndecodedRefData.GetBytesCopy());
         }
     }
 }
