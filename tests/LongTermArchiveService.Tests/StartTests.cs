@@ -12,7 +12,7 @@ namespace LongTermArchiveService.Tests
             var host = ArchiveHost.Open(folder.Path);
             var camera = new CameraStandIn(Guid.NewGuid());
             host.AddChannel(camera.Id, "Camera");
-            host.Archive.Start();
+            Recording.StartWriting(host);
 
             var frames = await Recording.RecordVideo(host, camera, DateTime.UtcNow, 50);
             Assert.True(host.Close());
