@@ -539,20 +539,6 @@ namespace LongTermArchiveService.Archive.NewArchive
             }
         }
 
-        public void ZeroLastSavedFile(MediaDescriptionInternal mediaDescription)
-        {
-            lock (ObjLocker)
-            {
-                if (CacheForOneDescriptionMap.TryGetValue(mediaDescription, out var cacheForOneDescription))
-                {
-                    lock (cacheForOneDescription.ObjLocker)
-                    {
-                        cacheForOneDescription.ZeroLastSavedFile();
-                    }
-                }
-            }
-        }
-
         public bool TryGetMinTimeOnDrive(Guid driveId, out DateTime result)
         {
             List<ICacheForOneDescription> cachListForOneDescriptions = new List<ICacheForOneDescription>();

@@ -48,7 +48,6 @@ namespace LongTermArchiveService.Archive.NewArchive
         /// was held before.
         /// </summary>
         void ZeroAllLastSavedFiles();
-        void ZeroLastSavedFile(MediaDescriptionInternal mediaDescription);
         bool TryGetMinTimeOnDrive(Guid driveId, out DateTime result);
         bool TryGetMinArchiveTime(MediaDescriptionInternal mediaDescriptionInternal, out DateTime minArchiveTime);
     }

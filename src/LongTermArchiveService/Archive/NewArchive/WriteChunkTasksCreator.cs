@@ -410,17 +410,12 @@ namespace LongTermArchiveService.Archive.NewArchive
                             // needs an earlier one.
                             return frameInfo.DependenciesCount > 0 ? new WriteChunkResult(WriteStatus.DependencesError) : new WriteChunkResult(WriteStatus.DiskError);
                         }
-                        // A time jump drops the cached file and writer so the next independent
-                        // frame opens a fresh file.
+                        // A time jump closes the file as the file closer does (shrunk, moved to
+                        // Reading and so indexed and deletable), so the next independent frame
+                        // opens a fresh file.
                         if (writingResult.WritingStatus == WritingStatuses.AbnormalTimeOffset)
                         {
-                            _chunkWriterContext.FilesCache.ZeroLastSavedFile(mediaDescriptionInternal);
-                            if (writerSynchronizer.FileWriter != null)
-                            {
-                                writerSynchronizer.FileWriter.Dispose();
-                                writerSynchronizer.FileWriter = null;
-                            }
-                            
+                            _chunkWriterContext.FileCreator.TryShrinkAndCloseFile(mediaDescriptionInternal);
                             return frameInfo.DependenciesCount > 0 ? new WriteChunkResult(WriteStatus.DependencesError) : new WriteChunkResult(WriteStatus.UndefinedError);
                         }
                     }

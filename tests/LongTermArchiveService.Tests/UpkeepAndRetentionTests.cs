@@ -1,0 +1,129 @@
+using LongTermArchiveService.Archive;
+using LongTermArchiveService.Archive.Archiving;
+using LongTermArchiveService.Archive.Config;
+using LongTermArchiveService.Archive.NewArchive;
+using LongTermArchiveService.Archive.RealTimeFrameProviding;
+using LongTermArchiveService.Stubs;
+using Xunit;
+
+namespace LongTermArchiveService.Tests
+{
+    /// <summary>
+    /// Background upkeep (indexes of closed files, writing spread over drives) and retention (a full
+    /// drive, a channel's deepness).
+    /// </summary>
+    public class UpkeepAndRetentionTests
+    {
+        /// <summary>
+        /// ArchiveHost.Open and AddChannel for several folders, with their drives' MaxArchiveSize: a
+        /// logic drive per folder, then InitializeNewArchive with a drive setting per folder.
+        /// </summary>
+        private static LocalArchive OpenOnDrives(string workingDirectory, string[] folders, long maxArchiveSizeInMb,
+            long oneFileLengthInBytes, Guid channelId)
+        {
+            var configPath = Path.Combine(workingDirectory, SysPaths.ArchiveCommonConfigFileName);
+            var config = ArchiveConfig.Deserialize(configPath, configPath) ?? new ArchiveConfig(configPath, Guid.NewGuid());
+            config.Serialize();
+            var drivesService = new ArchiveDrivesService();
+            var archive = new LocalArchive(config, false, drivesService, new FrameDecodingService(),
+                new CommonConfigReader(configPath));
+            archive.AddRing(LocalArchive.RingId, false);
+            var drivesSettings = new List<ArchiveDriveSettings>();
+            foreach (var folder in folders)
+            {
+                var logicDriveConfigPath = Path.Combine(folder, SysPaths.ArchiveLogicDriveConfigFileName);
+                var logicDriveConfig = ArchiveLogicDriveConfig.Deserialize(logicDriveConfigPath, logicDriveConfigPath);
+                if (logicDriveConfig == null)
+                {
+                    logicDriveConfig = new ArchiveLogicDriveConfig(logicDriveConfigPath, Guid.NewGuid(), LocalArchive.RingId, folder)
+                    {
+                        ArchiveId = config.ArchiveId
+                    };
+                    archive.AddLogicDriveToRing(logicDriveConfig, 1000L * 1024 * 1024, long.MaxValue, true, false, false);
+                    logicDriveConfig.Serialize();
+                }
+                else
+                {
+                    archive.LoadLogicDriveFromDisk(logicDriveConfig, 1000L * 1024 * 1024, long.MaxValue, false, false, false);
+                }
+                var drive = drivesService.GetDriveInfoFromPath(folder);
+                drivesSettings.Add(new ArchiveDriveSettings
+                {
+                    DriveId = logicDriveConfig.ArchiveLogicDriveId,
+                    DriveName = drive.RootDirectory.FullName,
+                    Path = Path.GetRelativePath(drive.RootDirectory.FullName, folder),
+                    EnableArchiveOnDrive = true,
+                    DriveStatus = ArchiveDriveStatus.Ok,
+                    MinFreeSpace = 1000,
+                    MaxArchiveSize = maxArchiveSizeInMb
+                });
+            }
+            archive.InitializeNewArchive(config, drivesSettings, new ArchiveDeepnessMaxHoleResolver(), oneFileLengthInBytes);
+            archive.AddChannelToSave(channelId, "Camera", ArchiveChannelType.Main,
+                ThinningsPlan.GetThinningsPlanForChannel(new SecChannel()));
+            archive.Start();
+            return archive;
+        }
+
+        private static bool Close(LocalArchive archive)
+        {
+            archive.UpdateDescriptionsFiles();
+            archive.SerializeConfigs();
+            return archive.StopAndWaitThread(ArchiveHost.StopTimeoutMs);
+        }
+
+        /// <summary>
+        /// Records parts of framesInPart frames (whole groups, so each starts with an independent
+        /// frame) partsInterval apart; a jump of more than 20 minutes ends a file.
+        /// </summary>
+        private static async Task<List<RawFrameWrapper>> RecordParts(LocalArchive archive, CameraStandIn camera,
+            DateTime startUtc, int parts, TimeSpan partsInterval, int framesInPart)
+        {
+            var stream = archive.CreateFramesWriterStream(ArchiveTypes.Main, camera.Id);
+            var frames = new List<RawFrameWrapper>();
+            for (var i = 0; i < parts * framesInPart; i++)
+            {
+                var frame = camera.NextVideoFrame(startUtc + partsInterval * (i / framesInPart) + TimeSpan.FromMilliseconds(40 * i));
+                Assert.Equal(ArchvieFrameWriteStatus.Ok, stream.TryWriteAsync(frame));
+                frames.Add(frame);
+            }
+            await stream.WaitWritingLastFrameAsync(new CancellationTokenSource(30000).Token);
+            stream.CloseStream();
+            return frames;
+        }
+
+        private static List<string> FilesWithExtension(string folder, string extension) =>
+            Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => Path.GetExtension(f) == extension).ToList();
+
+        [Fact]
+        public async Task IndexesAreWrittenForClosedFilesOnTwoDrivesAndUsedByTheNextLoad()
+        {
+            using var work = new TempFolder();
+            var folders = new[] { Path.Combine(work.Path, "driveA"), Path.Combine(work.Path, "driveB") };
+            var unlimitedInMb = long.MaxValue / (1024 * 1024);
+            var camera = new CameraStandIn(Guid.NewGuid());
+            var archive = OpenOnDrives(work.Path, folders, unlimitedInMb, ArchiveHost.DefaultFileLengthInBytes, camera.Id);
+            var start = DateTime.UtcNow.AddHours(-3);
+            // Each new file goes to the drive that has the smaller share of what was written.
+            var frames = await RecordParts(archive, camera, start, 4, TimeSpan.FromMinutes(30), 50);
+            Assert.True(Close(archive));
+
+            var indexes = new List<string>();
+            foreach (var folder in folders)
+            {
+                Assert.Equal(2, FilesWithExtension(folder, "").Count);
+                var folderIndexes = FilesWithExtension(folder, ".idx");
+                Assert.NotEmpty(folderIndexes);
+                indexes.AddRange(folderIndexes);
+            }
+
+            var reopened = OpenOnDrives(work.Path, folders, unlimitedInMb, ArchiveHost.DefaultFileLengthInBytes, camera.Id);
+            // The load found every file in an index: a file without one would have been rebuilt
+            // and given a new index.
+            Assert.Equal(indexes.Order(), folders.SelectMany(f => FilesWithExtension(f, ".idx")).Order());
+            var read = Recording.ReadVideo(reopened, camera.Id, start);
+            Assert.True(Close(reopened));
+            Assert.Equal(frames.Select(f => f.TimeStamp), read.Select(f => f.Chunk.TimeStamp));
+        }
+    }
+}
