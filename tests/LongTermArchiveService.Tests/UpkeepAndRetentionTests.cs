@@ -125,5 +125,53 @@ namespace LongTermArchiveService.Tests
             Assert.True(Close(reopened));
             Assert.Equal(frames.Select(f => f.TimeStamp), read.Select(f => f.Chunk.TimeStamp));
         }
+
+        [Fact]
+        public async Task ADriveWithNoRoomForANewFileKeepsRecordingOverItsOldestFiles()
+        {
+            using var work = new TempFolder();
+            var folder = Path.Combine(work.Path, SysPaths.DefaultArchiveFolderName);
+            // 1000 MB, the least a drive may be given, and files made 999 MB long: a closed file is
+            // shrunk to the 512 KB it holds, so the drive has room for the open file and two closed
+            // ones, and the fourth file finds it full.
+            var camera = new CameraStandIn(Guid.NewGuid());
+            var archive = OpenOnDrives(work.Path, new[] { folder }, 1000, 999L * 1024 * 1024, camera.Id);
+            var start = DateTime.UtcNow.AddHours(-3);
+            var frames = await RecordParts(archive, camera, start, 6, TimeSpan.FromMinutes(30), 25);
+            var read = Recording.ReadVideo(archive, camera.Id, start);
+            var dataFiles = FilesWithExtension(folder, "");
+            Assert.True(Close(archive));
+
+            // The portion deleted is 32 files' length, so every closed file went.
+            Assert.Equal(3, dataFiles.Count);
+            Assert.Equal(frames.Skip(75).Select(f => f.TimeStamp), read.Select(f => f.Chunk.TimeStamp));
+        }
+
+        [Fact]
+        public async Task ARecordingOlderThanItsChannelsDeepnessIsDeleted()
+        {
+            using var work = new TempFolder();
+            var host = ArchiveHost.Open(work.Path);
+            var camera = new CameraStandIn(Guid.NewGuid());
+            host.AddChannel(camera.Id, "Camera");
+            host.Archive.Start();
+            // The service keeps a channel 365 days, and a gap under 30 days counts toward its
+            // deepness: 14 recordings 29 days apart reach 377 days back.
+            var start = DateTime.UtcNow.AddDays(-29 * 13).AddMinutes(-1);
+            var frames = await RecordParts(host.Archive, camera, start, 14, TimeSpan.FromDays(29), 25);
+            Assert.True(host.Close());
+            var channelFolder = Path.Combine(host.ArchiveFolder, "media", camera.Id.ToString("N"));
+            Assert.Equal(14, FilesWithExtension(channelFolder, "").Count);
+
+            // The first delete pass runs as the archive opens.
+            var reopened = ArchiveHost.Open(work.Path);
+            reopened.Archive.Start();
+            for (var wait = 0; wait < 100 && FilesWithExtension(channelFolder, "").Count > 13; wait++)
+                await Task.Delay(100);
+            var read = Recording.ReadVideo(reopened, camera.Id, start);
+            Assert.True(reopened.Close());
+            Assert.Equal(13, FilesWithExtension(channelFolder, "").Count);
+            Assert.Equal(frames.Skip(25).Select(f => f.TimeStamp), read.Select(f => f.Chunk.TimeStamp));
+        }
     }
 }

@@ -57,6 +57,19 @@ namespace LongTermArchiveService.Archive.NewArchive
             _lastSavedFile = fileWithPtr.IntPtr;
         }
 
+        /// <summary>
+        /// A deleted file stops being the last saved one, so no one reads its handle after the
+        /// deletion frees it.
+        /// </summary>
+        public new void Remove(FileWithPtr fileWithPtr)
+        {
+            base.Remove(fileWithPtr);
+            if (fileWithPtr.IntPtr == _lastSavedFile)
+            {
+                _lastSavedFile = IntPtr.Zero;
+            }
+        }
+
         public void ZeroLastSavedFile()
         {
             _lastSavedFile = IntPtr.Zero;

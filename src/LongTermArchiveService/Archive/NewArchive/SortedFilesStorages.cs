@@ -187,10 +187,12 @@ namespace LongTermArchiveService.Archive.NewArchive
         {
             IFile file = fileWithPtr.File;
             IntPtr key = fileWithPtr.IntPtr;
-            _totalFilesSizeInBytes -= file.FileHeader.FileLength;
 
+            // Retention takes a file out of the cache when it picks it and the deletion removes it
+            // again, so only a file still held is subtracted.
             if (!_fileToStorageId.TryGetValue(key, out var findStorageId))
                 return;
+            _totalFilesSizeInBytes -= file.FileHeader.FileLength;
 
             // Удаляем из dictionary
             _fileToStorageId.Remove(key);

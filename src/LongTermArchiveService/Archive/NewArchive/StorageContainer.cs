@@ -649,8 +649,9 @@ namespace LongTermArchiveService.Archive.NewArchive
         }
 
         /// <summary>
-        /// Drives are tried in priority order. The first drive without room for the file stops the
-        /// whole search with null, even if a lower-priority drive has room.
+        /// Drives are tried in priority order. The first drive without room for the file deletes a
+        /// portion of its oldest files; if it still has no room, the whole search stops with null,
+        /// even if a lower-priority drive has room.
         /// </summary>
         private FileCreateResult TryCreateFileUseSpecificDrives(FileCreateInfo info, List<IStorageDrive> allowableDrives)
         {
@@ -665,7 +666,12 @@ namespace LongTermArchiveService.Archive.NewArchive
                 var fileCreateInfo = new FileCreateInfoWithSize(info, sizeInBytes);
                 if (!StorageContainerUtils.HasSpaceForCreateFile(AvailableSpaceCalculator.CalculateTotalAvailableFreeSpace(drive, sizeInBytes), false))
                 {
-                    return null;
+                    // A drive with no room frees its oldest recordings and goes on over them.
+                    DeleteFilesNow(_filesCache.GetFilesForDelete(_deleteFilesPortionInBytes, new List<IStorageDrive> { drive }));
+                    if (!StorageContainerUtils.HasSpaceForCreateFile(AvailableSpaceCalculator.CalculateTotalAvailableFreeSpace(drive, sizeInBytes), false))
+                    {
+                        return null;
+                    }
                 }
 
 
@@ -960,16 +966,19 @@ namespace LongTermArchiveService.Archive.NewArchive
         }
 
         /// <summary>
-        /// Every 2 s it closes files whose writing is done. Every 60 s it retries queued deletions
-        /// under the queue lock, keeping only the failed ones. It sleeps 500 ms between checks, so
-        /// both intervals can run up to half a second late.
+        /// Every 2 s it closes files whose writing is done. At start and then every 60 s it queues
+        /// the recordings past their channel's deepness and empties the delete queue, keeping only
+        /// the failed ones. It sleeps 500 ms between checks, so both intervals can run up to half a
+        /// second late.
         /// </summary>
         private void Work(ThreadArgs threadArgs)
         {
             try
             {
                 var tickToCloseFiles = Environment.TickCount;
-                var tickForDelete = Environment.TickCount;
+                // The first delete pass runs at once, so recordings that passed their channel's
+                // deepness while the archive was closed go first.
+                int? tickForDelete = null;
                 var tickForWriteStatisticToLog = Environment.TickCount;
                 var loggerCounters = CynobexLogMgr.GetLogger("!!!ArchCounters_Drives");
 
@@ -980,15 +989,9 @@ namespace LongTermArchiveService.Archive.NewArchive
                         _fileCloser.CloseFiles(SyncHolder);
                     }
 
-                    if (DateTimeUtils.IsTimeOverRef(ref tickForDelete, 60000))
+                    if (DateTimeUtils.IsTimeOverRef(ref tickForDelete, 60000, true))
                     {
-                        lock (_filesForDeleteLock)
-                        {
-                            List<FileWithPtr> notDeletedFiles;
-                            TryDeleteFiles(_filesForDelete, out notDeletedFiles);
-                            _filesForDelete.Clear();
-                            _filesForDelete.AddRange(notDeletedFiles);
-                        }
+                        DeleteFilesNow(_filesCache.GetFilesForDeleteByMaxDeepness());
                     }
 
                     Thread.Sleep(500);
@@ -997,6 +1000,22 @@ namespace LongTermArchiveService.Archive.NewArchive
             catch (Exception ex)
             {
                 ArchiveLogger.ErrorLog.LogInfoException(ex, "Bug in work.");
+            }
+        }
+
+        /// <summary>
+        /// Adds the files to the delete queue that DeleteFilesBySources fills, then empties it,
+        /// keeping only the files that could not be deleted. A file already queued is not added
+        /// twice.
+        /// </summary>
+        private void DeleteFilesNow(List<FileWithPtr> files)
+        {
+            lock (_filesForDeleteLock)
+            {
+                _filesForDelete.AddRange(files.Where(file => !_filesForDelete.Contains(file)));
+                TryDeleteFiles(_filesForDelete, out var notDeletedFiles);
+                _filesForDelete.Clear();
+                _filesForDelete.AddRange(notDeletedFiles);
             }
         }
 
