@@ -14,14 +14,18 @@ namespace LongTermArchiveService.Tests
     /// </summary>
     public static class Recording
     {
+        /// <summary>
+        /// With framesPerJump, the time jumps timeJump ahead after every framesPerJump frames (a jump
+        /// of more than 20 minutes ends a file).
+        /// </summary>
         public static async Task<List<RawFrameWrapper>> RecordVideo(ArchiveHost host, CameraStandIn camera,
-            DateTime startUtc, int count, int intervalMs = 40)
+            DateTime startUtc, int count, int intervalMs = 40, int framesPerJump = int.MaxValue, TimeSpan timeJump = default)
         {
             var stream = host.Archive.CreateFramesWriterStream(ArchiveTypes.Main, camera.Id);
             var frames = new List<RawFrameWrapper>();
             for (var i = 0; i < count; i++)
             {
-                var frame = camera.NextVideoFrame(startUtc.AddMilliseconds(intervalMs * i));
+                var frame = camera.NextVideoFrame(startUtc.AddMilliseconds(intervalMs * i) + timeJump * (i / framesPerJump));
                 Assert.Equal(ArchvieFrameWriteStatus.Ok, stream.TryWriteAsync(frame));
                 frames.Add(frame);
             }

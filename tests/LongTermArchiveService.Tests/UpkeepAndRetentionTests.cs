@@ -72,26 +72,6 @@ namespace LongTermArchiveService.Tests
             return archive.StopAndWaitThread(ArchiveHost.StopTimeoutMs);
         }
 
-        /// <summary>
-        /// Records parts of framesInPart frames (whole groups, so each starts with an independent
-        /// frame) partsInterval apart; a jump of more than 20 minutes ends a file.
-        /// </summary>
-        private static async Task<List<RawFrameWrapper>> RecordParts(LocalArchive archive, CameraStandIn camera,
-            DateTime startUtc, int parts, TimeSpan partsInterval, int framesInPart)
-        {
-            var stream = archive.CreateFramesWriterStream(ArchiveTypes.Main, camera.Id);
-            var frames = new List<RawFrameWrapper>();
-            for (var i = 0; i < parts * framesInPart; i++)
-            {
-                var frame = camera.NextVideoFrame(startUtc + partsInterval * (i / framesInPart) + TimeSpan.FromMilliseconds(40 * i));
-                Assert.Equal(ArchvieFrameWriteStatus.Ok, stream.TryWriteAsync(frame));
-                frames.Add(frame);
-            }
-            await stream.WaitWritingLastFrameAsync(new CancellationTokenSource(30000).Token);
-            stream.CloseStream();
-            return frames;
-        }
-
         private static List<string> FilesWithExtension(string folder, string extension) =>
             Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => Path.GetExtension(f) == extension).ToList();
 
@@ -105,7 +85,7 @@ namespace LongTermArchiveService.Tests
             var archive = OpenOnDrives(work.Path, folders, unlimitedInMb, ArchiveHost.DefaultFileLengthInBytes, camera.Id);
             var start = DateTime.UtcNow.AddHours(-3);
             // Each new file goes to the drive that has the smaller share of what was written.
-            var frames = await RecordParts(archive, camera, start, 4, TimeSpan.FromMinutes(30), 50);
+            var frames = await Recording.RecordVideo(archive, camera, start, 200, framesPerJump: 50, timeJump: TimeSpan.FromMinutes(30));
             Assert.True(Close(archive));
 
             var indexes = new List<string>();
@@ -137,7 +117,7 @@ namespace LongTermArchiveService.Tests
             var camera = new CameraStandIn(Guid.NewGuid());
             var archive = OpenOnDrives(work.Path, new[] { folder }, 1000, 999L * 1024 * 1024, camera.Id);
             var start = DateTime.UtcNow.AddHours(-3);
-            var frames = await RecordParts(archive, camera, start, 6, TimeSpan.FromMinutes(30), 25);
+            var frames = await Recording.RecordVideo(archive, camera, start, 150, framesPerJump: 25, timeJump: TimeSpan.FromMinutes(30));
             var read = Recording.ReadVideo(archive, camera.Id, start);
             var dataFiles = FilesWithExtension(folder, "");
             Assert.True(Close(archive));
@@ -158,7 +138,7 @@ namespace LongTermArchiveService.Tests
             // The service keeps a channel 365 days, and a gap under 30 days counts toward its
             // deepness: 14 recordings 29 days apart reach 377 days back.
             var start = DateTime.UtcNow.AddDays(-29 * 13).AddMinutes(-1);
-            var frames = await RecordParts(host.Archive, camera, start, 14, TimeSpan.FromDays(29), 25);
+            var frames = await Recording.RecordVideo(host.Archive, camera, start, 350, framesPerJump: 25, timeJump: TimeSpan.FromDays(29));
             Assert.True(host.Close());
             var channelFolder = Path.Combine(host.ArchiveFolder, "media", camera.Id.ToString("N"));
             Assert.Equal(14, FilesWithExtension(channelFolder, "").Count);
