@@ -25,8 +25,13 @@ namespace LongTermArchiveService
             ArchiveFolder = archiveFolder;
         }
 
+        /// <summary>
+        /// The archive of the working directory, on its archive folder and on any more drive folders
+        /// given; maxArchiveSizeInMb limits what each drive may hold.
+        /// </summary>
         public static ArchiveHost Open(string workingDirectory, long oneFileLengthInBytes = DefaultFileLengthInBytes,
-            bool readonlyMode = false)
+            bool readonlyMode = false, IEnumerable<string> moreDriveFolders = null,
+            long maxArchiveSizeInMb = long.MaxValue / (1024 * 1024))
         {
             var configPath = Path.Combine(workingDirectory, SysPaths.ArchiveCommonConfigFileName);
             var config = ArchiveConfig.Deserialize(configPath, configPath);
@@ -42,36 +47,41 @@ namespace LongTermArchiveService
             archive.AddRing(LocalArchive.RingId, false);
 
             var archiveFolder = Path.Combine(workingDirectory, SysPaths.DefaultArchiveFolderName);
-            var logicDriveConfigPath = Path.Combine(archiveFolder, SysPaths.ArchiveLogicDriveConfigFileName);
-            var minFreeSizeInBytes = 1000L * 1024 * 1024;
-            var logicDriveConfig = ArchiveLogicDriveConfig.Deserialize(logicDriveConfigPath, logicDriveConfigPath);
-            if (logicDriveConfig == null)
+            var drivesSettings = new List<ArchiveDriveSettings>();
+            foreach (var folder in new[] { archiveFolder }.Concat(moreDriveFolders ?? Enumerable.Empty<string>()))
             {
-                logicDriveConfig = new ArchiveLogicDriveConfig(logicDriveConfigPath, Guid.NewGuid(), LocalArchive.RingId, archiveFolder)
+                var logicDriveConfigPath = Path.Combine(folder, SysPaths.ArchiveLogicDriveConfigFileName);
+                var minFreeSizeInBytes = 1000L * 1024 * 1024;
+                var logicDriveConfig = ArchiveLogicDriveConfig.Deserialize(logicDriveConfigPath, logicDriveConfigPath);
+                if (logicDriveConfig == null)
                 {
-                    ArchiveId = config.ArchiveId
-                };
-                archive.AddLogicDriveToRing(logicDriveConfig, minFreeSizeInBytes, long.MaxValue, true, false, false);
-                logicDriveConfig.Serialize();
-            }
-            else
-            {
-                archive.LoadLogicDriveFromDisk(logicDriveConfig, minFreeSizeInBytes, long.MaxValue, false, false, false);
+                    logicDriveConfig = new ArchiveLogicDriveConfig(logicDriveConfigPath, Guid.NewGuid(), LocalArchive.RingId, folder)
+                    {
+                        ArchiveId = config.ArchiveId
+                    };
+                    archive.AddLogicDriveToRing(logicDriveConfig, minFreeSizeInBytes, long.MaxValue, true, false, false);
+                    logicDriveConfig.Serialize();
+                }
+                else
+                {
+                    archive.LoadLogicDriveFromDisk(logicDriveConfig, minFreeSizeInBytes, long.MaxValue, false, false, false);
+                }
+
+                var drive = drivesService.GetDriveInfoFromPath(folder);
+                drivesSettings.Add(new ArchiveDriveSettings
+                {
+                    DriveId = logicDriveConfig.ArchiveLogicDriveId,
+                    DriveName = drive.RootDirectory.FullName,
+                    Path = Path.GetRelativePath(drive.RootDirectory.FullName, folder),
+                    EnableArchiveOnDrive = true,
+                    DriveStatus = ArchiveDriveStatus.Ok,
+                    MinFreeSpace = 1000,
+                    MaxArchiveSize = maxArchiveSizeInMb
+                });
             }
 
-            var drive = drivesService.GetDriveInfoFromPath(archiveFolder);
-            var driveSettings = new ArchiveDriveSettings
-            {
-                DriveId = logicDriveConfig.ArchiveLogicDriveId,
-                DriveName = drive.RootDirectory.FullName,
-                Path = Path.GetRelativePath(drive.RootDirectory.FullName, archiveFolder),
-                EnableArchiveOnDrive = true,
-                DriveStatus = ArchiveDriveStatus.Ok,
-                MinFreeSpace = 1000,
-                MaxArchiveSize = long.MaxValue / (1024 * 1024)
-            };
-            archive.InitializeNewArchive(config, new List<ArchiveDriveSettings> { driveSettings },
-                new ArchiveDeepnessMaxHoleResolver(), oneFileLengthInBytes, readonlyMode);
+            archive.InitializeNewArchive(config, drivesSettings, new ArchiveDeepnessMaxHoleResolver(),
+                oneFileLengthInBytes, readonlyMode);
             return new ArchiveHost(config, archive, archiveFolder);
         }
 

@@ -966,19 +966,16 @@ namespace LongTermArchiveService.Archive.NewArchive
         }
 
         /// <summary>
-        /// Every 2 s it closes files whose writing is done. At start and then every 60 s it queues
-        /// the recordings past their channel's deepness and empties the delete queue, keeping only
-        /// the failed ones. It sleeps 500 ms between checks, so both intervals can run up to half a
-        /// second late.
+        /// Every 2 s it closes files whose writing is done. Every 60 s it queues the recordings past
+        /// their channel's deepness and empties the delete queue, keeping only the failed ones. It
+        /// sleeps 500 ms between checks, so both intervals can run up to half a second late.
         /// </summary>
         private void Work(ThreadArgs threadArgs)
         {
             try
             {
                 var tickToCloseFiles = Environment.TickCount;
-                // The first delete pass runs at once, so recordings that passed their channel's
-                // deepness while the archive was closed go first.
-                int? tickForDelete = null;
+                var tickForDelete = Environment.TickCount;
                 var tickForWriteStatisticToLog = Environment.TickCount;
                 var loggerCounters = CynobexLogMgr.GetLogger("!!!ArchCounters_Drives");
 
@@ -989,7 +986,7 @@ namespace LongTermArchiveService.Archive.NewArchive
                         _fileCloser.CloseFiles(SyncHolder);
                     }
 
-                    if (DateTimeUtils.IsTimeOverRef(ref tickForDelete, 60000, true))
+                    if (DateTimeUtils.IsTimeOverRef(ref tickForDelete, 60000))
                     {
                         DeleteFilesNow(_filesCache.GetFilesForDeleteByMaxDeepness());
                     }
