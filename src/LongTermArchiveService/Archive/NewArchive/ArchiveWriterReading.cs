@@ -51,8 +51,8 @@ namespace LongTermArchiveService.Archive.NewArchive
         {
             IMediaContainer mediaContainer;
 
-            // A miss is cached too, as null, so an unknown description or container id keeps
-            // returning null on this thread.
+            // Only a found container is cached. A miss is looked up again on the next call, so a
+            // channel registered after a write or read for it failed on this thread is found.
             if (!_localCache.Value.TryGetValue(mediaDescription, out mediaContainer))
             {
                 MediaDescriptionInfo mediaDescriptionInfo;
@@ -64,7 +64,10 @@ namespace LongTermArchiveService.Archive.NewArchive
                     }
                 }
 
-                _localCache.Value.Add(mediaDescription, mediaContainer);
+                if (mediaContainer != null)
+                {
+                    _localCache.Value.Add(mediaDescription, mediaContainer);
+                }
             }
 
             return mediaContainer;
