@@ -528,8 +528,12 @@ namespace LongTermArchiveService.Archive.NewArchive
             foreach (var item in mdis)
             {
                 // Only layers with stored info contribute, in layer order. The result is empty
-                // when none are stored.
-                if (TryGetMediaDescriptionInfo(item, out var mdInfo))
+                // when none are stored. An info read back from disk (the .dsc, or a loaded file)
+                // carries no rule and gets ThinningRule.Default, whose layer is 0: on a higher
+                // layer that rule is not the layer's own, and writing by it would put a second
+                // copy of each frame into layer 0. Such a layer has no rule until a plan gives it
+                // one (AddOrUpdateChannelThinningPlan).
+                if (TryGetMediaDescriptionInfo(item, out var mdInfo) && mdInfo.ThinningRule.ThinningLayer == item.ThinningLayer)
                 {
                     result.Add(mdInfo.ThinningRule);
                 }
