@@ -24,7 +24,7 @@ namespace LongTermArchiveService.Tests
             var camera = new CameraStandIn(Guid.NewGuid());
             var host = ArchiveHost.Open(folder.Path);
             host.AddChannel(camera.Id, "Camera");
-            StartAndWaitForWorker(host);
+            Recording.StartWriting(host);
             var frames = await Recording.RecordVideo(host, camera, DateTime.UtcNow, 50);
             Assert.True(host.Close());
             var times = frames.Select(f => f.TimeStamp).ToList();
@@ -58,7 +58,7 @@ namespace LongTermArchiveService.Tests
         {
             using var folder = new TempFolder();
             var host = ArchiveHost.Open(folder.Path);
-            StartAndWaitForWorker(host);
+            Recording.StartWriting(host);
 
             // Before the channel is registered the archive has no container for it: the write
             // fails (TrySaveFrameToArchive catches it), the stream reports NotEnoughSpace and no
@@ -118,7 +118,7 @@ namespace LongTermArchiveService.Tests
             Assert.Equal(ArchvieFrameWriteStatus.NotEnoughSpace, early.TryWriteAsync(new CameraStandIn(id).NextVideoFrame(DateTime.UtcNow)));
             early.CloseStream();
 
-            StartAndWaitForWorker(host);
+            Recording.StartWriting(host);
             var camera = new CameraStandIn(id);
             var stream = host.Archive.CreateFramesWriterStream(ArchiveTypes.Main, id);
             var start = DateTime.UtcNow;
@@ -158,7 +158,7 @@ namespace LongTermArchiveService.Tests
             var host = ArchiveHost.Open(folder.Path);
             var camera = new CameraStandIn(Guid.NewGuid(), payloadLength: 40000);
             host.AddChannel(camera.Id, "Yard");
-            StartAndWaitForWorker(host);
+            Recording.StartWriting(host);
 
             // Frames at 10 a second for a little over the 5 s averaging window of the rates.
             var stream = host.Archive.CreateFramesWriterStream(ArchiveTypes.Main, camera.Id);
@@ -219,7 +219,7 @@ namespace LongTermArchiveService.Tests
             var kept = new CameraStandIn(Guid.NewGuid());
             host.AddChannel(deleted.Id, "Deleted");
             host.AddChannel(kept.Id, "Kept");
-            StartAndWaitForWorker(host);
+            Recording.StartWriting(host);
             var start = DateTime.UtcNow;
             var deletedFrames = await Recording.RecordVideo(host, deleted, start, 50);
             var keptFrames = await Recording.RecordVideo(host, kept, start, 50);
@@ -256,7 +256,7 @@ namespace LongTermArchiveService.Tests
             var host = ArchiveHost.Open(folder.Path);
             var camera = new CameraStandIn(Guid.NewGuid());
             host.AddChannel(camera.Id, "Camera");
-            StartAndWaitForWorker(host);
+            Recording.StartWriting(host);
 
             var start = DateTime.UtcNow;
             var stream = host.Archive.CreateFramesWriterStream(ArchiveTypes.Main, camera.Id);
@@ -305,7 +305,7 @@ namespace LongTermArchiveService.Tests
             plan.AddRule(new ThinningRuleWithDeepnessInfo(new ThinningRule(true, 1, 1.0), new DeepnessInfo(30, 3650)));
             host.Archive.AddChannelToSave(recorded.Id, "Front door", ArchiveChannelType.Main, plan);
             host.AddChannel(described, "Back door");
-            StartAndWaitForWorker(host);
+            Recording.StartWriting(host);
             var start = DateTime.UtcNow;
             var frames = await Recording.RecordVideo(host, recorded, start, 50);
 
@@ -340,7 +340,7 @@ namespace LongTermArchiveService.Tests
             // Registered again as the start does, with one layer, the channel records on: the
             // thinned layer read back from disk adds no second copy of the frames to layer 0.
             reopened.AddChannel(recorded.Id, "Front door");
-            StartAndWaitForWorker(reopened);
+            Recording.StartWriting(reopened);
             var more = await Recording.RecordVideo(reopened, new CameraStandIn(recorded.Id), start.AddSeconds(10), 50);
             Assert.Equal(frames.Concat(more).Select(f => f.TimeStamp), ReadTimes(reopened, recorded.Id, start));
             Assert.True(reopened.Close());
@@ -360,16 +360,6 @@ namespace LongTermArchiveService.Tests
         }
 
         #region Helpers
-
-        /// <summary>
-        /// Starts the worker thread and waits until its loop runs: LocalArchive allows writing
-        /// from there on (WorkFunc sets it before the loop's first LastProcessTime).
-        /// </summary>
-        private static void StartAndWaitForWorker(ArchiveHost host)
-        {
-            host.Archive.Start();
-            WaitFor(() => host.Archive.LastProcessTime != 0, 10000).GetAwaiter().GetResult();
-        }
 
         private static async Task WaitFor(Func<bool> condition, int timeoutMs)
         {
