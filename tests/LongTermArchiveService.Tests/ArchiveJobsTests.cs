@@ -129,8 +129,8 @@ namespace LongTermArchiveService.Tests
                 Assert.Equal(ArchvieFrameWriteStatus.Ok, stream.TryWriteAsync(frame));
                 times.Add(frame.TimeStamp);
             }
-            await WaitFor(() => DataFiles(host, id).Any(), 10000);
-            var openLength = DataFiles(host, id).Sum(f => new FileInfo(f).Length);
+            await Recording.WaitFor(() => Recording.DataFiles(host, id).Any(), 10000);
+            var openLength = Recording.DataFiles(host, id).Sum(f => new FileInfo(f).Length);
             var logicDriveConfig = Path.Combine(host.ArchiveFolder, SysPaths.ArchiveLogicDriveConfigFileName);
             File.Delete(logicDriveConfig);
 
@@ -140,7 +140,7 @@ namespace LongTermArchiveService.Tests
 
             Assert.Equal(0, host.Archive.GetCurrentPendingWriteCounters().WritePendingCount);
             Assert.True(File.Exists(logicDriveConfig));
-            var closedLength = DataFiles(host, id).Sum(f => new FileInfo(f).Length);
+            var closedLength = Recording.DataFiles(host, id).Sum(f => new FileInfo(f).Length);
             Assert.True(closedLength < openLength, $"closed {closedLength} < open {openLength}");
             Assert.True(closedLength >= 100 * 4000);
 
@@ -225,12 +225,12 @@ namespace LongTermArchiveService.Tests
             var keptFrames = await Recording.RecordVideo(host, kept, start, 50);
             var keptTimes = keptFrames.Select(f => f.TimeStamp).ToList();
             Assert.Equal(50, Recording.ReadVideo(host, deleted.Id, start).Count);
-            Assert.NotEmpty(DataFiles(host, deleted.Id));
+            Assert.NotEmpty(Recording.DataFiles(host, deleted.Id));
 
             host.Archive.DeleteFilesForCameras(new[] { deleted.Id });
 
             // StorageContainer.Work empties its delete queue once a minute.
-            await WaitFor(() => !DataFiles(host, deleted.Id).Any(), 75000);
+            await Recording.WaitFor(() => !Recording.DataFiles(host, deleted.Id).Any(), 75000);
             Assert.Empty(Recording.ReadVideo(host, deleted.Id, start));
             Assert.DoesNotContain(host.Archive.GetArchiveInfo().GetArchiveDescriptionInfos(), info => info.Description.SrcId == deleted.Id);
             Assert.False(Directory.Exists(Path.Combine(MediaFolder(host), deleted.Id.ToString("N"))));
@@ -268,7 +268,7 @@ namespace LongTermArchiveService.Tests
                 times.Add(frame.TimeStamp);
             }
             await stream.WaitWritingLastFrameAsync(new CancellationTokenSource(30000).Token);
-            var openFile = Assert.Single(DataFiles(host, camera.Id));
+            var openFile = Assert.Single(Recording.DataFiles(host, camera.Id));
             var openLength = new FileInfo(openFile).Length;
 
             host.Archive.ShrinkAndCloseFileForCamera(camera.Id);
@@ -287,7 +287,7 @@ namespace LongTermArchiveService.Tests
             }
             await stream.WaitWritingLastFrameAsync(new CancellationTokenSource(30000).Token);
             stream.CloseStream();
-            Assert.Equal(2, DataFiles(host, camera.Id).Count);
+            Assert.Equal(2, Recording.DataFiles(host, camera.Id).Count);
             Assert.Equal(shrunkLength, new FileInfo(openFile).Length);
             Assert.Equal(times, ReadTimes(host, camera.Id, start));
             Assert.True(host.Close());
@@ -361,16 +361,6 @@ namespace LongTermArchiveService.Tests
 
         #region Helpers
 
-        private static async Task WaitFor(Func<bool> condition, int timeoutMs)
-        {
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, $"Not reached within {timeoutMs} ms");
-                await Task.Delay(100);
-            }
-        }
-
         private static List<DateTime> ReadTimes(ArchiveHost host, Guid channelId, DateTime fromUtc) =>
             Recording.ReadVideo(host, channelId, fromUtc).Select(f => f.Chunk.TimeStamp).ToList();
 
@@ -378,18 +368,6 @@ namespace LongTermArchiveService.Tests
             new MediaDescription(ArchiveTypes.Main, MediaTypes.Video, channelId);
 
         private static string MediaFolder(ArchiveHost host) => Path.Combine(host.ArchiveFolder, ArchiveRing.MediaPath);
-
-        /// <summary>
-        /// The channel's data files: the files without an extension under its folder.
-        /// </summary>
-        private static List<string> DataFiles(ArchiveHost host, Guid channelId)
-        {
-            var channelFolder = Path.Combine(MediaFolder(host), channelId.ToString("N"));
-            if (!Directory.Exists(channelFolder))
-                return new List<string>();
-            return Directory.GetFiles(channelFolder, "*", SearchOption.AllDirectories)
-                .Where(f => Path.GetExtension(f) == "").ToList();
-        }
 
         private static ArchiveLogicDriveConfig LogicDriveConfig(ArchiveHost host)
         {

@@ -34,6 +34,28 @@ namespace LongTermArchiveService.Tests
             return frames;
         }
 
+        public static async Task WaitFor(Func<bool> condition, int timeoutMs)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, $"Not reached within {timeoutMs} ms");
+                await Task.Delay(100);
+            }
+        }
+
+        public static List<string> FilesWithExtension(string folder, string extension) =>
+            Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => Path.GetExtension(f) == extension).ToList();
+
+        /// <summary>
+        /// The channel's data files: the files without an extension under its folder.
+        /// </summary>
+        public static List<string> DataFiles(ArchiveHost host, Guid channelId)
+        {
+            var channelFolder = Path.Combine(host.ArchiveFolder, ArchiveRing.MediaPath, channelId.ToString("N"));
+            return Directory.Exists(channelFolder) ? FilesWithExtension(channelFolder, "") : new List<string>();
+        }
+
         /// <summary>
         /// Starts the archive and waits until its worker thread has begun: the worker decides as it
         /// begins whether writing is allowed (LocalArchive.WorkFunc), and a frame written before

@@ -17,9 +17,7 @@ namespace LongTermArchiveService.Tests
             var frames = await Recording.RecordVideo(host, camera, DateTime.UtcNow, 50);
             Assert.True(host.Close());
 
-            var channelFolder = Path.Combine(host.ArchiveFolder, "media", camera.Id.ToString("N"));
-            var dataFiles = Directory.GetFiles(channelFolder, "*", SearchOption.AllDirectories)
-                .Where(f => Path.GetExtension(f) == "").ToList();
+            var dataFiles = Recording.DataFiles(host, camera.Id);
             Assert.NotEmpty(dataFiles);
             Assert.True(dataFiles.Sum(f => new FileInfo(f).Length) >= frames.Sum(f => f.UndecodedRefData.Length));
             Assert.True(File.Exists(Path.Combine(folder.Path, "ArchiveSystem.xml")));

@@ -14,9 +14,6 @@ namespace LongTermArchiveService.Tests
     /// </summary>
     public class UpkeepAndRetentionTests
     {
-        private static List<string> FilesWithExtension(string folder, string extension) =>
-            Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => Path.GetExtension(f) == extension).ToList();
-
         [Fact]
         public async Task IndexesAreWrittenForClosedFilesOnTwoDrivesAndUsedByTheNextLoad()
         {
@@ -35,8 +32,8 @@ namespace LongTermArchiveService.Tests
             var indexes = new List<string>();
             foreach (var folder in folders)
             {
-                Assert.Equal(2, FilesWithExtension(folder, "").Count);
-                var folderIndexes = FilesWithExtension(folder, ".idx");
+                Assert.Equal(2, Recording.FilesWithExtension(folder, "").Count);
+                var folderIndexes = Recording.FilesWithExtension(folder, ".idx");
                 Assert.NotEmpty(folderIndexes);
                 indexes.AddRange(folderIndexes);
             }
@@ -44,7 +41,7 @@ namespace LongTermArchiveService.Tests
             var reopened = ArchiveHost.Open(work.Path, moreDriveFolders: secondDrive);
             // The load found every file in an index: a file without one would have been rebuilt
             // and given a new index.
-            Assert.Equal(indexes.Order(), folders.SelectMany(f => FilesWithExtension(f, ".idx")).Order());
+            Assert.Equal(indexes.Order(), folders.SelectMany(f => Recording.FilesWithExtension(f, ".idx")).Order());
             var read = Recording.ReadVideo(reopened, camera.Id, start);
             Assert.True(reopened.Close());
             Assert.Equal(frames.Select(f => f.TimeStamp), read.Select(f => f.Chunk.TimeStamp));
@@ -64,7 +61,7 @@ namespace LongTermArchiveService.Tests
             var start = DateTime.UtcNow.AddHours(-3);
             var frames = await Recording.RecordVideo(archive, camera, start, 150, framesPerJump: 25, timeJump: TimeSpan.FromMinutes(30));
             var read = Recording.ReadVideo(archive, camera.Id, start);
-            var dataFiles = FilesWithExtension(archive.ArchiveFolder, "");
+            var dataFiles = Recording.FilesWithExtension(archive.ArchiveFolder, "");
             Assert.True(archive.Close());
 
             // The portion deleted is 32 files' length, so every closed file went.
@@ -85,17 +82,15 @@ namespace LongTermArchiveService.Tests
             var start = DateTime.UtcNow.AddDays(-29 * 13).AddMinutes(-1);
             var frames = await Recording.RecordVideo(host, camera, start, 350, framesPerJump: 25, timeJump: TimeSpan.FromDays(29));
             Assert.True(host.Close());
-            var channelFolder = Path.Combine(host.ArchiveFolder, "media", camera.Id.ToString("N"));
-            Assert.Equal(14, FilesWithExtension(channelFolder, "").Count);
+            Assert.Equal(14, Recording.DataFiles(host, camera.Id).Count);
 
             // The storage container's delete pass runs 60 s after the archive opens.
             var reopened = ArchiveHost.Open(work.Path);
             reopened.Archive.Start();
-            for (var wait = 0; wait < 700 && FilesWithExtension(channelFolder, "").Count > 13; wait++)
-                await Task.Delay(100);
+            await Recording.WaitFor(() => Recording.DataFiles(reopened, camera.Id).Count <= 13, 70000);
             var read = Recording.ReadVideo(reopened, camera.Id, start);
             Assert.True(reopened.Close());
-            Assert.Equal(13, FilesWithExtension(channelFolder, "").Count);
+            Assert.Equal(13, Recording.DataFiles(reopened, camera.Id).Count);
             Assert.Equal(frames.Skip(25).Select(f => f.TimeStamp), read.Select(f => f.Chunk.TimeStamp));
         }
     }
