@@ -28,7 +28,15 @@ namespace App.Archive
             byte[] auxData,
             byte[] payload)
         {
-            return new SerializedFrame(source, descriptor, auxData, PayloadFactory.FromByteArray(payload));
+            var buffer = PayloadFactory.FromByteArray(payload);
+            try
+            {
+                return new SerializedFrame(source, descriptor, auxData, buffer);
+            }
+            finally
+            {
+                buffer.Dispose();
+            }
         }
 
         private SerializedFrame(FrameSource source, FrameDescriptor descriptor, byte[] auxData, PayloadBuffer payload)
@@ -134,7 +142,14 @@ namespace App.Archive
             // MinValue and -1, and Source comes back as default.
             var header = new FrameDescriptor(DateTime.MinValue, cfp, -1, format, isFantomFrame);
             var payload = PayloadFactory.FromByteArray(temp);
-            return new SerializedFrame(default(FrameSource), header, metalog, payload);
+            try
+            {
+                return new SerializedFrame(default(FrameSource), header, metalog, payload);
+            }
+            finally
+            {
+                payload.Dispose();
+            }
         }
 
         /// <summary>
