@@ -11,6 +11,7 @@ namespace App.Archive
     {
         private readonly TResource resource;
         private readonly ReferenceCounter counter;
+        private int disposed;
 
         public SharedHandle(TResource resource)
         {
@@ -40,12 +41,14 @@ namespace App.Archive
         }
 
         /// <summary>
-        /// Disposing the same handle twice takes away two references and can free the resource
-        /// while other handles still use it.
+        /// Disposing the same handle more than once takes away only one reference.
         /// </summary>
         public void Dispose()
         {
-            counter.ReleaseReference();
+            if (Interlocked.Exchange(ref disposed, 1) == 0)
+            {
+                counter.ReleaseReference();
+            }
         }
 
         private class ReferenceCounter
