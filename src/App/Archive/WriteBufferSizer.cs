@@ -21,6 +21,13 @@ namespace App.Archive
             var defaultNodeSize = bufferSize <= 0 ? 2 * 1024 * 1024 : bufferSize;
             try
             {
+                // UNC paths cannot be opened as a drive; they always point to a network share
+                if (Uri.TryCreate(path, UriKind.Absolute, out var uncUri) && uncUri.IsUnc)
+                {
+                    AppLogs.yVbvfj8qkf.gxCsBYr5lX($"For drive {path} was determinated write buffer in {defaultNodeSize} bytes");
+                    return defaultNodeSize;
+                }
+
                 var driveInfo = new DriveInfo(path);
 
                 // Return default buffer size if the drive could not be checked
