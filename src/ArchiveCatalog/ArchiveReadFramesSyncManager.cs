@@ -185,7 +185,8 @@ namespace ArchiveCatalog
                 {
                     // The earlier of the two current nodes is sent first, so video and sound reach
                     // the queue in timestamp order; on equal timestamps video goes first.
-                    bucket = videoBucket.CurrNode.TimeStamp <= soundBucket.CurrNode.TimeStamp
+                    bucket = videoBucket.Status == ArchiveReadFramesStatus.Downloading &&
+                             videoBucket.CurrNode.TimeStamp <= soundBucket.CurrNode.TimeStamp
                         ? videoBucket
                         : soundBucket;
                 }
