@@ -32,7 +32,7 @@ namespace ArchiveCatalog
 				if (list2.Count > 0 && list2.Last().EndArchiveDateTime.Date == item.StartArchiveDateTime.Date)
 				{
 					// The merged interval keeps the later item's channel id.
-					ArchiveDateTimeInterval archiveDateTimeInterval = new ArchiveDateTimeInterval(list2.Last().StartArchiveDateTime, item.EndArchiveDateTime, item.ChannelId);
+					ArchiveDateTimeInterval archiveDateTimeInterval = new ArchiveDateTimeInterval(list2.Last().StartArchiveDateTime, (item.EndArchiveDateTime > list2.Last().EndArchiveDateTime) ? item.EndArchiveDateTime : list2.Last().EndArchiveDateTime, item.ChannelId);
 					list2.RemoveAt(list2.Count - 1);
 					list2.Add(archiveDateTimeInterval);
 				}
