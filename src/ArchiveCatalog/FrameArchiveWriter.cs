@@ -72,7 +72,15 @@ namespace ArchiveCatalog
         }
         public bool CanWriteFrame(RawFrameWrapper frame)
         {
-            return (frame.IsVideoFrame() ? this.videoEncoder : this.soundEncoder).TryEncode(frame, out _);
+            FrameWriteHandle media;
+            if (!(frame.IsVideoFrame() ? this.videoEncoder : this.soundEncoder).TryEncode(frame, out media))
+            {
+                return false;
+            }
+            using (media)
+            {
+                return true;
+            }
         }
 
         /// <summary>
