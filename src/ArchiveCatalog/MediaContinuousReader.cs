@@ -132,6 +132,11 @@ namespace ArchiveCatalog
                 {
                     throw new System.ArgumentOutOfRangeException("readParams");
                 }
+                if (readParams.Count == 0)
+                {
+                    status = this.streamStatus;
+                    return new LongTermArchiveService.Archive.NewArchive.MediaChunkWithDependencies[0];
+                }
                 LongTermArchiveService.Archive.NewArchive.MediaChunkWithDependencies[] result = new LongTermArchiveService.Archive.NewArchive.MediaChunkWithDependencies[readParams.Count];
                 int count = 0;
                 // Working copy of the request, so its Count can be reduced when the first read has
@@ -319,6 +324,7 @@ namespace ArchiveCatalog
             {
                 if (missing == 0)
                 {
+                    nextFile?.Dispose();
                     return true;
                 }
                 if (nextFile == null)
@@ -394,6 +400,7 @@ namespace ArchiveCatalog
                 }
                 nextFile = ChunkHelper.GetNextCursor(previous: false, nextFile, this.archive);
             }
+            nextFile?.Dispose();
             return result;
         }
 
