@@ -47,9 +47,9 @@ namespace ArchiveCatalog
         {
             lock (syncRoot)
             {
-                // The lock only covers creating the enumerator; walking it later is unguarded, and
-                // a concurrent AddUsage invalidates it.
-                return usage.GetEnumerator();
+                // The enumerator walks a copy taken under the lock, so a concurrent AddUsage
+                // does not invalidate it.
+                return new Dictionary<StorageDrive, long>(usage, usage.Comparer).GetEnumerator();
             }
         }
 
