@@ -41,8 +41,8 @@ public static class ByteArrayExtensions {
 
         System.Buffer.BlockCopy(
             arraySegment.Array, arraySegment.Offset, newArray, 0, newArraySize);
-        // The returned segment takes its count from the source segment, not from size.
-        return new Segment<byte>(newArray, 0, arraySegment.Count);
+        // The returned segment takes its count from the copied length, not from size.
+        return new Segment<byte>(newArray, 0, newArraySize);
     }
 }
 }
