@@ -10,8 +10,8 @@ public class LongKey {
     }
 
     /// <summary>
-    /// GetHashCode is not overridden, so keys with equal Values can still produce different hash
-    /// codes.
+    /// GetHashCode is derived from Value, so keys with equal Values produce the same hash
+    /// code.
     /// </summary>
     public override bool Equals(object obj) {
         if (obj is not LongKey) {
@@ -19,6 +19,10 @@ public class LongKey {
         }
 
         return this.IsSameValue(((LongKey) obj));
+    }
+
+    public override int GetHashCode() {
+        return this.Value.GetHashCode();
     }
 
     protected bool IsSameValue(LongKey t) {
