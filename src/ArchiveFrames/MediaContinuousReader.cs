@@ -91,6 +91,12 @@ namespace ArchiveFrames
                 // newly read. It also counts against the requested Count.
                 if (isFirstRead && status == NewArchive.MediaStreamStatuses.Success)
                 {
+                    if (readParams.Count == 0)
+                    {
+                        streamStatus = status;
+                        return result;
+                    }
+
                     NewArchive.MediaChunkWithDependencies first;
                     if (readParams.OnlyIFrames)
                     {
@@ -282,6 +288,7 @@ namespace ArchiveFrames
             {
                 if (missing == 0)
                 {
+                    previousReader?.Dispose();
                     return true;
                 }
 
@@ -291,6 +298,7 @@ namespace ArchiveFrames
                 }
 
                 var currentReader = previousReader;
+                var keepReader = false;
 
                 var endTime = previousReader.CurrentFrame.File.FileHeader.EndTime;
                 var previousCursor = currentReader.Read(endTime.ToDateTime(),
@@ -355,18 +363,24 @@ namespace ArchiveFrames
                     // own loaded dependencies from newest to oldest, so time order is kept.
                     entry.Dependencies[--missing] = candidate.Chunk;
                     var sourceIndex = candidate.GetFilledLength() - 1;
-                    for (var m = candidate.GetLoadedCount() - 1; m > 0; m--)
+                    for (var m = candidate.GetLoadedCount() - 1; m >= 0; m--)
                     {
                         entry.Dependencies[--missing] = candidate.Dependencies[sourceIndex--];
                     }
+                    keepReader = true;
                 }
                 finally
                 {
                     // Runs on every path, including the early returns, so the cursor of each
                     // earlier file is always released.
                     previousCursor?.Dispose();
+                    if (!keepReader)
+                    {
+                        currentReader.Dispose();
+                    }
                 }
                 previousReader = ChunkReading.NextReader(false, previousReader, readerProvider);
+                currentReader.Dispose();
             }
         }
 
