@@ -472,6 +472,11 @@ namespace ArchiveFrames
 
             lock (this.SyncRoot)
             {
+                if (this._disposed)
+                {
+                    return retVal;
+                }
+
                 if (this.GetAvailableCount() > 0)
                 {
                     retVal = new List<T>();
