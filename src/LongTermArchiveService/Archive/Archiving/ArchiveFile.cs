@@ -394,7 +394,8 @@ namespace LongTermArchiveService.Archive.Archiving
                 finally
                 {
                     // Restore the append position after writing the prefix at offset 0.
-                    writerStream!.Position = FileHeader.FilePosition;
+                    if (writerStream != null && writerStream.CanSeek)
+                        writerStream.Position = FileHeader.FilePosition;
                 }
             }
         }
