@@ -137,9 +137,16 @@ namespace LongTermArchiveService.Archive.Archiving
                                 byte[] newBuffer = new byte[buffer.Length - 100];
                                 Array.Copy(buffer, 100, newBuffer, 0, newBuffer.Length);
 
-                                using (MemoryStream ms = new MemoryStream(newBuffer))
+                                try
                                 {
-                                    fHeader = SerializationHelper.Deserialize<ArchiveFileHeader>(ms);
+                                    using (MemoryStream ms = new MemoryStream(newBuffer))
+                                    {
+                                        fHeader = SerializationHelper.Deserialize<ArchiveFileHeader>(ms);
+                                    }
+                                }
+                                catch (Exception)
+                                {
+                                    fHeader = null;
                                 }
                             }
                         }
