@@ -17,7 +17,7 @@ namespace LongTermArchiveService.Archive.Archiving
         /// </summary>
         public int CountOfNotNull => (Chunk != null ? 1 : 0) + DependenciesOfChunk.Count(NotNullPredicate);
 
-        public int CountOfTotal => (Chunk != null ? 1 : 0) + CountOfDependencies;
+        public int CountOfTotal => 1 + CountOfDependencies;
         
         public int CountOfDependencies => (DependenciesOfChunk.Length);
         
