@@ -816,15 +816,15 @@ namespace LongTermArchiveService.Archive.Archiving
 		/// </summary>
 		private static int CompareArchiveFiles(ArchiveFile file1, ArchiveFile file2)
 		{
-			// A file without a header or start time always compares as greater, so such files
-			// drift toward the end; the result is not symmetric when both lack a start time.
+			// A file without a header or start time compares as greater than one with a start
+			// time, so such files drift toward the end; two such files compare as equal.
 			if ((file1.FileHeader == null) || !file1.FileHeader.MinDateTime.HasValue)
 			{
-				return 1;
+				return ((file2.FileHeader == null) || !file2.FileHeader.MinDateTime.HasValue) ? 0 : 1;
 			}
 			if ((file2.FileHeader == null) || !file2.FileHeader.MinDateTime.HasValue)
 			{
-				return 1;
+				return -1;
 			}
 			if (file1.FileHeader.MinDateTime == file2.FileHeader.MinDateTime)
 			{
