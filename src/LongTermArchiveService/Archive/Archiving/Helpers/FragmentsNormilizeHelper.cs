@@ -73,7 +73,10 @@ namespace LongTermArchiveService.Archive.Archiving.Helpers
                 {
                     var newInterval =
                         new ArchiveDateTimeInterval(finalInterval.Last().StartArchiveDateTime,
-                            currentInterval.EndArchiveDateTime, currentInterval.ChannelId);
+                            currentInterval.EndArchiveDateTime > finalInterval.Last().EndArchiveDateTime
+                                ? currentInterval.EndArchiveDateTime
+                                : finalInterval.Last().EndArchiveDateTime,
+                            currentInterval.ChannelId);
                     finalInterval.RemoveAt(finalInterval.Count - 1);
                     finalInterval.Add(newInterval);
                 }
