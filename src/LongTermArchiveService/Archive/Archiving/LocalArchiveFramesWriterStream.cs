@@ -70,8 +70,10 @@ using System.Threading.Tasks;
 
     public bool TryPrepareChainAsync(RawFrameWrapper frame)
     {
-      MediaChunk _;
-      return (frame.IsVideoFrame() ? this._videoConverter : this._soundConverter).TryConvert(frame, out _);
+      bool converted = (frame.IsVideoFrame() ? this._videoConverter : this._soundConverter).TryConvert(frame, out MediaChunk chunk);
+      if (converted)
+        chunk.Dispose();
+      return converted;
     }
 
     /// <summary>
