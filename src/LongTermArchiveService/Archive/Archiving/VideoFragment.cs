@@ -89,9 +89,9 @@ namespace LongTermArchiveService.Archive.Archiving
                 }
                 else
                 {
-                    objectsResult = new VideoFragment[(index - 1) + objectsFromHash.Length];
-                    Array.Copy(objectsFromDb, 0, objectsResult, 0, index - 1);
-                    Array.Copy(objectsFromHash, 0, objectsResult, index - 1, objectsFromHash.Length);
+                    objectsResult = new VideoFragment[index + objectsFromHash.Length];
+                    Array.Copy(objectsFromDb, 0, objectsResult, 0, index);
+                    Array.Copy(objectsFromHash, 0, objectsResult, index, objectsFromHash.Length);
                 }
             }
             else
@@ -120,9 +120,9 @@ namespace LongTermArchiveService.Archive.Archiving
                 }
                 else
                 {
-                    objectsResult = new VideoFragment[(index - 1) + objectsFromDb.Length];
-                    Array.Copy(objectsFromHash, 0, objectsResult, 0, index - 1);
-                    Array.Copy(objectsFromDb, 0, objectsResult, index - 1, objectsFromDb.Length);
+                    objectsResult = new VideoFragment[index + objectsFromDb.Length];
+                    Array.Copy(objectsFromHash, 0, objectsResult, 0, index);
+                    Array.Copy(objectsFromDb, 0, objectsResult, index, objectsFromDb.Length);
                 }
             }
             return objectsResult.Length;
