@@ -20,6 +20,7 @@ namespace LongTermArchiveService.Archive.Cached {
 				// Refills the object in place; a false result tells the caller to try another
 				// slot.
 				_data.Fill(filledData);
+				_isUsed = true;
 				return true;
 			}
 		}

@@ -3,7 +3,7 @@ using System;
 namespace LongTermArchiveService.Archive.Cached {
 	public class FilledDataReference<T, TInfo> : IReusable<T, TInfo>, IDataReference<T>
 		where T : class, IFillable<TInfo>, IDisposable, new() {
-		private readonly DataReference<FilledData<T, TInfo>> _dataReference;
+		private DataReference<FilledData<T, TInfo>> _dataReference;
 
 		private FilledDataReference(DataReference<FilledData<T, TInfo>> dataReference) {
 			_dataReference = dataReference;
@@ -11,8 +11,13 @@ namespace LongTermArchiveService.Archive.Cached {
 
 		public bool TryFill(TInfo filledData) {
 			// Filling goes to the shared FilledData, so every copy of this reference sees the new
-			// content.
-			return _dataReference.GetData().TryFill(filledData);
+			// content. The last release of the previous fill freed the slot, so each fill starts a new count.
+			var filledDataContainer = _dataReference.GetData();
+			if (!filledDataContainer.TryFill(filledData)) {
+				return false;
+			}
+			_dataReference = new DataReference<FilledData<T, TInfo>>(filledDataContainer);
+			return true;
 		}
 
 		public FilledDataReference() {
