@@ -26,9 +26,9 @@ namespace LongTermArchiveService.Archive.Cached {
 		}
 
 		public IDataReference<T> CreateReferencedCopy() {
-			// No counter is added here, so the copy and the original release the same single
-			// reference.
-			return new FilledDataReference<T, TInfo>(_dataReference);
+			// The copy takes its own counted reference, so each holder releases its own share.
+			return new FilledDataReference<T, TInfo>(
+				(DataReference<FilledData<T, TInfo>>)_dataReference.CreateReferencedCopy());
 		}
 
 		public T GetData() {
@@ -36,8 +36,8 @@ namespace LongTermArchiveService.Archive.Cached {
 		}
 
 		public void Dispose() {
-			// Disposing any copy drops the shared count, and that frees the FilledData for
-			// refilling.
+			// Disposing a copy drops its share of the count; the last release frees the
+			// FilledData for refilling.
 			_dataReference.Dispose();
 		}
 	}
