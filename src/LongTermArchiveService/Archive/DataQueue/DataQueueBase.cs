@@ -292,6 +292,7 @@ namespace LongTermArchiveService.Archive.DataQueue
             waitHandle = null;
             lock (SyncObj)
             {
+                if (_isDisposed) return list;
                 if (_Count > 0)
                     list = new List<T>();
                 else
