@@ -19,6 +19,8 @@ namespace LongTermArchiveService.Archive.NewArchive {
 		private readonly IndexMerging _indexMerging;
 		private readonly ICacheManager _cacheManager;
 		private readonly PendingElements _pendingElements;
+		private readonly List<ValueWithTime<FileWithPtr>> _processingFiles = new List<ValueWithTime<FileWithPtr>>();
+		private readonly List<ValueWithTime<FileWithPtr>> _deletedWhileProcessing = new List<ValueWithTime<FileWithPtr>>();
 		private readonly FilesGrouppingByDeepness _filesGrouppingByDeepness;
 		private DateTime _lastProcessTime = DateTime.UtcNow;
 
@@ -110,8 +112,8 @@ namespace LongTermArchiveService.Archive.NewArchive {
 
 		/// <summary>
 		/// If the file is still queued for addition, it is dequeued and destroyed right away, so no
-		/// index is written for it. Otherwise it is queued for deletion from the indexes that hold
-		/// it.
+		/// index is written for it; while a pass is indexing it, this is done after that pass.
+		/// Otherwise it is queued for deletion from the indexes that hold it.
 		/// </summary>
 		public void DeleteFileAsync(FileWithPtr file) {
 			if (StorageDrive.ReadonlyMode) {
@@ -128,6 +130,10 @@ namespace LongTermArchiveService.Archive.NewArchive {
 				
 				log.Stop($"_waitingAddingFiles.Find size = {_pendingElements.AdditionFiles.Count}");
 				if (addFileWithTime != null) {
+					if (_processingFiles.Contains(addFileWithTime)) {
+						_deletedWhileProcessing.Add(addFileWithTime);
+						return;
+					}
 					log.Start();
 					_pendingElements.AdditionFiles.Remove(addFileWithTime);
 					log.Stop("_waitingAddingFiles.Remove");
@@ -232,6 +238,7 @@ namespace LongTermArchiveService.Archive.NewArchive {
 
 					addedFiles = GetFilesForNewIndex(processImmediately);
 					deletedFiles = GetFilesForDelete();
+					_processingFiles.AddRange(addedFiles);
 
 					log.Stop("ProcessArchiveIndexes step 1");
 				}
@@ -240,10 +247,36 @@ namespace LongTermArchiveService.Archive.NewArchive {
 				{
 					// Each age group gets its own index, so one index never mixes files from
 					// different groups.
-					List<List<ValueWithTime<FileWithPtr>>> filesByDeepness = GroupFilesByDeepness(addedFiles);
-					foreach (List<ValueWithTime<FileWithPtr>> oneGroup in filesByDeepness)
+					try
 					{
-						CreateIndex(oneGroup);
+						List<List<ValueWithTime<FileWithPtr>>> filesByDeepness = GroupFilesByDeepness(addedFiles);
+						foreach (List<ValueWithTime<FileWithPtr>> oneGroup in filesByDeepness)
+						{
+							CreateIndex(oneGroup);
+						}
+					}
+					finally
+					{
+						lock (ObjLocker)
+						{
+							foreach (var fileWithTime in _deletedWhileProcessing)
+							{
+								if (_pendingElements.AdditionFiles.Remove(fileWithTime))
+									File.DestroyFile(fileWithTime.Value.IntPtr);
+								else
+									_pendingElements.DeletionFiles.Add(new ValueWithTime<FileWithPtr>(fileWithTime.Value, DateTime.UtcNow));
+							}
+
+							_deletedWhileProcessing.Clear();
+							_processingFiles.Clear();
+						}
+					}
+				}
+				else
+				{
+					lock (ObjLocker)
+					{
+						_processingFiles.Clear();
 					}
 				}
 
