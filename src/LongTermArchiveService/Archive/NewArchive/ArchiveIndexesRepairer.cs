@@ -75,14 +75,16 @@ namespace LongTermArchiveService.Archive.NewArchive
 							// The group is flushed before the new file is added, so the size check
 							// is made against files already gathered.
 							bool isIndexSaved = SaveRepairedFilesAsIndexIfNeed(currentlyRepairedFiles, false);
-							if (isIndexSaved)
+							if (isIndexSaved) {
+								repairedFileInfos.AddRange(currentlyRepairedFiles);
 								currentlyRepairedFiles.Clear();
+							}
 
 							currentlyRepairedFiles.Add(new RepairingFileInfo(repairingFile, repairingFileLinks));
 						}
 					}
 				}
-				// Remaining files in each group are saved even when small; only these last batches
+				// Remaining files in each group are saved even when small; these last batches also
 				// reach the returned list.
 				foreach (var currentlyRepairedFiles in currentlyRepairedFilesByGroups) {
 					if (SaveRepairedFilesAsIndexIfNeed(currentlyRepairedFiles, true))
