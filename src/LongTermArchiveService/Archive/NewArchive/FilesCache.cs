@@ -56,8 +56,8 @@ namespace LongTermArchiveService.Archive.NewArchive
             ICacheForOneDescription cacheForOneDescription;
             delayLog.Start("");
             // The map lock is held only long enough to look up the cache and is released before
-            // the per-description lock is taken. Only the Zero methods hold both locks, and they
-            // always take the map lock first.
+            // the per-description lock is taken. Methods that hold both locks always take the map
+            // lock first.
             lock (ObjLocker)
             {
                 if (!CacheForOneDescriptionMap.TryGetValue(mediaDescription, out cacheForOneDescription))
@@ -93,16 +93,19 @@ namespace LongTermArchiveService.Archive.NewArchive
                 // The indexer throws KeyNotFoundException if the file's description has no cache.
                 // The description is expected to have been registered when the file was added.
                 var cacheForOneDescription = CacheForOneDescriptionMap[fileWithPtr.File.FileInitializer.Description];
-                cacheForOneDescription.Remove(fileWithPtr);
-
-                if (LogDebugInfo)
+                lock (cacheForOneDescription.ObjLocker)
                 {
-                    var message = string.Format("Delete {0}, Depness={1:F1}, TotalFiles={2}, File LiveTime={3:f1}",
-                        fileWithPtr.File.FileInitializer.FileId,
-                        cacheForOneDescription.DeepnessInfo.MinArchiveDeepnessInDays,
-                        cacheForOneDescription.Count,
-                        (DateTime.UtcNow - fileWithPtr.File.FileHeader.LastSaved.TimeUtc).TotalDays);
-                    ArchiveLogger.DebugLog.LogInfo(message);
+                    cacheForOneDescription.Remove(fileWithPtr);
+
+                    if (LogDebugInfo)
+                    {
+                        var message = string.Format("Delete {0}, Depness={1:F1}, TotalFiles={2}, File LiveTime={3:f1}",
+                            fileWithPtr.File.FileInitializer.FileId,
+                            cacheForOneDescription.DeepnessInfo.MinArchiveDeepnessInDays,
+                            cacheForOneDescription.Count,
+                            (DateTime.UtcNow - fileWithPtr.File.FileHeader.LastSaved.TimeUtc).TotalDays);
+                        ArchiveLogger.DebugLog.LogInfo(message);
+                    }
                 }
             }
         }
@@ -357,10 +360,13 @@ namespace LongTermArchiveService.Archive.NewArchive
                     {
                         // Files are matched by source id and kept in time order within each cache.
                         // Unlike depth-based deletion, they are not removed from the cache here.
-                        var filesReversedBySources = cacheForOneDescription.FilesSortedByTime
-                            .Where(x => sourcesIdsSet.Contains(x.File.FileInitializer.Description.MediaDescription.SrcId));
-                        FilesDeletingDebugUtils.LogDescriptionShort(cacheForOneDescription, "get by sources");
-                        filesForDelelte.AddRange(filesReversedBySources);
+                        lock (cacheForOneDescription.ObjLocker)
+                        {
+                            var filesReversedBySources = cacheForOneDescription.FilesSortedByTime
+                                .Where(x => sourcesIdsSet.Contains(x.File.FileInitializer.Description.MediaDescription.SrcId));
+                            FilesDeletingDebugUtils.LogDescriptionShort(cacheForOneDescription, "get by sources");
+                            filesForDelelte.AddRange(filesReversedBySources);
+                        }
                     }
                 }
             }
@@ -522,7 +528,7 @@ namespace LongTermArchiveService.Archive.NewArchive
         public IEnumerable<Guid> GetAllSources()
         {
             lock (ObjLocker)
-                return this.CacheForOneDescriptionMap.Keys.Select(x => x.MediaDescription.SrcId);
+                return this.CacheForOneDescriptionMap.Keys.Select(x => x.MediaDescription.SrcId).ToList();
         }
 
         public void ZeroAllLastSavedFiles()
