@@ -98,10 +98,17 @@ namespace LongTermArchiveService.Archive.NewArchive
                     throw new ObjectDisposedException("MediaContiniusReader");
                 }
 
-                // A count of zero is allowed and returns only what the first read may add.
+                // A count of zero is allowed and returns nothing; a first read keeps its chunk for
+                // the next call.
                 if (readParams.ReadCount < 0)
                 {
                     throw new ArgumentOutOfRangeException(nameof(readParams));
+                }
+
+                if (readParams.ReadCount == 0)
+                {
+                    status = _mediaStreamStatus;
+                    return new MediaChunkWithDependencies[0];
                 }
 
                 // Slots left unfilled stay null and are stripped by ArrayWithoutZeros, so the
@@ -308,6 +315,7 @@ namespace LongTermArchiveService.Archive.NewArchive
             {
                 if (indexDependens == 0)
                 {
+                    reader?.Dispose();
                     return true;
                 }
 
@@ -406,6 +414,7 @@ namespace LongTermArchiveService.Archive.NewArchive
                 reader = MediaContiniusReaderUtils.GetNextFileReader(false, reader, _fileReaderCreator);
             }
 
+            reader?.Dispose();
             return false;
         }
 
