@@ -323,14 +323,15 @@ namespace LongTermArchiveService.Archive.NewArchive
         public override void UnloadAchive()
         {
             base.UnloadAchive();
-            _bytesMemoryManager.Dispose();
 
             if (ReadonlyMode)
             {
+                _bytesMemoryManager.Dispose();
                 return;
             }
             CloseAndShrinkAllWritingFiles();
             StopArchivingRoutine();
+            _bytesMemoryManager.Dispose();
         }
 
         /// <summary>
