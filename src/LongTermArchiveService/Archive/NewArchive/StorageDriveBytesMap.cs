@@ -35,14 +35,14 @@ namespace LongTermArchiveService.Archive.NewArchive
         }
 
         /// <summary>
-        /// The lock covers only creating the enumerator; the loop that follows runs unlocked and
-        /// fails if AddBytes changes the dictionary meanwhile.
+        /// Enumerates a copy taken under the lock, so the loop that follows is not affected
+        /// when AddBytes changes the dictionary meanwhile.
         /// </summary>
         public Dictionary<IStorageDrive, long>.Enumerator GetEnumerator()
         {
             lock (_objLocker)
             {
-                return _mapBytes.GetEnumerator();
+                return new Dictionary<IStorageDrive, long>(_mapBytes).GetEnumerator();
             }
         }
 
