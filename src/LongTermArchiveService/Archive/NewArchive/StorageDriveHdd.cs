@@ -366,9 +366,9 @@ internal class StorageDriveHdd : IStorageDrive
         foreach (string mediaTypeFolderName in mediaTypeFolderNames)
         {
             //получим тип носителя
-            var splitFolderName = mediaTypeFolderName.Split('.');
-            // Note that for a name like "2.1", TryParseInt treats ".1" as an extension and parses
-            // only "2".
+            var splitFolderName = Path.GetFileName(mediaTypeFolderName).Split('.');
+            // Note that for a name like "2.1", only the folder's own name is split, so "2" is
+            // parsed as the media type and "1" as the thinning layer.
             if (!StorageDriveHddUtils.TryParseInt(splitFolderName[0], out int mediaTypeInt)) continue;
 
             //убедимся, что тип носителя допустим для выбора
