@@ -26,15 +26,15 @@ namespace LongTermArchiveService.Archive.NewArchive
             new ConcurrentDictionary<MediaDescriptionInternal, StorageWriteSynchronizer>();
 
         /// <summary>
-        /// Two racing callers may each build a synchronizer; TryAdd keeps the first, but the loser
-        /// returns its own unregistered instance.
+        /// Two racing callers may each build a synchronizer; GetOrAdd keeps the first, and both
+        /// callers return that registered instance.
         /// </summary>
         public StorageWriteSynchronizer GetSynchronizer(MediaDescriptionInternal mediaDescription)
         {
             if (!_mediaDesciptionLockersMap.TryGetValue(mediaDescription, out StorageWriteSynchronizer result))
             {
                 result = new StorageWriteSynchronizer();
-                _mediaDesciptionLockersMap.TryAdd(mediaDescription, result);
+                result = _mediaDesciptionLockersMap.GetOrAdd(mediaDescription, result);
             }
             
             return result;
