@@ -102,13 +102,13 @@ namespace LongTermArchiveService.Archive.NewArchive
                     // closes.
                     if (frameType == FrameTypes.Picture)
                     {
-                        _writeVideoFramesPerSecond = (_totalWrittenVideoFrames - _lastWrittenVideoFrames) / ((currentSavedTime - _lastSavedTime) / 1000);
+                        _writeVideoFramesPerSecond = (_totalWrittenVideoFrames - _lastWrittenVideoFrames) / ((currentSavedTime - _lastSavedVideoFramesTime) / 1000);
                         _lastSavedVideoFramesTime = currentSavedTime;
                         _lastWrittenVideoFrames = _totalWrittenVideoFrames;
                     }
                     else if (frameType == FrameTypes.Sound)
                     {
-                        _writeSoundFramesPerSecond = (_totalWrittenSoundFrames - _lastWrittenSoundFrames) / ((currentSavedTime - _lastSavedTime) / 1000);
+                        _writeSoundFramesPerSecond = (_totalWrittenSoundFrames - _lastWrittenSoundFrames) / ((currentSavedTime - _lastSavedSoundFramesTime) / 1000);
                         _lastSavedSoundFramesTime = currentSavedTime;
                         _lastWrittenSoundFrames = _totalWrittenSoundFrames;
                     }
