@@ -37,7 +37,7 @@ namespace LongTermArchiveService.Archive.ReusableStorages
 
         public IReferencedData CreateReferencedCopy()
         {
-            return new ReferencedImageUnsafeBytes(_referencedBytes);
+            return new ReferencedImageUnsafeBytes(_referencedBytes, _offset);
         }
 
 
