@@ -84,10 +84,12 @@ public class FlowPerSecondStatistics
             {
                 _flowPerSecond = null;
                 ClearTempVariables(value, curTicks);
+                absoluteDeltaMs = 0;
             }
             else
             {
                 ProcessNewValue(value, smallDeltaMs);
+                _prevTicks = curTicks;
             }
 
             // This runs after the reset as well, so a window only closes once its span reaches the
