@@ -29,8 +29,8 @@ namespace LongTermArchiveService.Domain.Logging
 
         public void Start(string message)
         {
-           // The stopwatch is never reset, so repeated Start and Stop pairs add up their times.
-           _stopWatch.Start();
+           // The stopwatch is reset on each Start, so every Start and Stop pair measures only its own time.
+           _stopWatch.Restart();
             Log(message);
         }
 
