@@ -229,11 +229,11 @@ namespace LongTermArchiveService.Tests
 
             host.Archive.DeleteFilesForCameras(new[] { deleted.Id });
 
-            // StorageContainer.Work empties its delete queue once a minute.
-            await Recording.WaitFor(() => !Recording.DataFiles(host, deleted.Id).Any(), 75000);
+            // StorageContainer.Work empties its delete queue once a minute, deleting each file and
+            // then the folders it leaves empty.
+            await Recording.WaitFor(() => !Directory.Exists(Path.Combine(MediaFolder(host), deleted.Id.ToString("N"))), 75000);
             Assert.Empty(Recording.ReadVideo(host, deleted.Id, start));
             Assert.DoesNotContain(host.Archive.GetArchiveInfo().GetArchiveDescriptionInfos(), info => info.Description.SrcId == deleted.Id);
-            Assert.False(Directory.Exists(Path.Combine(MediaFolder(host), deleted.Id.ToString("N"))));
             Assert.Equal(0, host.Archive.GetArchiveSizeForChannelInMb(deleted.Id));
             Assert.Equal(keptTimes, ReadTimes(host, kept.Id, start));
             Assert.True(host.Close());
