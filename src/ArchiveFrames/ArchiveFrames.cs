@@ -313,8 +313,8 @@ return JoinCloseFragments(BuildFragments(ToEvents(fragments), fragmentTypes), fr
 
         /// <summary>
         /// Sorted intervals join when the last one ends on the same calendar date the next one
-        /// starts. The merged interval takes the later interval's ChannelId and end, even if the
-        /// earlier interval ended later.
+        /// starts. The merged interval takes the later interval's ChannelId and the later of the two
+        /// ends.
         /// </summary>
         public static List<ArchiveDateTimeInterval> MergeAdjacentIntervals(List<ArchiveDateTimeInterval> intervals)
         {
@@ -325,7 +325,7 @@ foreach (ArchiveDateTimeInterval item in list)
 {
 if (list2.Count > 0 && list2.Last().EndArchiveDateTime.Date == item.StartArchiveDateTime.Date)
 {
-ArchiveDateTimeInterval item2 = new ArchiveDateTimeInterval(list2.Last().StartArchiveDateTime, item.EndArchiveDateTime, item.ChannelId);
+ArchiveDateTimeInterval item2 = new ArchiveDateTimeInterval(list2.Last().StartArchiveDateTime, (item.EndArchiveDateTime > list2.Last().EndArchiveDateTime) ? item.EndArchiveDateTime : list2.Last().EndArchiveDateTime, item.ChannelId);
 list2.RemoveAt(list2.Count - 1);
 list2.Add(item2);
 }
