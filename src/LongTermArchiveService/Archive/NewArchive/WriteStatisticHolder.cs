@@ -68,8 +68,8 @@ namespace LongTermArchiveService.Archive.NewArchive
                 _driveIdToLastSuccessWriteTime[driveId] = DateTime.UtcNow;
                 int chunkSize = mediaChunk.TotalBytesLength;
                 _totalWrittenBytes += chunkSize;
-                // Video maps to 1 (Picture) and every other media type to 2 (Sound).
-                FrameTypes frameType = (FrameTypes)(mediaChunk.Description.MediaType == MediaTypes.Video ? 1 : 2);
+                // Video maps to Picture and every other media type to Sound.
+                FrameTypes frameType = mediaChunk.Description.MediaType == MediaTypes.Video ? FrameTypes.Picture : FrameTypes.Sound;
 
                 if (frameType == FrameTypes.Picture)
                 {
