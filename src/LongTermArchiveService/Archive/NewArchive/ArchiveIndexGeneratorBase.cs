@@ -227,7 +227,7 @@ namespace LongTermArchiveService.Archive.NewArchive {
 		/// </summary>
 		protected void ProcessPendingFiles(bool processImmediately = false)
 		{
-			if ((Math.Abs(DateTime.UtcNow.Subtract(_lastProcessTime).TotalMilliseconds) > 30000) || processImmediately)
+			if ((Math.Abs(DateTime.UtcNow.Subtract(_lastProcessTime).TotalMilliseconds) > ArchiveIndexGeneratorConstants.CheckIntervalMs) || processImmediately)
 			{
 				_lastProcessTime = DateTime.UtcNow;
 				List<ValueWithTime<FileWithPtr>> addedFiles, deletedFiles;
@@ -488,7 +488,7 @@ namespace LongTermArchiveService.Archive.NewArchive {
 
 			foreach (var file in _pendingElements.AdditionFiles) {
 				// The non-short-circuit | is used here. Either condition alone includes the file.
-				if ((Math.Abs(DateTime.UtcNow.Subtract(file.Time).TotalMilliseconds) > 5000) | saveImmediately)
+				if ((Math.Abs(DateTime.UtcNow.Subtract(file.Time).TotalMilliseconds) > ArchiveIndexGeneratorConstants.WaitFileClosingMs) | saveImmediately)
 					files.Add(file);
 			}
 
