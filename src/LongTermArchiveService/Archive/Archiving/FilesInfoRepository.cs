@@ -693,26 +693,26 @@ namespace LongTermArchiveService.Archive.Archiving
 								}
 								if (maxTime >= time || candidate == null)
 								{
-									var result2 = file.FileHeader.GetLastFrameDateTime(srcId, frameType);
-									if (result2 == null)
+									var lastFrameTime = file.FileHeader.GetLastFrameDateTime(srcId, frameType);
+									if (lastFrameTime == null)
 									{
 										continue;
 									}
-									if (result2 >= time || candidate == null)
+									if (lastFrameTime >= time || candidate == null)
 									{
 										candidate = _ringIdToSortedFilesListDictionary[ringId][i];
-										var result3 = file.FileHeader.GetFirstFrameDateTime(srcId, frameType);
-										if (result3 == null)
+										var firstFrameTime = file.FileHeader.GetFirstFrameDateTime(srcId, frameType);
+										if (firstFrameTime == null)
 										{
 											continue;
 										}
 										// A fallback candidate ending before the time is kept, but
 										// searching goes on for one that covers it.
-										if (result2 < time)
+										if (lastFrameTime < time)
 										{
 											continue;
 										}
-										if (result3 <= time)
+										if (firstFrameTime <= time)
 										{
 											return candidate;
 										}
@@ -772,24 +772,24 @@ namespace LongTermArchiveService.Archive.Archiving
 								}
 								if (maxTime >= time || candidate == null)
 								{
-									var result2 = file.FileHeader.GetLastFrameDateTime(srcId, frameType);
-									if (result2 == null)
+									var lastFrameTime = file.FileHeader.GetLastFrameDateTime(srcId, frameType);
+									if (lastFrameTime == null)
 									{
 										continue;
 									}
-									if (result2 >= time || candidate == null)
+									if (lastFrameTime >= time || candidate == null)
 									{
 										candidate = _ringIdToSortedFilesListDictionary[ringId][i];
-										var result3 = file.FileHeader.GetFirstFrameDateTime(srcId, frameType);
-										if (result3 == null)
+										var firstFrameTime = file.FileHeader.GetFirstFrameDateTime(srcId, frameType);
+										if (firstFrameTime == null)
 										{
 											continue;
 										}
-										if (result2 < time)
+										if (lastFrameTime < time)
 										{
 											continue;
 										}
-										if (result3 <= time)
+										if (firstFrameTime <= time)
 										{
 											return candidate;
 										}
