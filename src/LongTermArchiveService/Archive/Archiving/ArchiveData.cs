@@ -95,9 +95,9 @@ public class ArchiveData
             }
             return Len;
         }
-        catch (System.Threading.ThreadAbortException ex3)
+        catch (System.Threading.ThreadAbortException ex)
         {
-            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl" + ex3.Message);
+            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl" + ex.Message);
             return 0;
         }
         catch (Exception e)
@@ -181,9 +181,9 @@ public class ArchiveData
             frame.ReceivedTime = DateTime.UtcNow;
             return readed;
         }
-        catch (System.Threading.ThreadAbortException ex3)
+        catch (System.Threading.ThreadAbortException ex)
         {
-            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl"+ex3.Message);
+            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl"+ex.Message);
             return 0;
         }
         catch (Exception e)

@@ -79,9 +79,9 @@ public class ArchiveDataHeader
             Buffer.BlockCopy(BitConverter.GetBytes(BodyHeaderSize), 0, res.Data, destinationIndex, 4);
             return res;
         }
-        catch (System.Threading.ThreadAbortException ex3)
+        catch (System.Threading.ThreadAbortException ex)
         {
-            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl"+ex3.Message);
+            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl"+ex.Message);
             return null;
         }
         catch (Exception e)
@@ -132,9 +132,9 @@ public class ArchiveDataHeader
             BodyHeaderSize = BitConverter.ToInt32(bytes, index);
             return true;
         }
-        catch (System.Threading.ThreadAbortException ex3)
+        catch (System.Threading.ThreadAbortException ex)
         {
-            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl"+ex3.Message);
+            CynobexLogMgr.LogDebug("fdfgsdffdkgf,dl"+ex.Message);
             return false;
         }
         catch (Exception e)
