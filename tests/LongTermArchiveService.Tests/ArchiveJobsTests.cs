@@ -11,12 +11,12 @@ using Xunit;
 namespace LongTermArchiveService.Tests
 {
     /// <summary>
-    /// Jobs 1, 2, 3, 7, 8, 9 and 10 of the archive, each through LocalArchive as ArchiveHost builds
-    /// it on a temporary working directory.
+    /// The archive's upkeep and service calls, each through LocalArchive as ArchiveHost builds it on
+    /// a temporary working directory.
     /// </summary>
     public class ArchiveJobsTests
     {
-        // Job 1: open the archive, repair it, inspect it read-only.
+        // Open the archive, repair it, inspect it read-only.
         [Fact]
         public async Task OpeningLoadsTheRecordingsRepairsAMissingIndexAndInspectsReadOnly()
         {
@@ -52,7 +52,7 @@ namespace LongTermArchiveService.Tests
             Assert.True(repaired.Close());
         }
 
-        // Job 2: register a channel and its thinning plan.
+        // Register a channel and its thinning plan.
         [Fact]
         public async Task ChannelsAreWrittenOnlyOnceRegisteredWithTheLayersOfTheirPlan()
         {
@@ -105,7 +105,7 @@ namespace LongTermArchiveService.Tests
             Assert.True(host.Close());
         }
 
-        // Job 3: run and stop the service loop.
+        // Run and stop the service loop.
         [Fact]
         public async Task WritingStartsWithTheWorkerAndStoppingDrainsShrinksAndSavesTheDriveConfig()
         {
@@ -150,7 +150,7 @@ namespace LongTermArchiveService.Tests
             Assert.True(reopened.Close());
         }
 
-        // Job 7: sizes, rates and health.
+        // Sizes, rates and health.
         [Fact]
         public async Task SizesRatesAndHealthReportWhatWasRecorded()
         {
@@ -209,7 +209,7 @@ namespace LongTermArchiveService.Tests
             Assert.True(host.Close());
         }
 
-        // Job 8: delete a camera's recordings.
+        // Delete a camera's recordings.
         [Fact]
         public async Task DeletingACameraRemovesItsFilesIndexesAndCacheAndKeepsTheOthers()
         {
@@ -248,7 +248,7 @@ namespace LongTermArchiveService.Tests
             Assert.Equal(50, deletedFrames.Count);
         }
 
-        // Job 9: close a camera's open file.
+        // Close a camera's open file.
         [Fact]
         public async Task ShrinkingACamerasFileCutsItToItsDataAndKeepsItsFramesReadable()
         {
@@ -293,7 +293,7 @@ namespace LongTermArchiveService.Tests
             Assert.True(host.Close());
         }
 
-        // Job 10: save metadata.
+        // Save metadata.
         [Fact]
         public async Task DescriptionsAndConfigsAreSavedAndTheNextLoadReadsThem()
         {

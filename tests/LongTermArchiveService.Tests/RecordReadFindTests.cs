@@ -10,7 +10,7 @@ using Xunit;
 namespace LongTermArchiveService.Tests
 {
     /// <summary>
-    /// Jobs 4, 5 and 6: record a camera, read it back and find what was recorded, through the
+    /// Records a camera, reads it back and finds what was recorded, through the
     /// archive as ArchiveHost builds it, each read from a second archive opened on the folder the
     /// first one wrote.
     /// </summary>
