@@ -77,13 +77,13 @@ namespace ArchiveCatalog
         try
         {
           FragmentIndex[] fragments;
-          IProgressLogger progressLogger = new ProgressLogger(ErrorLogger.rpdnVcTAPq , true);
-          progressLogger.tDB1GS41eK("Getting started index from disk");
+          IProgressLogger progressLogger = new ProgressLogger(ErrorLogger.InfoLog , true);
+          progressLogger.Start("Getting started index from disk");
           // The reader is disposed before the lookup below, so the whole index is read into memory
           // first.
           using ( DiskReader reader = this._storageDrive.J1mBWf18gJ(groupId) )
             IndexLoader.zHYhuYAABW(reader.wGRmpGhuYP((int) reader.KAUmHZjmMD()) , 0 , this._storageDrive.N0dBqcs9rs().DriveId , out loadedIndex , out fragments);
-          progressLogger.zDpMIdeUqt("End of the index boot from the disk");
+          progressLogger.Stop("End of the index boot from the disk");
           // Matches this entry's file by comparing cached file objects. The fragment array lines
           // up with the loaded index's file list.
           int index = Array.FindIndex(loadedIndex.YM9l7rPSPG() , loadedFilePtr => FileCache.EdbhUTGJqK(loadedFilePtr).Equals(FileCache.EdbhUTGJqK(archiveEntry.m48GR80WjT)));
@@ -92,7 +92,7 @@ namespace ArchiveCatalog
         }
         catch (Exception ex)
         {
-          ErrorLogger.BA3njB2yfD.LogException(ex , "Could not load fragments from the disk.");
+          ErrorLogger.ErrorLog.LogException(ex , "Could not load fragments from the disk.");
         }
         finally
         {

@@ -65,7 +65,7 @@ namespace ArchiveCatalog
             }
             catch (Exception exception)
             {
-                ErrorLogger.BA3njB2yfD.adH1BBP4gk(exception, "Error calling the Path.GetFileNameWithTextExtension function.");
+                ErrorLogger.ErrorLog.LogInfoException(exception, "Error calling the Path.GetFileNameWithTextExtension function.");
                 // On an exception the out value is set to the default explicitly before returning
                 // false.
                 folderId = default;
@@ -84,7 +84,7 @@ namespace ArchiveCatalog
             }
             catch (Exception exception)
             {
-                ErrorLogger.BA3njB2yfD.adH1BBP4gk(exception, "Error calling the Path.GetFileNameWithTextExtension function.");
+                ErrorLogger.ErrorLog.LogInfoException(exception, "Error calling the Path.GetFileNameWithTextExtension function.");
                 archiveMedium = 0;
                 return false;
             }

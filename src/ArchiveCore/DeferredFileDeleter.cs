@@ -96,7 +96,7 @@ namespace ArchiveCore
 			}
 			catch (Exception e)
 			{
-				Diagnostics.ErrorReporter.OSlpKb47k8(e, "Error receipt of files on deleting.");
+				Diagnostics.ErrorReporter.LogInfoException(e, "Error receipt of files on deleting.");
 				return new List<FileRecord>();
 			}
 		}

@@ -59,10 +59,10 @@ namespace App.Archive
         {
             archiveMaintenance = null;
 
-            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
+            IOperationLog log = new OperationLog(AppLogs.InfoLog, encrypt);
 
             MemoryCleaner.CollectGarbage();
-            log.iy5cdoZfqu(string.Format("Start downloading archive on the way {0}.", storageDrive.iEKfJDdkwK().StoragePath));
+            log.Start(string.Format("Start downloading archive on the way {0}.", storageDrive.iEKfJDdkwK().StoragePath));
 
             //загрузка данных
             LoadData(cacheManager);
@@ -85,7 +85,7 @@ namespace App.Archive
 
             archiveSet.fpYmwW73cs();
 
-            log.LwTfmCacH5($"Finish load archive from {storageDrive.iEKfJDdkwK().StoragePath}. Was load {addedFiles.Count} files.");
+            log.Stop($"Finish load archive from {storageDrive.iEKfJDdkwK().StoragePath}. Was load {addedFiles.Count} files.");
             MemoryCleaner.CollectGarbage();
 
             return archiveSet;
@@ -96,8 +96,8 @@ namespace App.Archive
         /// </summary>
         private void RemoveIndexesWithoutFiles()
         {
-            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
-            log.iy5cdoZfqu("Start deleting indexes without files.");
+            IOperationLog log = new OperationLog(AppLogs.InfoLog, encrypt);
+            log.Start("Start deleting indexes without files.");
 
             int removedCount = 0;
 
@@ -112,7 +112,7 @@ namespace App.Archive
                 }
             }
 
-            log.LwTfmCacH5($"Finish remove indexes (without files). Was indexes {indexState.mGeP74M0NA.Count} count, was removes {removedCount} indexes.");
+            log.Stop($"Finish remove indexes (without files). Was indexes {indexState.mGeP74M0NA.Count} count, was removes {removedCount} indexes.");
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace App.Archive
             RptOKYv0DjIqBMCUnDp timerHelper = new RptOKYv0DjIqBMCUnDp(1000);
             var isAddedToIndex = false;
             List<IntPtr> ptrlist = new List<IntPtr>();
-            timerHelper.iy5cdoZfqu("");
+            timerHelper.Start("");
             foreach (IntPtr ptr in index.NRwj2RZg24())
             {
                 AWd5FoJrA4kGrbKGnUo file = AWd5FoJrA4kGrbKGnUo.OivJYj1eif(ptr);
@@ -185,7 +185,7 @@ namespace App.Archive
                 }
             }
             
-            timerHelper.LwTfmCacH5(string.Format("ArchiveLoader.TryLoadIndex.AddFiles filesCnt={0}", index.NRwj2RZg24().Length));
+            timerHelper.Stop(string.Format("ArchiveLoader.TryLoadIndex.AddFiles filesCnt={0}", index.NRwj2RZg24().Length));
             // An index with no matching file goes on the list later deleted from the drive;
             // otherwise a new index is built holding only the matched pointers.
             if (!isAddedToIndex)
@@ -205,10 +205,10 @@ namespace App.Archive
         /// </summary>
         private kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> LoadFileInitializers()
         {
-            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
+            IOperationLog log = new OperationLog(AppLogs.InfoLog, encrypt);
 
             MemoryCleaner.CollectGarbage();
-            log.iy5cdoZfqu("Start downloading files.");
+            log.Start("Start downloading files.");
             var filesCount = 0;
             kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> storedIndexComponents = new kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa>();
             // Walks source, archive type, group, folder and file in that order to build one
@@ -235,7 +235,7 @@ namespace App.Archive
             }
             
             
-            log.LwTfmCacH5(string.Format("End of file download.Total {0} Files are loaded.", filesCount));
+            log.Stop(string.Format("End of file download.Total {0} Files are loaded.", filesCount));
             MemoryCleaner.CollectGarbage();
             return storedIndexComponents;
         }
@@ -245,10 +245,10 @@ namespace App.Archive
         /// </summary>
         private IEnumerable<c4XWJsjexxa3wCht9he> LoadAllIndexes()
         {
-            IOperationLog log = new OperationLog(AppLogs.yVbvfj8qkf, encrypt);
+            IOperationLog log = new OperationLog(AppLogs.InfoLog, encrypt);
 
             MemoryCleaner.CollectGarbage();
-            log.iy5cdoZfqu("Start loading indexes.");
+            log.Start("Start loading indexes.");
 
             var indexesCount = 0;
             
@@ -267,7 +267,7 @@ namespace App.Archive
             }
 
             MemoryCleaner.CollectGarbage();
-            log.LwTfmCacH5(string.Format("End of loading indexes.Total {0} Indexes are loaded.", indexesCount));
+            log.Stop(string.Format("End of loading indexes.Total {0} Indexes are loaded.", indexesCount));
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace App.Archive
         private bool TryLoadIndex(bB8kwGPzKS3sYM0NeNp indexInitializer, out c4XWJsjexxa3wCht9he result)
         {
             var timerHelper = new RptOKYv0DjIqBMCUnDp(1000);
-            timerHelper.iy5cdoZfqu("");
+            timerHelper.Start("");
             result = null;
 
             try
@@ -284,16 +284,16 @@ namespace App.Archive
                 using (tSmwmu7gqqHYtXNWCNH stream = storageDrive.Go8fg422aT(indexInitializer))
                 {
                     var timerHelperRead = new RptOKYv0DjIqBMCUnDp(1000);
-                    timerHelperRead.iy5cdoZfqu("");
+                    timerHelperRead.Start("");
                     // The whole stream is read in one call, so its length is cast to int and must
                     // fit in that range.
                     byte[] bytes = stream.Oo1myqRpmN((int)stream.hjgsiQQFBD());
-                    timerHelperRead.LwTfmCacH5("TryLoadIndex.streamRead");
-                    timerHelperRead.iy5cdoZfqu("");
+                    timerHelperRead.Stop("TryLoadIndex.streamRead");
+                    timerHelperRead.Start("");
                     
                     fQavvxq7NOUA7HeKCRN.jWZJGwXxsm(bytes, 0, storageDrive.iEKfJDdkwK().DriveId, out result, out LKPfjOJz6wnP5rB5rX9[] fileLinks);
-                    timerHelperRead.LwTfmCacH5("TryLoadIndex.FromBytes");
-                    timerHelperRead.iy5cdoZfqu("");
+                    timerHelperRead.Stop("TryLoadIndex.FromBytes");
+                    timerHelperRead.Start("");
                     long sumLinksSize = 0;
                     // fileLinks is indexed in step with the result's pointers, so both must come
                     // out of the parse with the same length.
@@ -304,17 +304,17 @@ namespace App.Archive
                         filesKeeper.d1WmfMg82E(ptr, fileLinks[i]);
                         sumLinksSize += fileLinks[i].XU09bf2gkY();
                     }
-                    timerHelperRead.LwTfmCacH5($"TryLoadIndex.SetFileLinks filesCnt={result.NRwj2RZg24().Length}, sumLinksSize={sumLinksSize}");
+                    timerHelperRead.Stop($"TryLoadIndex.SetFileLinks filesCnt={result.NRwj2RZg24().Length}, sumLinksSize={sumLinksSize}");
                 }
             }
             catch (Exception ex)
             {
-                AppLogs.Ahivm7PD88.O4WsCFv6KA(ex, "Could not load an archive index from the disk.");
+                AppLogs.ErrorLog.LogInfoException(ex, "Could not load an archive index from the disk.");
                 storageDrive.odlfvFp0Iw(indexInitializer);
                 return false;
             }
 
-            timerHelper.LwTfmCacH5("TryLoadIndex");
+            timerHelper.Stop("TryLoadIndex");
             return true;
         }
     }

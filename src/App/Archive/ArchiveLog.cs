@@ -15,7 +15,7 @@ namespace App.Archive
         /// <summary>
         /// Created when the class is first used, even though logging is switched off.
         /// </summary>
-        public static readonly LogWriter Writer = LogWriterFactory.S9hUsoZ0PH("ArchiveErase");
+        public static readonly LogWriter Writer = LogWriterFactory.GetLogger("ArchiveErase");
 
         public static void LogFileState(ArchiveFile file, string state)
         {
@@ -36,7 +36,7 @@ namespace App.Archive
                 $"FLS [{header.t6QJcECubj.vwnyfSILXS():G}]\t" +
                 $"[{state}]";
 
-            Writer.gxCsBYr5lX(message);
+            Writer.LogInfo(message);
         }
 
         public static void LogDescription(DescriptionCache src, string message)
@@ -51,7 +51,7 @@ namespace App.Archive
             var firstKind = (int)src.Q5BmhZ0Onm().m6QLJ4WUKG.b0lCLB5QJU;
             var secondKind = (int)src.Q5BmhZ0Onm().m6QLJ4WUKG.AMyC9tAuuB;
 
-            Writer.gxCsBYr5lX($"N: ({index}/{firstKind}/{secondKind}) " +
+            Writer.LogInfo($"N: ({index}/{firstKind}/{secondKind}) " +
                 $"ID: ({src.Q5BmhZ0Onm().m6QLJ4WUKG.sLPCSy7HeY:N}) " +
                 $"[{message}]");
         }
@@ -125,7 +125,7 @@ namespace App.Archive
                     $"FFT: ([{beginTimespan:G} -- {lengthAsTimeSpan:G}]) FFID {start:N} ");
             }
 
-            Writer.gxCsBYr5lX(sb.ToString());
+            Writer.LogInfo(sb.ToString());
         }
 
         public static void LogMinDeepnessCheck(
@@ -194,7 +194,7 @@ namespace App.Archive
                     $"FFT: ([{beginTimespan:G} -- {lengthAsTimeSpan:G}]) FFID {start:N} ");
             }
 
-            Writer.gxCsBYr5lX(sb.ToString());
+            Writer.LogInfo(sb.ToString());
         }
     }
 }

@@ -24,7 +24,7 @@ namespace App.Archive
                 // UNC paths cannot be opened as a drive; they always point to a network share
                 if (Uri.TryCreate(path, UriKind.Absolute, out var uncUri) && uncUri.IsUnc)
                 {
-                    AppLogs.yVbvfj8qkf.gxCsBYr5lX($"For drive {path} was determinated write buffer in {defaultNodeSize} bytes");
+                    AppLogs.InfoLog.LogInfo($"For drive {path} was determinated write buffer in {defaultNodeSize} bytes");
                     return defaultNodeSize;
                 }
 
@@ -34,7 +34,7 @@ namespace App.Archive
                 if (!driveInfo.IsReady)
                 {
 
-                    AppLogs.yVbvfj8qkf.Kg9sj50l19($"Can't determinate optimal write buffer size for drive {path}. Drive is not ready. Setup {defaultSize} bytes");
+                    AppLogs.InfoLog.LogError($"Can't determinate optimal write buffer size for drive {path}. Drive is not ready. Setup {defaultSize} bytes");
                     return defaultSize;
                 }
 
@@ -55,10 +55,10 @@ namespace App.Archive
             }
             catch (Exception)
             {
-                AppLogs.yVbvfj8qkf.Kg9sj50l19($"Error: can't determinate optimal write buffer size for drive {path}. Setup {defaultSize} bytes");
+                AppLogs.InfoLog.LogError($"Error: can't determinate optimal write buffer size for drive {path}. Setup {defaultSize} bytes");
                 buferSize = defaultSize;
             }
-            AppLogs.yVbvfj8qkf.gxCsBYr5lX($"For drive {path} was determinated write buffer in {buferSize} bytes");
+            AppLogs.InfoLog.LogInfo($"For drive {path} was determinated write buffer in {buferSize} bytes");
             return buferSize;
         }
     }
