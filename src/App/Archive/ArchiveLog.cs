@@ -24,16 +24,16 @@ namespace App.Archive
                 return;
             }
 
-            var header = file.dUh9tfCG21.FileHeader;
-            var fileId = file.dUh9tfCG21.FileInitializer.FileId;
+            var header = file.File.FileHeader;
+            var fileId = file.File.FileInitializer.FileId;
 
             // Fields are tab-separated. Guids use the "N" format (32 hex digits, no dashes) and
             // times use the "G" format of the current culture.
-            var message = $"SrcId:{file.dUh9tfCG21.FileInitializer.Description.m6QLJ4WUKG.sLPCSy7HeY:N}\t" +
-                $"N:({file.dUh9tfCG21.FileInitializer.Description.rftLq9GXPS})\t" +
+            var message = $"SrcId:{file.File.FileInitializer.Description.MediaDescription.SrcId:N}\t" +
+                $"N:({file.File.FileInitializer.Description.ThinningLayer})\t" +
                 $"FID {fileId:N}\t" +
-                $"FFS [{header.RGiJ1F2ZW6.vwnyfSILXS():G}]\t" +
-                $"FLS [{header.t6QJcECubj.vwnyfSILXS():G}]\t" +
+                $"FFS [{header.FirstSaved.TimeUtc():G}]\t" +
+                $"FLS [{header.LastSaved.TimeUtc():G}]\t" +
                 $"[{state}]";
 
             Writer.LogInfo(message);
@@ -46,13 +46,13 @@ namespace App.Archive
                 return;
             }
 
-            var index = src.Q5BmhZ0Onm().rftLq9GXPS;
+            var index = src.Description().ThinningLayer;
             // Both kinds are cast to int so they print as numbers rather than names.
-            var firstKind = (int)src.Q5BmhZ0Onm().m6QLJ4WUKG.b0lCLB5QJU;
-            var secondKind = (int)src.Q5BmhZ0Onm().m6QLJ4WUKG.AMyC9tAuuB;
+            var firstKind = (int)src.Description().MediaDescription.MediaType;
+            var secondKind = (int)src.Description().MediaDescription.ArchiveType;
 
             Writer.LogInfo($"N: ({index}/{firstKind}/{secondKind}) " +
-                $"ID: ({src.Q5BmhZ0Onm().m6QLJ4WUKG.sLPCSy7HeY:N}) " +
+                $"ID: ({src.Description().MediaDescription.SrcId:N}) " +
                 $"[{message}]");
         }
 
@@ -84,33 +84,33 @@ namespace App.Archive
                 double deltaMax = 0;
                 double deltaMin = 0;
 
-                var index = cache.Q5BmhZ0Onm().rftLq9GXPS;
-                var firstKind = (int)cache.Q5BmhZ0Onm().m6QLJ4WUKG.b0lCLB5QJU;
-                var secondKind = (int)cache.Q5BmhZ0Onm().m6QLJ4WUKG.AMyC9tAuuB;
+                var index = cache.Description().ThinningLayer;
+                var firstKind = (int)cache.Description().MediaDescription.MediaType;
+                var secondKind = (int)cache.Description().MediaDescription.ArchiveType;
 
                 // Reads the count and the files under the cache's own lock so they stay consistent
                 // while other threads use the cache.
-                lock (cache.USjIIP6XPf())
+                lock (cache.ObjLocker())
                 {
-                    fileCount = cache.hNwsDfPGjG();
+                    fileCount = cache.Count();
 
                     if (fileCount != 0)
                     {
                         // Only the first file that passes the filter is reported, and the loop
                         // stops there.
-                        foreach (var file in cache.qGwfGlFXuP())
+                        foreach (var file in cache.FilesSortedByTime())
                         {
-                            if (!FileFilters.PSJgSKPULf(file))
+                            if (!FileFilters.IsFileWritingOrWaitingDeletion(file))
                             {
-                                beginTimespan = file.dUh9tfCG21.FileHeader.RGiJ1F2ZW6.vwnyfSILXS();
-                                lengthAsTimeSpan = file.dUh9tfCG21.FileHeader.t6QJcECubj.vwnyfSILXS();
-                                start = file.dUh9tfCG21.FileInitializer.FileId;
+                                beginTimespan = file.File.FileHeader.FirstSaved.TimeUtc();
+                                lengthAsTimeSpan = file.File.FileHeader.LastSaved.TimeUtc();
+                                start = file.File.FileInitializer.FileId;
                                 // How many days before now the file's end time lies. For example,
                                 // an end time 2.5 days ago gives 2.5000.
                                 delta1 = (now - lengthAsTimeSpan).TotalDays;
 
-                                deltaMax = cache.r3PI4tflKO().rQRJSW72On;
-                                deltaMin = cache.r3PI4tflKO().HrKJ6w6eYL;
+                                deltaMax = cache.DeepnessInfo().MinArchiveDeepnessInDays;
+                                deltaMin = cache.DeepnessInfo().MaxArchiveDeepnessInDays;
 
                                 break;
                             }
@@ -121,7 +121,7 @@ namespace App.Archive
                 // D5 pads the file count to five digits, so 42 prints as 00042.
                 sb.AppendLine($"N: ({index}/{firstKind}/{secondKind}/{fileCount:D5}) MT({lengthAsTimeSpan:G}) " +
                     $"Deep: ({deltaMax:F4} {delta1:F4} {deltaMin:F4}) " +
-                    $"ID: ({cache.Q5BmhZ0Onm().m6QLJ4WUKG.sLPCSy7HeY:N}) " +
+                    $"ID: ({cache.Description().MediaDescription.SrcId:N}) " +
                     $"FFT: ([{beginTimespan:G} -- {lengthAsTimeSpan:G}]) FFID {start:N} ");
             }
 
@@ -156,29 +156,29 @@ namespace App.Archive
                 double deltaMax = 0;
                 double deltaMin = 0;
 
-                var index = cache.Q5BmhZ0Onm().rftLq9GXPS;
-                var firstKind = (int)cache.Q5BmhZ0Onm().m6QLJ4WUKG.b0lCLB5QJU;
-                var secondKind = (int)cache.Q5BmhZ0Onm().m6QLJ4WUKG.AMyC9tAuuB;
+                var index = cache.Description().ThinningLayer;
+                var firstKind = (int)cache.Description().MediaDescription.MediaType;
+                var secondKind = (int)cache.Description().MediaDescription.ArchiveType;
 
-                lock (cache.USjIIP6XPf())
+                lock (cache.ObjLocker())
                 {
-                    fileCount = cache.hNwsDfPGjG();
+                    fileCount = cache.Count();
 
                     if (fileCount != 0)
                     {
-                        foreach (var file in cache.qGwfGlFXuP())
+                        foreach (var file in cache.FilesSortedByTime())
                         {
                             // Unlike LogCacheEntries, a file must also pass the check against the
                             // given layers before it is reported.
-                            if (!FileFilters.PSJgSKPULf(file) && FileFilters.No2g6IkOsq(file, layers))
+                            if (!FileFilters.IsFileWritingOrWaitingDeletion(file) && FileFilters.IsFileFromStorageDrive(file, layers))
                             {
-                                beginTimespan = file.dUh9tfCG21.FileHeader.RGiJ1F2ZW6.vwnyfSILXS();
-                                lengthAsTimeSpan = file.dUh9tfCG21.FileHeader.t6QJcECubj.vwnyfSILXS();
-                                start = file.dUh9tfCG21.FileInitializer.FileId;
+                                beginTimespan = file.File.FileHeader.FirstSaved.TimeUtc();
+                                lengthAsTimeSpan = file.File.FileHeader.LastSaved.TimeUtc();
+                                start = file.File.FileInitializer.FileId;
                                 delta1 = (now - lengthAsTimeSpan).TotalDays;
 
-                                deltaMax = cache.r3PI4tflKO().rQRJSW72On;
-                                deltaMin = cache.r3PI4tflKO().HrKJ6w6eYL;
+                                deltaMax = cache.DeepnessInfo().MinArchiveDeepnessInDays;
+                                deltaMin = cache.DeepnessInfo().MaxArchiveDeepnessInDays;
 
                                 break;
                             }
@@ -190,7 +190,7 @@ namespace App.Archive
                 sb.AppendLine($"N: ({index}/{firstKind}/{secondKind}/{fileCount:D5}) MT({lengthAsTimeSpan:G}) " +
                     $"Deep: ({deltaMax:F4} {delta1:F4} {deltaMin:F4}) " +
                     $"CUR > MIN ({delta1 > deltaMax}) " +
-                    $"ID: ({cache.Q5BmhZ0Onm().m6QLJ4WUKG.sLPCSy7HeY:N}) " +
+                    $"ID: ({cache.Description().MediaDescription.SrcId:N}) " +
                     $"FFT: ([{beginTimespan:G} -- {lengthAsTimeSpan:G}]) FFID {start:N} ");
             }
 

@@ -113,16 +113,16 @@ namespace App.Archive
         }
 
         /// <summary>
-        /// EnableSync selects the time of the RGiJ1F2ZW6 marker in the file header as the search
-        /// point, otherwise the t6QJcECubj marker; the search is for the nearest match.
+        /// EnableSync selects the time of the FirstSaved marker in the file header as the search
+        /// point, otherwise the LastSaved marker; the search is for the nearest match.
         /// </summary>
         public static ReadCursor FindNearestChunk(EncoderOptions options, ReadSession session)
         {
             return session.XJJ4Oi1Law(
                 options.EnableSync
                     ? session.LGJfWMiWke()
-                        .dUh9tfCG21.FileHeader.RGiJ1F2ZW6.vwnyfSILXS()
-                    : session.LGJfWMiWke().dUh9tfCG21.FileHeader.t6QJcECubj.vwnyfSILXS(),
+                        .File.FileHeader.FirstSaved.TimeUtc()
+                    : session.LGJfWMiWke().File.FileHeader.LastSaved.TimeUtc(),
                 SearchTypes.Nearest,
                 false);
         }

@@ -31,17 +31,17 @@ namespace App.Archive
         {
             var marker = new TimeMarker(time, position);
 
-            // On the first record only, the RGiJ1F2ZW6 marker keeps its time but takes the
+            // On the first record only, the FirstSaved marker keeps its time but takes the
             // position of this record.
             if (isFirst)
             {
-                current = new TimelineState(new TimeMarker(current.RGiJ1F2ZW6.vwnyfSILXS(), position), current.t6QJcECubj, current.swbJsNQfNO, current.ThyJIQt02s, current.u11JmD01CD, current.zFNJfW8BQm);
+                current = new TimelineState(new TimeMarker(current.FirstSaved.TimeUtc(), position), current.LastSaved, current.swbJsNQfNO, current.ThyJIQt02s, current.u11JmD01CD, current.zFNJfW8BQm);
             }
             isFirst = false;
 
-            // The t6QJcECubj marker always moves to the latest record, even when skipMarker is
+            // The LastSaved marker always moves to the latest record, even when skipMarker is
             // set.
-            current = new TimelineState(current.RGiJ1F2ZW6, marker, current.swbJsNQfNO, current.ThyJIQt02s, current.u11JmD01CD, current.zFNJfW8BQm);
+            current = new TimelineState(current.FirstSaved, marker, current.swbJsNQfNO, current.ThyJIQt02s, current.u11JmD01CD, current.zFNJfW8BQm);
             if (skipMarker)
             {
                 return;
@@ -56,7 +56,7 @@ namespace App.Archive
 
             // When the second-to-last marker is under 3 seconds from this time, the last marker is
             // overwritten instead of appended, so the list thins out dense records.
-            if (Math.Abs((existing[existing.Length - 2].vwnyfSILXS() - time).TotalSeconds) < 3)
+            if (Math.Abs((existing[existing.Length - 2].TimeUtc() - time).TotalSeconds) < 3)
             {
                 existing[existing.Length - 1] = marker;
                 return;

@@ -17,7 +17,7 @@ namespace App.Archive
         public static IEnumerable<List<DescriptionCache>> GroupCachesByKey(IEnumerable<DescriptionCache> cacheForOneDescriptions)
         {
             List<List<DescriptionCache>> result = cacheForOneDescriptions
-                .GroupBy(cacheForOneDescription => cacheForOneDescription.Q5BmhZ0Onm().m6QLJ4WUKG)
+                .GroupBy(cacheForOneDescription => cacheForOneDescription.Description().MediaDescription)
                 .Select(cacheForOneDescriptions => cacheForOneDescriptions.ToList())
                 .ToList();
 
@@ -42,7 +42,7 @@ namespace App.Archive
         /// </summary>
         public static DescriptionCache FindLayer(List<DescriptionCache> lycache, int index)
         {
-            DescriptionCache upper = lycache.FirstOrDefault(oneDescription => oneDescription.Q5BmhZ0Onm().rftLq9GXPS == index);
+            DescriptionCache upper = lycache.FirstOrDefault(oneDescription => oneDescription.Description().ThinningLayer == index);
 
             if (upper == null)
             {
@@ -50,7 +50,7 @@ namespace App.Archive
             }
 
             bool lowerLayerIsOlder = lycache
-                .Where(description => description.Q5BmhZ0Onm().rftLq9GXPS < index)
+                .Where(description => description.Description().ThinningLayer < index)
                 .Any(lowerLayer => IsOlder(upper, lowerLayer));
 
             if (lowerLayerIsOlder)
@@ -62,14 +62,14 @@ namespace App.Archive
         }
 
         /// <summary>
-        /// Compares only the value read from r3PI4tflKO, so caches with equal values keep no
+        /// Compares only the value read from DeepnessInfo, so caches with equal values keep no
         /// defined relative order.
         /// </summary>
         static int CompareByMaxDeepness(DescriptionCache a, DescriptionCache b)
         {
-            var aLastFile = a.r3PI4tflKO();
-            var bLastFile = b.r3PI4tflKO();
-            return aLastFile.rQRJSW72On.CompareTo(bLastFile.rQRJSW72On);
+            var aLastFile = a.DeepnessInfo();
+            var bLastFile = b.DeepnessInfo();
+            return aLastFile.MinArchiveDeepnessInDays.CompareTo(bLastFile.MinArchiveDeepnessInDays);
         }
 
         /// <summary>
@@ -81,31 +81,31 @@ namespace App.Archive
             DateTime bBeginDeep;
             DateTime bEndDeep;
 
-            lock (b.USjIIP6XPf())
+            lock (b.ObjLocker())
             {
-                var bCount = b.hNwsDfPGjG();
+                var bCount = b.Count();
 
                 if (bCount == 0)
                 {
                     return false;
                 }
 
-                bBeginDeep = b.XWoI05FSEZ().dUh9tfCG21.FileHeader.RGiJ1F2ZW6.vwnyfSILXS();
-                bEndDeep = b.XWoI05FSEZ().dUh9tfCG21.FileHeader.t6QJcECubj.vwnyfSILXS();
+                bBeginDeep = b.First().File.FileHeader.FirstSaved.TimeUtc();
+                bEndDeep = b.First().File.FileHeader.LastSaved.TimeUtc();
             }
 
             DateTime aEndDeep;
 
-            lock (a.USjIIP6XPf())
+            lock (a.ObjLocker())
             {
-                var aCount = a.hNwsDfPGjG();
+                var aCount = a.Count();
 
                 if (aCount == 0)
                 {
                     return false;
                 }
 
-                aEndDeep = a.XWoI05FSEZ().dUh9tfCG21.FileHeader.t6QJcECubj.vwnyfSILXS();
+                aEndDeep = a.First().File.FileHeader.LastSaved.TimeUtc();
             }
 
             // True when b starts or ends at or before a ends. For example, if a ends at 10:00 and
