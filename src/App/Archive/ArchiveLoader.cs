@@ -49,7 +49,7 @@ namespace App.Archive
             this.filesKeeper = filesKeeper;
             this.encrypt = encrypt;
             this.indexState = new IndexState();
-            this.archiveSet = new sRyYOdjKsSOCELZiT4N(this.storageDrive, folderIndexGenerator, new zFyTqHjjhCq0byIVxFe(this.indexState.oLKPr1NdLD, this.indexState.Yu2PyQxkmV), this.filesKeeper, cacheManager, this.purgeIntervals);
+            this.archiveSet = new sRyYOdjKsSOCELZiT4N(this.storageDrive, folderIndexGenerator, new zFyTqHjjhCq0byIVxFe(this.indexState.FileOnIndexesMap, this.indexState.LoadedIndexes), this.filesKeeper, cacheManager, this.purgeIntervals);
         }
 
         /// <summary>
@@ -62,30 +62,30 @@ namespace App.Archive
             IOperationLog log = new OperationLog(AppLogs.InfoLog, encrypt);
 
             MemoryCleaner.CollectGarbage();
-            log.Start(string.Format("Start downloading archive on the way {0}.", storageDrive.iEKfJDdkwK().StoragePath));
+            log.Start(string.Format("Start downloading archive on the way {0}.", storageDrive.StorageDriveInfo().StoragePath));
 
             //загрузка данных
             LoadData(cacheManager);
 
-            // Maintenance is only built, and orphaned indexes only deleted, when mfaf6KULJu()
+            // Maintenance is only built, and orphaned indexes only deleted, when ReadonlyMode()
             // returns false; the same check is made twice, so both steps follow one answer.
-            if (!storageDrive.mfaf6KULJu())
+            if (!storageDrive.ReadonlyMode())
             {
                 RemoveIndexesWithoutFiles();
             }
 
-            if (storageDrive.mfaf6KULJu() == false)
+            if (storageDrive.ReadonlyMode() == false)
             {
                 archiveMaintenance = new RdbrBIj7lN7sinHxjxf(indexState, folderIndexGenerator, storageDrive, archiveSet, purgeIntervals, encrypt);
             }
 
             // Pointers to files whose links count was exactly one after loading, so each stored
             // file appears once even when several indexes point at it.
-            addedFiles = indexState.HUsPv8tZAN;
+            addedFiles = indexState.LoadedFiles;
 
-            archiveSet.fpYmwW73cs();
+            archiveSet.StartMergeIndex();
 
-            log.Stop($"Finish load archive from {storageDrive.iEKfJDdkwK().StoragePath}. Was load {addedFiles.Count} files.");
+            log.Stop($"Finish load archive from {storageDrive.StorageDriveInfo().StoragePath}. Was load {addedFiles.Count} files.");
             MemoryCleaner.CollectGarbage();
 
             return archiveSet;
@@ -104,15 +104,15 @@ namespace App.Archive
             // Only indexes in which no file matched a stored file were collected here; each one is
             // removed from the drive, and removedCount counts only the deletions the drive reports
             // as done.
-            foreach (c4XWJsjexxa3wCht9he index in indexState.mGeP74M0NA)
+            foreach (c4XWJsjexxa3wCht9he index in indexState.IndexesWithoutFiles)
             {
-                if (storageDrive.odlfvFp0Iw(index.zFhjCh3Jdb))
+                if (storageDrive.TryDeleteArchiveIndex(index.IndexInitializer))
                 {
                     removedCount++;
                 }
             }
 
-            log.Stop($"Finish remove indexes (without files). Was indexes {indexState.mGeP74M0NA.Count} count, was removes {removedCount} indexes.");
+            log.Stop($"Finish remove indexes (without files). Was indexes {indexState.IndexesWithoutFiles.Count} count, was removes {removedCount} indexes.");
         }
 
         /// <summary>
@@ -132,9 +132,9 @@ namespace App.Archive
 
             // Whatever stays in the map after every index was read is a stored file that no index
             // mentions.
-            foreach (KeyValuePair<FileInitializerInfo, jXRQry9NpOEeptVTONa> pair in loadedFileInitializersMap.omZJWmykis())
+            foreach (KeyValuePair<FileInitializerInfo, jXRQry9NpOEeptVTONa> pair in loadedFileInitializersMap.GetEnumerator())
             {
-                indexState.OaEPYVhvYL.Add(pair.Value);
+                indexState.LoadedFileInitializersWithoutIndexes.Add(pair.Value);
             }
 
             MemoryCleaner.CollectGarbage();
@@ -150,52 +150,52 @@ namespace App.Archive
             var isAddedToIndex = false;
             List<IntPtr> ptrlist = new List<IntPtr>();
             timerHelper.Start("");
-            foreach (IntPtr ptr in index.NRwj2RZg24())
+            foreach (IntPtr ptr in index.Files())
             {
-                AWd5FoJrA4kGrbKGnUo file = AWd5FoJrA4kGrbKGnUo.OivJYj1eif(ptr);
-                cacheManager.pmBmcK7F1a(new ArchiveFile(file, ptr), filesKeeper.N9Gm4yg8bh(ptr));
+                AWd5FoJrA4kGrbKGnUo file = AWd5FoJrA4kGrbKGnUo.GetFile(ptr);
+                cacheManager.AddFile(new ArchiveFile(file, ptr), filesKeeper.TryGetFileLinks(ptr));
                 jXRQry9NpOEeptVTONa fileInitializer = file.FileInitializer;
                 
                 // A file counts only if its initializer was found among the files on the drive;
                 // pointers to files absent from the drive are dropped from the rebuilt index.
-                if (loadedFileInitializersMap.vDwJ01BgTg(fileInitializer, out jXRQry9NpOEeptVTONa loadedInitializer))
+                if (loadedFileInitializersMap.TryGetValue(fileInitializer, out jXRQry9NpOEeptVTONa loadedInitializer))
                 {
-                    if (!indexState.oLKPr1NdLD.vDwJ01BgTg(fileInitializer, out bH8pnQj9sqOX2uwSaf2 fileLinks))
+                    if (!indexState.FileOnIndexesMap.TryGetValue(fileInitializer, out bH8pnQj9sqOX2uwSaf2 fileLinks))
                     {
                         // A default links value stands in when the file has no entry yet, so the
                         // first index to reference it starts its links.
                         fileLinks = default(bH8pnQj9sqOX2uwSaf2);
                     }
                     
-                    fileLinks.BWoj6uAkHI(index);
-                    indexState.oLKPr1NdLD.a4TJVY83no(fileInitializer, fileLinks);
+                    fileLinks.Add(index);
+                    indexState.FileOnIndexesMap.SetValue(fileInitializer, fileLinks);
                     
                     // A count of one means this is the first index to reference the file, so its
                     // pointer is recorded as added only once.
-                    if (fileLinks.YNtjxtkWrt() == 1)
+                    if (fileLinks.Count() == 1)
                     {
-                        indexState.HUsPv8tZAN.Add(ptr);
+                        indexState.LoadedFiles.Add(ptr);
                     }
                     
                     // Taking the initializer out of the map marks the file as referenced; what is
                     // left afterwards becomes the unreferenced set.
-                    loadedFileInitializersMap.juHJNUapD0(fileInitializer);
+                    loadedFileInitializersMap.TryDeleteValue(fileInitializer);
                     isAddedToIndex = true;
                     ptrlist.Add(ptr);
                 }
             }
             
-            timerHelper.Stop(string.Format("ArchiveLoader.TryLoadIndex.AddFiles filesCnt={0}", index.NRwj2RZg24().Length));
+            timerHelper.Stop(string.Format("ArchiveLoader.TryLoadIndex.AddFiles filesCnt={0}", index.Files().Length));
             // An index with no matching file goes on the list later deleted from the drive;
             // otherwise a new index is built holding only the matched pointers.
             if (!isAddedToIndex)
             {
-                indexState.mGeP74M0NA.Add(index);
+                indexState.IndexesWithoutFiles.Add(index);
             }
             else
             {
-                c4XWJsjexxa3wCht9he newIndex = new c4XWJsjexxa3wCht9he(index.zFhjCh3Jdb, ptrlist.ToArray());
-                indexState.Yu2PyQxkmV.Add(newIndex);
+                c4XWJsjexxa3wCht9he newIndex = new c4XWJsjexxa3wCht9he(index.IndexInitializer, ptrlist.ToArray());
+                indexState.LoadedIndexes.Add(newIndex);
             }
         }
 
@@ -213,20 +213,20 @@ namespace App.Archive
             kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> storedIndexComponents = new kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa>();
             // Walks source, archive type, group, folder and file in that order to build one
             // initializer per stored file, keyed by itself.
-            foreach (Guid sourceId in storageDrive.zCkf7fYraL())
+            foreach (Guid sourceId in storageDrive.GetSourceIds())
             {
-                foreach (LongTermArchiveService.Archive.NewArchive.ArchiveTypes archiveType in storageDrive.BxufyWKJ4I(sourceId))
+                foreach (LongTermArchiveService.Archive.NewArchive.ArchiveTypes archiveType in storageDrive.GetArchiveTypes(sourceId))
                 {
-                    foreach (xuQSIQY9oo7Brsgyjvi group in storageDrive.B7RfRn1fro(sourceId, archiveType))
+                    foreach (xuQSIQY9oo7Brsgyjvi group in storageDrive.GetMediaTypesWithThinningLayer(sourceId, archiveType))
                     {
-                        foreach (Guid folderId in storageDrive.uR3fiAvbhF(sourceId, archiveType, group))
+                        foreach (Guid folderId in storageDrive.GetFileFolders(sourceId, archiveType, group))
                         {
-                            foreach (Guid fileId in storageDrive.lF7fMZFmE1(sourceId, archiveType, group, folderId))
+                            foreach (Guid fileId in storageDrive.GetFiles(sourceId, archiveType, group, folderId))
                             {
-                                FrameSource2 frameSource = new FrameSource2(archiveType, group.AYhY6gOS7x, sourceId,
-                                    group.XoKYxUqw4Q);
-                                FileInitializerInfo fileInitializer = new FileInitializerInfo(frameSource, storageDrive.iEKfJDdkwK().DriveId, folderId, fileId);
-                                storedIndexComponents.a4TJVY83no(fileInitializer, fileInitializer);
+                                FrameSource2 frameSource = new FrameSource2(archiveType, group.MediaTypes, sourceId,
+                                    group.ThinningLayer);
+                                FileInitializerInfo fileInitializer = new FileInitializerInfo(frameSource, storageDrive.StorageDriveInfo().DriveId, folderId, fileId);
+                                storedIndexComponents.SetValue(fileInitializer, fileInitializer);
                                 filesCount++;
                             }
                         }
@@ -252,7 +252,7 @@ namespace App.Archive
 
             var indexesCount = 0;
             
-            foreach (Guid folderId in storageDrive.IA6fQCX3F9())
+            foreach (Guid folderId in storageDrive.GetIndexFolders())
             {
                 foreach (Guid indexId in storageDrive.GetIndexes(folderId))
                 {
@@ -281,36 +281,36 @@ namespace App.Archive
 
             try
             {
-                using (tSmwmu7gqqHYtXNWCNH stream = storageDrive.Go8fg422aT(indexInitializer))
+                using (tSmwmu7gqqHYtXNWCNH stream = storageDrive.CreateReadStream(indexInitializer))
                 {
                     var timerHelperRead = new RptOKYv0DjIqBMCUnDp(1000);
                     timerHelperRead.Start("");
                     // The whole stream is read in one call, so its length is cast to int and must
                     // fit in that range.
-                    byte[] bytes = stream.Oo1myqRpmN((int)stream.hjgsiQQFBD());
+                    byte[] bytes = stream.Read((int)stream.Length());
                     timerHelperRead.Stop("TryLoadIndex.streamRead");
                     timerHelperRead.Start("");
                     
-                    fQavvxq7NOUA7HeKCRN.jWZJGwXxsm(bytes, 0, storageDrive.iEKfJDdkwK().DriveId, out result, out LKPfjOJz6wnP5rB5rX9[] fileLinks);
+                    fQavvxq7NOUA7HeKCRN.ParseArchiveIndexesAndRepairIfNeeded(bytes, 0, storageDrive.StorageDriveInfo().DriveId, out result, out LKPfjOJz6wnP5rB5rX9[] fileLinks);
                     timerHelperRead.Stop("TryLoadIndex.FromBytes");
                     timerHelperRead.Start("");
                     long sumLinksSize = 0;
                     // fileLinks is indexed in step with the result's pointers, so both must come
                     // out of the parse with the same length.
-                    for (int i = 0; i < result.NRwj2RZg24().Length; i++)
+                    for (int i = 0; i < result.Files().Length; i++)
                     {
-                        IntPtr ptr = result.NRwj2RZg24()[i];
+                        IntPtr ptr = result.Files()[i];
 
-                        filesKeeper.d1WmfMg82E(ptr, fileLinks[i]);
-                        sumLinksSize += fileLinks[i].XU09bf2gkY();
+                        filesKeeper.SetFileLinks(ptr, fileLinks[i]);
+                        sumLinksSize += fileLinks[i].ToBytesLength();
                     }
-                    timerHelperRead.Stop($"TryLoadIndex.SetFileLinks filesCnt={result.NRwj2RZg24().Length}, sumLinksSize={sumLinksSize}");
+                    timerHelperRead.Stop($"TryLoadIndex.SetFileLinks filesCnt={result.Files().Length}, sumLinksSize={sumLinksSize}");
                 }
             }
             catch (Exception ex)
             {
                 AppLogs.ErrorLog.LogInfoException(ex, "Could not load an archive index from the disk.");
-                storageDrive.odlfvFp0Iw(indexInitializer);
+                storageDrive.TryDeleteArchiveIndex(indexInitializer);
                 return false;
             }
 

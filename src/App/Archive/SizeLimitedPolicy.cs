@@ -18,7 +18,7 @@ namespace App.Archive
         /// </summary>
         protected override bool CanAdd(ArchiveFile file, LKPfjOJz6wnP5rB5rX9 link)
         {
-            return currentSize + link.XU09bf2gkY() <= maxSize;
+            return currentSize + link.ToBytesLength() <= maxSize;
         }
 
         protected override void UpdateSize(int size, bool isAdded)
