@@ -12,13 +12,13 @@ namespace App.Archive
         /// Reading may go on when the cursor status is zero or when it reports NeedDependens; every
         /// other status stops the caller.
         /// </summary>
-        public static bool CanContinueReading(ReadCursor cursor) => cursor.edcfVld8dO() is 0 or FileReadingStatuses.NeedDependens;
+        public static bool CanContinueReading(ReadCursor cursor) => cursor.FileReadingStatus() is 0 or FileReadingStatuses.NeedDependens;
 
         /// <summary>
         /// Only end of file and a read error count as finished, so other statuses are neither
         /// continuable nor ended.
         /// </summary>
-        public static bool IsReadEnded(ReadCursor cursor) => cursor.edcfVld8dO() is FileReadingStatuses.ReachEndOfFile or FileReadingStatuses.ReadErrorOccured;
+        public static bool IsReadEnded(ReadCursor cursor) => cursor.FileReadingStatus() is FileReadingStatuses.ReachEndOfFile or FileReadingStatuses.ReadErrorOccured;
 
         /// <summary>
         /// Appends each accepted chunk at result[count] and advances both count and last, so result
@@ -42,9 +42,9 @@ namespace App.Archive
             {
                 return false;
             }
-            // With caching enabled, any chunk whose bDgAIfCvvb is above zero is left out of the
+            // With caching enabled, any chunk whose DependenciesCount is above zero is left out of the
             // chain.
-            if (next.vDvCPo2JH8.jnmCxFkv7A.al3CUGZFwb.bDgAIfCvvb > 0 && options.EnableCache)
+            if (next.Chunk.MediaChunk.FrameInfo.DependenciesCount > 0 && options.EnableCache)
             {
                 return false;
             }
@@ -53,15 +53,15 @@ namespace App.Archive
             {
                 return true;
             }
-            // A positive bDgAIfCvvb must be exactly one more than the previous chunk's value, so a
+            // A positive DependenciesCount must be exactly one more than the previous chunk's value, so a
             // gap or a repeat breaks the chain.
-            if (next.vDvCPo2JH8.jnmCxFkv7A.al3CUGZFwb.bDgAIfCvvb > 0 && next.vDvCPo2JH8.jnmCxFkv7A.al3CUGZFwb.bDgAIfCvvb != previous.vDvCPo2JH8.jnmCxFkv7A.al3CUGZFwb.bDgAIfCvvb + 1)
+            if (next.Chunk.MediaChunk.FrameInfo.DependenciesCount > 0 && next.Chunk.MediaChunk.FrameInfo.DependenciesCount != previous.Chunk.MediaChunk.FrameInfo.DependenciesCount + 1)
             {
                 return false;
             }
             // Chunks must lie at least options.Level milliseconds apart in either direction; for
             // example, 0.5 s apart gives 500, which passes a Level of 500.
-            return Math.Abs((previous.vDvCPo2JH8.jnmCxFkv7A.al3CUGZFwb.OhhAmWtii4 - next.vDvCPo2JH8.jnmCxFkv7A.al3CUGZFwb.OhhAmWtii4).TotalSeconds) * 1000 >= options.Level;
+            return Math.Abs((previous.Chunk.MediaChunk.FrameInfo.PayloadTimeUtc - next.Chunk.MediaChunk.FrameInfo.PayloadTimeUtc).TotalSeconds) * 1000 >= options.Level;
         }
 
         /// <summary>
@@ -77,8 +77,8 @@ namespace App.Archive
                 {
                     items[i] = new MediaChunkWithDependencies
                     {
-                        vDvCPo2JH8 = ChunkMapper.smM9iKWspZ(descriptors[i].K5lYIsYoHJ),
-                        VZKCqlrHnn = ChunkMapper.TCc9M07doF(descriptors[i].UJ5YfQbwjn)
+                        Chunk = ChunkMapper.ConvertToMediaReadChunk(descriptors[i].Chunk),
+                        Dependencies = ChunkMapper.ConvertToMediaReadChunks(descriptors[i].DependenciesOfChunk)
                     };
                 }
             }
@@ -92,18 +92,18 @@ namespace App.Archive
         {
             var result = new ChunkReadResult()
             {
-                E2e7Do7jFF = MediaStreamStatuses.Success,
-                UXY7t5VE4L = new MediaChunkWithDependencies[descriptors.Length]
+                MediaStreamStatus = MediaStreamStatuses.Success,
+                Results = new MediaChunkWithDependencies[descriptors.Length]
             };
 
             for (int i = 0; i < descriptors.Length; i++)
             {
                 if (descriptors[i] != null)
                 {
-                    result.UXY7t5VE4L[i] = new MediaChunkWithDependencies()
+                    result.Results[i] = new MediaChunkWithDependencies()
                     {
-                        vDvCPo2JH8 = ChunkMapper.smM9iKWspZ(descriptors[i].K5lYIsYoHJ),
-                        VZKCqlrHnn = ChunkMapper.TCc9M07doF(descriptors[i].UJ5YfQbwjn)
+                        Chunk = ChunkMapper.ConvertToMediaReadChunk(descriptors[i].Chunk),
+                        Dependencies = ChunkMapper.ConvertToMediaReadChunks(descriptors[i].DependenciesOfChunk)
                     };
 
                 }
@@ -118,25 +118,25 @@ namespace App.Archive
         /// </summary>
         public static ReadCursor FindNearestChunk(EncoderOptions options, ReadSession session)
         {
-            return session.XJJ4Oi1Law(
+            return session.Initialize(
                 options.EnableSync
-                    ? session.LGJfWMiWke()
+                    ? session.FileWithPtr()
                         .File.FileHeader.FirstSaved.TimeUtc()
-                    : session.LGJfWMiWke().File.FileHeader.LastSaved.TimeUtc(),
+                    : session.FileWithPtr().File.FileHeader.LastSaved.TimeUtc(),
                 SearchTypes.Nearest,
                 false);
         }
 
         /// <summary>
-        /// The new session is built from the old one's LGJfWMiWke value before the old session is
+        /// The new session is built from the old one's FileWithPtr value before the old session is
         /// disposed, so that order must stay.
         /// </summary>
         public static ReadSession ReplaceSession(bool useFirst, ReadSession session, SessionFactory factory)
         {
             var previousCut = session;
             session = useFirst
-                ? factory.mFa43fBUlj(session.LGJfWMiWke())
-                : factory.ssf4kusXT9(session.LGJfWMiWke());
+                ? factory.TryCreateNextReader(session.FileWithPtr())
+                : factory.TryCreatePrevReader(session.FileWithPtr());
 
             previousCut?.Dispose();
             return session;

@@ -35,13 +35,13 @@ namespace App.Archive
             // position of this record.
             if (isFirst)
             {
-                current = new TimelineState(new TimeMarker(current.FirstSaved.TimeUtc(), position), current.LastSaved, current.swbJsNQfNO, current.ThyJIQt02s, current.u11JmD01CD, current.zFNJfW8BQm);
+                current = new TimelineState(new TimeMarker(current.FirstSaved.TimeUtc(), position), current.LastSaved, current.FileLength, current.PrevFileId, current.NextFileId, current.DeepnessInfo);
             }
             isFirst = false;
 
             // The LastSaved marker always moves to the latest record, even when skipMarker is
             // set.
-            current = new TimelineState(current.FirstSaved, marker, current.swbJsNQfNO, current.ThyJIQt02s, current.u11JmD01CD, current.zFNJfW8BQm);
+            current = new TimelineState(current.FirstSaved, marker, current.FileLength, current.PrevFileId, current.NextFileId, current.DeepnessInfo);
             if (skipMarker)
             {
                 return;
@@ -76,10 +76,10 @@ namespace App.Archive
             }
             // A time under 3 seconds from the end of the last range extends that range; a larger
             // gap starts a new range of zero length.
-            if (Math.Abs((ranges.Last().TB5LWAkuwb - time).TotalSeconds) < 3)
+            if (Math.Abs((ranges.Last().ToTimeUtc - time).TotalSeconds) < 3)
             {
                 ranges[ranges.Length - 1] = new TimeRange(ranges.Last()
-                    .EZgLNp5x1t, time);
+                    .FromTimeUtc, time);
                 return;
             }
             AppendTimeRange(time);

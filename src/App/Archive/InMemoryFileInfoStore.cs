@@ -21,9 +21,9 @@ namespace App.Archive
 
         public bool TryGetInfoForIndex(FrameSource frameSource, out pHj1o9L5Zi7LTmxk8xk info)
         {
-            // A FrameSource is checked through each FrameSource2 that rWmLCxaiEG returns, in that
+            // A FrameSource is checked through each FrameSource2 that GetMediaDescriptionsInternal returns, in that
             // order, and the first stored match wins.
-            foreach (FrameSource2 source in FrameSource2.rWmLCxaiEG(frameSource))
+            foreach (FrameSource2 source in FrameSource2.GetMediaDescriptionsInternal(frameSource))
             {
                 if (infos.TryGetValue(source, out info))
                 {
@@ -31,9 +31,9 @@ namespace App.Archive
                 }
             }
 
-            // On a miss the out value is set to pHj1o9L5Zi7LTmxk8xk.oRMLEuRut4 rather than left
+            // On a miss the out value is set to pHj1o9L5Zi7LTmxk8xk.DefaulMediaDescriptionInfo rather than left
             // null.
-            info = pHj1o9L5Zi7LTmxk8xk.oRMLEuRut4;
+            info = pHj1o9L5Zi7LTmxk8xk.DefaulMediaDescriptionInfo;
             return false;
         }
 
@@ -44,7 +44,7 @@ namespace App.Archive
                 return true;
             }
 
-            info = pHj1o9L5Zi7LTmxk8xk.oRMLEuRut4;
+            info = pHj1o9L5Zi7LTmxk8xk.DefaulMediaDescriptionInfo;
             return false;
         }
 
@@ -53,11 +53,11 @@ namespace App.Archive
             List<Uj2CtuCIZeF6N0xuhYT> list = new List<Uj2CtuCIZeF6N0xuhYT>();
             // Sources with no stored info are skipped, so the list may come back shorter than the
             // list of sources, or empty.
-            foreach (FrameSource2 source in FrameSource2.rWmLCxaiEG(frameSource))
+            foreach (FrameSource2 source in FrameSource2.GetMediaDescriptionsInternal(frameSource))
             {
                 if (TryGetInfo(source, out pHj1o9L5Zi7LTmxk8xk info))
                 {
-                    list.Add(info.l8JLXaG5Eq);
+                    list.Add(info.ThinningRule);
                 }
             }
 
@@ -75,7 +75,7 @@ namespace App.Archive
         public void Restore(OYfuyDL9eOC5BtZr9sC snapshot)
         {
             // Iterate through the dictionary and add each item to the concurrent dictionary  
-            foreach (var item in snapshot.GjnLSGvqZy())
+            foreach (var item in snapshot.Pairs())
             {
                 Store(item.Key, item.Value);
             }
