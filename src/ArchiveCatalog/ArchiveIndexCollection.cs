@@ -18,7 +18,7 @@ namespace ArchiveCatalog
         if ( this._indexes.Contains(archiveIndex) )
           return;
         // An index that already fits within the limit on its own is not queued.
-        if ( this.FitsWithinLimit(archiveIndex.YM9l7rPSPG()) )
+        if ( this.FitsWithinLimit(archiveIndex.Files()) )
           return;
         this._indexes.Add(archiveIndex);
       }
@@ -35,16 +35,16 @@ namespace ArchiveCatalog
         mergedIndex = null;
         sourceIndexes = new List<ArchiveIndex>();
         List<IntPtr> filePtrs = new List<IntPtr>();
-        List<ArchiveIndex> list = this._indexes.Where(archiveIndex => archiveIndex.YM9l7rPSPG().Length != 0).ToList();
+        List<ArchiveIndex> list = this._indexes.Where(archiveIndex => archiveIndex.Files().Length != 0).ToList();
         // Indexes with no files are skipped. Merging needs at least two indexes.
         if ( list.Count <= 1 )
           return false;
         // The sort key is the smallest header value among an index's files, so the index holding
         // the oldest file comes first.
-        list.Sort((left , right) => left.YM9l7rPSPG().Min(filePtr => FileCache.EdbhUTGJqK(filePtr).FileHeader.zmAwsxmEZm.FdVbVjvUgg()).CompareTo(right.YM9l7rPSPG().Min(filePtr => FileCache.EdbhUTGJqK(filePtr).FileHeader.zmAwsxmEZm.FdVbVjvUgg())));
+        list.Sort((left , right) => left.Files().Min(filePtr => FileCache.GetFile(filePtr).FileHeader.FirstSaved.TimeUtc()).CompareTo(right.Files().Min(filePtr => FileCache.GetFile(filePtr).FileHeader.FirstSaved.TimeUtc())));
         foreach ( ArchiveIndex archiveIndex in list )
         {
-          filePtrs.AddRange(archiveIndex.YM9l7rPSPG());
+          filePtrs.AddRange(archiveIndex.Files());
           sourceIndexes.Add(archiveIndex);
           if ( this.FitsWithinLimit(filePtrs) )
             break;

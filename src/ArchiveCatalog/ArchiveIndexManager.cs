@@ -71,7 +71,7 @@ namespace ArchiveCatalog
     {
       FragmentIndex fragmentIndex = null;
       IndexRequest groupId;
-      if ( this._archiveIndexGenerator.PoPmBdCTlA((FileRecord) archiveEntry.oLaGD5hJCU.FileInitializer , out groupId) )
+      if ( this._archiveIndexGenerator.TryGetIndexInitializer((FileRecord) archiveEntry.File.FileInitializer , out groupId) )
       {
         ArchiveIndex loadedIndex = null;
         try
@@ -81,12 +81,12 @@ namespace ArchiveCatalog
           progressLogger.Start("Getting started index from disk");
           // The reader is disposed before the lookup below, so the whole index is read into memory
           // first.
-          using ( DiskReader reader = this._storageDrive.J1mBWf18gJ(groupId) )
-            IndexLoader.zHYhuYAABW(reader.wGRmpGhuYP((int) reader.KAUmHZjmMD()) , 0 , this._storageDrive.N0dBqcs9rs().DriveId , out loadedIndex , out fragments);
+          using ( DiskReader reader = this._storageDrive.CreateReadStream(groupId) )
+            IndexLoader.ParseArchiveIndexesAndRepairIfNeeded(reader.Read((int) reader.Length()) , 0 , this._storageDrive.StorageDriveInfo().DriveId , out loadedIndex , out fragments);
           progressLogger.Stop("End of the index boot from the disk");
           // Matches this entry's file by comparing cached file objects. The fragment array lines
           // up with the loaded index's file list.
-          int index = Array.FindIndex(loadedIndex.YM9l7rPSPG() , loadedFilePtr => FileCache.EdbhUTGJqK(loadedFilePtr).Equals(FileCache.EdbhUTGJqK(archiveEntry.m48GR80WjT)));
+          int index = Array.FindIndex(loadedIndex.Files() , loadedFilePtr => FileCache.GetFile(loadedFilePtr).Equals(FileCache.GetFile(archiveEntry.IntPtr)));
           if ( index >= 0 )
             fragmentIndex = fragments[index];
         }
@@ -100,8 +100,8 @@ namespace ArchiveCatalog
           // load fails.
           if ( loadedIndex != null )
           {
-            foreach ( IntPtr filePtr in loadedIndex.YM9l7rPSPG() )
-              FileCache.jdyhOM65Ku(filePtr);
+            foreach ( IntPtr filePtr in loadedIndex.Files() )
+              FileCache.DestroyFile(filePtr);
           }
         }
       }
@@ -109,7 +109,7 @@ namespace ArchiveCatalog
     }
 
     public void ReleaseUnusedIndexes(int count) {
-      this._archiveIndexGenerator.URxmOSfogK(count);
+      this._archiveIndexGenerator.TerminateAndWait(count);
     }
   }
 }

@@ -15,7 +15,7 @@ namespace ArchiveCatalog
         /// Sixteen bytes per file id, because each Guid serializes to 16 bytes, plus an int for the
         /// array length.
         /// </summary>
-        public int GetSerializedSize() => SerializationSizes.t7Tj9VJPFF() + Locator.SotuAVyTKR() + sizeof(int) + (16 * FileIds.Length);
+        public int GetSerializedSize() => SerializationSizes.VersionInfoLength() + Locator.ToBytesLength() + sizeof(int) + (16 * FileIds.Length);
 
         public readonly System.Guid[] FileIds;
 
@@ -31,7 +31,7 @@ namespace ArchiveCatalog
             ArchiveFileBatch other = (ArchiveFileBatch)obj;
 
             // Check if the locator is the same
-            if (!Locator.bqxuCUUByR(other.Locator))
+            if (!Locator.IsSame(other.Locator))
             {
                 return false;
             }

@@ -14,8 +14,8 @@ namespace ArchiveCatalog
     /// Copies only the block's own range into a new array.
     /// </summary>
     public static byte[] ToByteArray(this RefDataBlock buffer) {
-      byte[] numArray = new byte[buffer.KAUmHZjmMD()];
-      System.Buffer.BlockCopy(buffer.LA4mNUmGO5() , buffer.FmLmlSrL83() , numArray , 0 , buffer.KAUmHZjmMD());
+      byte[] numArray = new byte[buffer.Length()];
+      System.Buffer.BlockCopy(buffer.Buffer() , buffer.Offset() , numArray , 0 , buffer.Length());
       return numArray;
     }
 
@@ -25,9 +25,9 @@ namespace ArchiveCatalog
     public static bool BuffersEqual(this RefDataBlock left , RefDataBlock right) {
       if ( right == null )
         return false;
-      if ( left.KAUmHZjmMD() != right.KAUmHZjmMD() )
+      if ( left.Length() != right.Length() )
         return false;
-      for ( int i = 0 ; i < left.KAUmHZjmMD() ; ++i )
+      for ( int i = 0 ; i < left.Length() ; ++i )
       {
         if ( left.bdamwLZLa4(i) != right.bdamwLZLa4(i) )
           return false;

@@ -31,7 +31,7 @@ namespace ArchiveCatalog
     /// </summary>
     public RefDataBlock CopyFrom(byte[] data , int offset , int count) {
       Segment<byte> segment = new Segment<byte>((BlockSource<byte>) this._memoryPool , count);
-      System.Buffer.BlockCopy(data , offset , segment.bkHXYAXWij() , segment.j5LX8E6kS1() , count);
+      System.Buffer.BlockCopy(data , offset , segment.Data() , segment.Offset() , count);
       return new ByteBufferAdapter(segment);
     }
 

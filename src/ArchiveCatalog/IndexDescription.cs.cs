@@ -30,7 +30,7 @@ namespace ArchiveCatalog
         /// <summary>
         /// The fixed 16 is the byte size of a Guid.
         /// </summary>
-        public static int HeaderSize() => SerializationSizes.t7Tj9VJPFF() + sizeof(int) + sizeof(int) + 16 + sizeof(int);
+        public static int HeaderSize() => SerializationSizes.VersionInfoLength() + sizeof(int) + sizeof(int) + 16 + sizeof(int);
 
         public readonly ArchiveKey2 Partition;
 

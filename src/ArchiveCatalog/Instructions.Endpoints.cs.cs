@@ -36,8 +36,8 @@ namespace ArchiveCatalog
         /// asked for its size.
         /// </summary>
         public int GetSerializedSize() =>
-            SerializationSizes.t7Tj9VJPFF() +
+            SerializationSizes.VersionInfoLength() +
             sizeof(int) + // Instructions length
-            entries.Sum(item => ArchiveKey.HeaderSize() + item.Value.qErG2Z82O2()); // Instructions
+            entries.Sum(item => ArchiveKey.HeaderSize() + item.Value.ToBytesLength()); // Instructions
     }
 }

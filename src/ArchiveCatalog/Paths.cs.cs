@@ -19,8 +19,8 @@ namespace ArchiveCatalog
             return Path.Combine(
                 rootFolderPath,
                 "22228fe590fd4280850d55e218b34ebf",
-                (indexFile.a3UNbiFEwM == Guid.Empty) ? String.Empty : indexFile.a3UNbiFEwM.ToString("N"),
-                indexFile.qX3NdeNLO6.ToString("N") + ".idx");
+                (indexFile.FolderId == Guid.Empty) ? String.Empty : indexFile.FolderId.ToString("N"),
+                indexFile.IndexId.ToString("N") + ".idx");
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace ArchiveCatalog
                    rootFolderPath,
                    file.Description.Partition.Id.ToString("N"),
                    ((int)file.Description.Partition.ArchiveType).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                   new MediaTypeFolder(file.Description.Partition.MediaType, file.Description.Revision).y5gnpQ0N0q(),
+                   new MediaTypeFolder(file.Description.Partition.MediaType, file.Description.Revision).DirectoryName(),
                    file.FolderId.ToString("N"),
                    file.FileId.ToString("N"));
         }
@@ -46,10 +46,10 @@ namespace ArchiveCatalog
         {
             return Path.Combine(
                    rootFolderPath,
-                   chunk.lc5uJ9s9om.Partition.Id.ToString("N"),
-                   ((int)chunk.lc5uJ9s9om.Partition.ArchiveType).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                   new MediaTypeFolder(chunk.lc5uJ9s9om.Partition.MediaType, chunk.lc5uJ9s9om.Revision).y5gnpQ0N0q(),
-                   chunk.CMpu7w8Vl2.ToString("N") + ".fidx");
+                   chunk.Description.Partition.Id.ToString("N"),
+                   ((int)chunk.Description.Partition.ArchiveType).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                   new MediaTypeFolder(chunk.Description.Partition.MediaType, chunk.Description.Revision).DirectoryName(),
+                   chunk.FolderId.ToString("N") + ".fidx");
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace ArchiveCatalog
                 rootFolderPath,
                  indexDescription.Partition.Id.ToString("N"),
                 ((int)indexDescription.Partition.ArchiveType).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                new MediaTypeFolder(indexDescription.Partition.MediaType, indexDescription.Revision).y5gnpQ0N0q(),
+                new MediaTypeFolder(indexDescription.Partition.MediaType, indexDescription.Revision).DirectoryName(),
                 folderId.ToString("N"));
         }
     }

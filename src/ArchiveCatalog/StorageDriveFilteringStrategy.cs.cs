@@ -102,9 +102,9 @@ namespace ArchiveCatalog
 
         private bool IsDriveConnected(Guid newStorageDrivePartitionId)
         {
-            // A drive is matched by the DriveId returned from its N0dBqcs9rs call; an unknown id
+            // A drive is matched by the DriveId returned from its StorageDriveInfo call; an unknown id
             // counts as not connected.
-            StorageDrive storageDrive = storageDrives.Find(drive => drive.N0dBqcs9rs().DriveId.Equals(newStorageDrivePartitionId));
+            StorageDrive storageDrive = storageDrives.Find(drive => drive.StorageDriveInfo().DriveId.Equals(newStorageDrivePartitionId));
             if (storageDrive == null)
             {
                 return false;

@@ -23,7 +23,7 @@ namespace ArchiveCatalog
       {
         if ( this._disposed )
           return false;
-        this._item.awR13jUZU5(value);
+        this._item.Fill(value);
         return true;
       }
     }
