@@ -15,7 +15,7 @@ namespace ArchiveCore
 			Retention = retention;
 			Id = id;
 			Path = path;
-			Options = options ?? FileOptions.DaHtffRKYu;
+			Options = options ?? FileOptions.Default;
 		}
 
 		/// <summary>
@@ -24,12 +24,12 @@ namespace ArchiveCore
 		/// </summary>
 		public int ComputeSerializedSize()
 		{
-			return SizeCalculator.DEN7iBXSAa() + Retention.T1A1ZaahSP() + 16 + 4 + Encoding.Unicode.GetByteCount(Path);
+			return SizeCalculator.VersionInfoLength() + Retention.ToBytesLength() + 16 + 4 + Encoding.Unicode.GetByteCount(Path);
 		}
 
 		/// <summary>
 		/// A shared instance; its fields are readonly, but the field itself can be reassigned.
 		/// </summary>
-		public static ArchiveRecord Empty = new ArchiveRecord(RetentionPolicy.oCA1MmLIvY, Guid.Empty, string.Empty, FileOptions.DaHtffRKYu);
+		public static ArchiveRecord Empty = new ArchiveRecord(RetentionPolicy.MinDeepness, Guid.Empty, string.Empty, FileOptions.Default);
 	}
 }

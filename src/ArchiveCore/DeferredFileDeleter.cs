@@ -87,7 +87,7 @@ namespace ArchiveCore
 				{
 					foreach (var fileInfo in _deletedFilesInfo)
 					{
-						if (FileFilter.Ob0hKO9ovM(fileInfo.File, drives))
+						if (FileFilter.IsFileFromStorageDrive(fileInfo.File, drives))
 							res.Add(fileInfo.File);
 					}
 				}
@@ -108,7 +108,7 @@ namespace ArchiveCore
 			foreach (var drive in drives)
 			{
 				long freeBytes;
-				if (_cacheForDeletedBytes.Qe6uDn1ouY(drive, out freeBytes))
+				if (_cacheForDeletedBytes.TryGetValue(drive, out freeBytes))
 					totalBytes += freeBytes;
 			}
 
@@ -130,7 +130,7 @@ namespace ArchiveCore
 				if (info != null)
 				{
 					_deletedFilesInfo.Remove(info);
-					_cacheForDeletedBytes.wmDL8wuihw(info.Drive, -info.Length);
+					_cacheForDeletedBytes.AddBytes(info.Drive, -info.Length);
 				}
 			}
 		}
@@ -141,8 +141,8 @@ namespace ArchiveCore
 			{
 				// The size is read once so the same value is added here and later subtracted in
 				// OnDescriptionChecked.
-				long fileSize = file.ujaaS5msQt.FileHeader.re1jGLgDsl;
-				_cacheForDeletedBytes.wmDL8wuihw(portery, fileSize);
+				long fileSize = file.File.FileHeader.FileLength;
+				_cacheForDeletedBytes.AddBytes(portery, fileSize);
 
 				_deletedFilesInfo.Add(new PendingDelete
 					{
@@ -171,9 +171,9 @@ namespace ArchiveCore
 				cacheForOneDescriptions.AddRange(_cacheForDescriptionsMap.Values);
 			}
 
-			ErasureLog.BDMhq0bkEv(drives, searchForDeleted, cacheForOneDescriptions, string.Format("AddFileWithMinTimeToDeleteList ({0})", needToFindCacheDescriptionAtStep));
-			var enumerable = from x in GroupSelector.cV9hFKAIFQ(cacheForOneDescriptions)
-				                 where x.Any(cacheForOneDescription => cacheForOneDescription.Header().IePaZrVlEh == needToFindCacheDescriptionAtStep)
+			ErasureLog.LogDescriptions(drives, searchForDeleted, cacheForOneDescriptions, string.Format("AddFileWithMinTimeToDeleteList ({0})", needToFindCacheDescriptionAtStep));
+			var enumerable = from x in GroupSelector.GetDescriptionsGroupByMediaDescription(cacheForOneDescriptions)
+				                 where x.Any(cacheForOneDescription => cacheForOneDescription.Header().ThinningLayer == needToFindCacheDescriptionAtStep)
 				                 select x;
 			var onlyFirstCached = new List<IArchiveNodeCollection>();
 			foreach (var cached in enumerable)
@@ -187,10 +187,10 @@ namespace ArchiveCore
 					}
 					else
 					{
-						var selectedFirst = GroupSelector.xe9hQIx0Wv(cached, needToFindCacheDescriptionAtStep);
+						var selectedFirst = GroupSelector.FindCacheForOneDescriptionWithoutDependencyByThinningLayer(cached, needToFindCacheDescriptionAtStep);
 						if (selectedFirst != null)
 						{
-							ErasureLog.vKZh3DrcGK(selectedFirst, "fordelete");
+							ErasureLog.LogDescriptionShort(selectedFirst, "fordelete");
 							onlyFirstCached.Add(selectedFirst);
 						}
 					}
@@ -203,7 +203,7 @@ namespace ArchiveCore
 			if (first == null)
 				return false;
 
-			ErasureLog.vKZh3DrcGK(first, "select");
+			ErasureLog.LogDescriptionShort(first, "select");
 
 			// Returns false if the chosen collection's first usable file no longer matches the
 			// pass or its drive is not listed, which ends that pass level.
@@ -211,7 +211,7 @@ namespace ArchiveCore
 			IStorageDrive archiveAvailabilityInformation;
 			if (!GetFirstAvailableAndRemove(first, searchForDeleted, drives, out end, out archiveAvailabilityInformation))
 				return false;
-			ErasureLog.vKZh3DrcGK(first, "erase");
+			ErasureLog.LogDescriptionShort(first, "erase");
 
 			AddPorterytTo_cacheForDeletedBytes(end, archiveAvailabilityInformation);
 			return true;
@@ -228,12 +228,12 @@ namespace ArchiveCore
 				{
 					foreach (var current in onlyFirstCached.Children())
 					{
-						if (!FileFilter.fTchiCOvDY(current) && FileFilter.Ob0hKO9ovM(current, drives))
+						if (!FileFilter.IsFileWritingOrWaitingDeletion(current) && FileFilter.IsFileFromStorageDrive(current, drives))
 						{
 							// Now is read per file, so files near the retention limit may be
 							// judged at slightly different moments.
 							var utcNow = DateTime.UtcNow;
-							var archiveLastUsed = current.ujaaS5msQt.FileHeader.SvjjbRGBMS.dB3To9t9LV();
+							var archiveLastUsed = current.File.FileHeader.LastSaved.TimeUtc();
 							bool obsoled = IsObsoled(archiveLastUsed, utcNow, onlyFirstCached.Owner());
 
 							// A collection is skipped when its first file is on the wrong side of
@@ -265,17 +265,17 @@ namespace ArchiveCore
 			{
 				foreach (var current in first.Children())
 				{
-					if (!FileFilter.fTchiCOvDY(current) && FileFilter.Ob0hKO9ovM(current, drives))
+					if (!FileFilter.IsFileWritingOrWaitingDeletion(current) && FileFilter.IsFileFromStorageDrive(current, drives))
 					{
 						var utcNow = DateTime.UtcNow;
-						bool obsoled = IsObsoled(current.ujaaS5msQt.FileHeader.SvjjbRGBMS.dB3To9t9LV(), utcNow, first.Owner());
+						bool obsoled = IsObsoled(current.File.FileHeader.LastSaved.TimeUtc(), utcNow, first.Owner());
 						if (searchForDeleted && !obsoled ||
 							!searchForDeleted && obsoled)
 							return false;
 
 						// The file must sit on one of the given drives; its record is charged to
 						// that drive.
-						var archiveDescription = drives.FirstOrDefault((drive) => drive.CryKXvN0Mu().DriveId == current.ujaaS5msQt.FileInitializer.DriveId);
+						var archiveDescription = drives.FirstOrDefault((drive) => drive.StorageDriveInfo().DriveId == current.File.FileInitializer.DriveId);
 						if (archiveDescription == null)
 							return false;
 
@@ -301,7 +301,7 @@ namespace ArchiveCore
 		{
 			// A retention of zero or less means files never expire, e.g. retention 30 expires a
 			// file last used 31 days ago.
-			double archiveRetention = aspInstance.xYU1RM6bAg;
+			double archiveRetention = aspInstance.MinArchiveDeepnessInDays;
 
 			return archiveRetention > 0 && (utcNow - archiveLastUsed).TotalDays > archiveRetention;
 		}

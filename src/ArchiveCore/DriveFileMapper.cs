@@ -21,8 +21,8 @@ namespace ArchiveCore
 		{
 			return data == null ? null : new FileSnapshot
 				{
-					B9975VRSeD = data.Header.al2aLBejeu,
-					RoO7lsXfGB = new LongKey(data.DriveInfo.nAf7cdrNrM)
+					MediaChunk = data.Header.Chunk,
+					ChunkHeader = new LongKey(data.DriveInfo.CurFilePosition)
 				};
 		}
 	}

@@ -46,7 +46,7 @@ namespace ArchiveCore
 
 			// A new id resets both the elapsed-time start and the use count, so each id covers at
 			// most chunkMaxSize uses.
-			if (TickComparer.st6rFCxI6T(_iterationStartFrom, _maximumAllowedBytesToErase)
+			if (TickComparer.IsTimeOver(_iterationStartFrom, _maximumAllowedBytesToErase)
 				|| _totalChecks >= _chunkSize
 				|| forceUpdateCheckId)
 			{

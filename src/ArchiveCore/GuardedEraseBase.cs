@@ -29,7 +29,7 @@ namespace ArchiveCore
 				if (CanErase(file, plan))
 					Erase(file, plan);
 				else
-					ReleaseHandle(file.egEaePMZsr);
+					ReleaseHandle(file.IntPtr);
 			}
 		}
 
@@ -42,7 +42,7 @@ namespace ArchiveCore
 
 		protected void ReleaseHandle(IntPtr handle)
 		{
-			closer.GPGiCWDYoZ(handle);
+			closer.RemoveFileLinks(handle);
 		}
 	}
 }
