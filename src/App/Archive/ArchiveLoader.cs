@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 
 namespace App.Archive
 {
-    class ArchiveLoader : XgXuKcPHQ6WkrWki9N9
+    class ArchiveLoader : IArchiveLoader
     {
         #region Fields
 
@@ -49,13 +49,13 @@ namespace App.Archive
             this.filesKeeper = filesKeeper;
             this.encrypt = encrypt;
             this.indexState = new IndexState();
-            this.archiveSet = new sRyYOdjKsSOCELZiT4N(this.storageDrive, folderIndexGenerator, new zFyTqHjjhCq0byIVxFe(this.indexState.FileOnIndexesMap, this.indexState.LoadedIndexes), this.filesKeeper, cacheManager, this.purgeIntervals);
+            this.archiveSet = new ArchiveIndexGenerator(this.storageDrive, folderIndexGenerator, new ArchiveIndexesHolder(this.indexState.FileOnIndexesMap, this.indexState.LoadedIndexes), this.filesKeeper, cacheManager, this.purgeIntervals);
         }
 
         /// <summary>
         /// Пройтись по всем архивам и сохранить их в память.
         /// </summary>
-        public ArchiveSet LoadArchive(ICacheManager cacheManager, out List<System.IntPtr> addedFiles, out RdbrBIj7lN7sinHxjxf archiveMaintenance)
+        public ArchiveSet LoadArchive(ICacheManager cacheManager, out List<System.IntPtr> addedFiles, out ArchiveIndexesRepairer archiveMaintenance)
         {
             archiveMaintenance = null;
 
@@ -76,7 +76,7 @@ namespace App.Archive
 
             if (storageDrive.ReadonlyMode() == false)
             {
-                archiveMaintenance = new RdbrBIj7lN7sinHxjxf(indexState, folderIndexGenerator, storageDrive, archiveSet, purgeIntervals, encrypt);
+                archiveMaintenance = new ArchiveIndexesRepairer(indexState, folderIndexGenerator, storageDrive, archiveSet, purgeIntervals, encrypt);
             }
 
             // Pointers to files whose links count was exactly one after loading, so each stored
@@ -104,7 +104,7 @@ namespace App.Archive
             // Only indexes in which no file matched a stored file were collected here; each one is
             // removed from the drive, and removedCount counts only the deletions the drive reports
             // as done.
-            foreach (c4XWJsjexxa3wCht9he index in indexState.IndexesWithoutFiles)
+            foreach (ArchiveIndex index in indexState.IndexesWithoutFiles)
             {
                 if (storageDrive.TryDeleteArchiveIndex(index.IndexInitializer))
                 {
@@ -122,17 +122,17 @@ namespace App.Archive
         {
             MemoryCleaner.CollectGarbage();
             //заполнение файлами
-            kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> loadedFileInitializersMap = LoadFileInitializers();
+            FileInitializerDictionary<IFileInitializer> loadedFileInitializersMap = LoadFileInitializers();
 
             //проход по индексам
-            foreach (c4XWJsjexxa3wCht9he index in LoadAllIndexes())
+            foreach (ArchiveIndex index in LoadAllIndexes())
             {
                 TryLoadIndex(index, loadedFileInitializersMap, cacheManager);
             }
 
             // Whatever stays in the map after every index was read is a stored file that no index
             // mentions.
-            foreach (KeyValuePair<FileInitializerInfo, jXRQry9NpOEeptVTONa> pair in loadedFileInitializersMap.GetEnumerator())
+            foreach (KeyValuePair<FileInitializerInfo, IFileInitializer> pair in loadedFileInitializersMap.GetEnumerator())
             {
                 indexState.LoadedFileInitializersWithoutIndexes.Add(pair.Value);
             }
@@ -143,28 +143,28 @@ namespace App.Archive
         /// <summary>
         /// Попытка загрузить индексы в память
         /// /// </summary>
-        private void TryLoadIndex(c4XWJsjexxa3wCht9he index, kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> loadedFileInitializersMap,
+        private void TryLoadIndex(ArchiveIndex index, FileInitializerDictionary<IFileInitializer> loadedFileInitializersMap,
             ICacheManager cacheManager)
         {
-            RptOKYv0DjIqBMCUnDp timerHelper = new RptOKYv0DjIqBMCUnDp(1000);
+            DelayLog timerHelper = new DelayLog(1000);
             var isAddedToIndex = false;
             List<IntPtr> ptrlist = new List<IntPtr>();
             timerHelper.Start("");
             foreach (IntPtr ptr in index.Files())
             {
-                AWd5FoJrA4kGrbKGnUo file = AWd5FoJrA4kGrbKGnUo.GetFile(ptr);
+                File file = File.GetFile(ptr);
                 cacheManager.AddFile(new ArchiveFile(file, ptr), filesKeeper.TryGetFileLinks(ptr));
-                jXRQry9NpOEeptVTONa fileInitializer = file.FileInitializer;
+                IFileInitializer fileInitializer = file.FileInitializer;
                 
                 // A file counts only if its initializer was found among the files on the drive;
                 // pointers to files absent from the drive are dropped from the rebuilt index.
-                if (loadedFileInitializersMap.TryGetValue(fileInitializer, out jXRQry9NpOEeptVTONa loadedInitializer))
+                if (loadedFileInitializersMap.TryGetValue(fileInitializer, out IFileInitializer loadedInitializer))
                 {
-                    if (!indexState.FileOnIndexesMap.TryGetValue(fileInitializer, out bH8pnQj9sqOX2uwSaf2 fileLinks))
+                    if (!indexState.FileOnIndexesMap.TryGetValue(fileInitializer, out ArchiveIndexesList fileLinks))
                     {
                         // A default links value stands in when the file has no entry yet, so the
                         // first index to reference it starts its links.
-                        fileLinks = default(bH8pnQj9sqOX2uwSaf2);
+                        fileLinks = default(ArchiveIndexesList);
                     }
                     
                     fileLinks.Add(index);
@@ -194,7 +194,7 @@ namespace App.Archive
             }
             else
             {
-                c4XWJsjexxa3wCht9he newIndex = new c4XWJsjexxa3wCht9he(index.IndexInitializer, ptrlist.ToArray());
+                ArchiveIndex newIndex = new ArchiveIndex(index.IndexInitializer, ptrlist.ToArray());
                 indexState.LoadedIndexes.Add(newIndex);
             }
         }
@@ -203,21 +203,21 @@ namespace App.Archive
         /// <summary>
         /// Загрузить файлы в память
         /// </summary>
-        private kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> LoadFileInitializers()
+        private FileInitializerDictionary<IFileInitializer> LoadFileInitializers()
         {
             IOperationLog log = new OperationLog(AppLogs.InfoLog, encrypt);
 
             MemoryCleaner.CollectGarbage();
             log.Start("Start downloading files.");
             var filesCount = 0;
-            kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa> storedIndexComponents = new kiwkEmJ4MTj5N2YrRlB<jXRQry9NpOEeptVTONa>();
+            FileInitializerDictionary<IFileInitializer> storedIndexComponents = new FileInitializerDictionary<IFileInitializer>();
             // Walks source, archive type, group, folder and file in that order to build one
             // initializer per stored file, keyed by itself.
             foreach (Guid sourceId in storageDrive.GetSourceIds())
             {
                 foreach (LongTermArchiveService.Archive.NewArchive.ArchiveTypes archiveType in storageDrive.GetArchiveTypes(sourceId))
                 {
-                    foreach (xuQSIQY9oo7Brsgyjvi group in storageDrive.GetMediaTypesWithThinningLayer(sourceId, archiveType))
+                    foreach (MediaTypeWithThinningLayer group in storageDrive.GetMediaTypesWithThinningLayer(sourceId, archiveType))
                     {
                         foreach (Guid folderId in storageDrive.GetFileFolders(sourceId, archiveType, group))
                         {
@@ -243,7 +243,7 @@ namespace App.Archive
         /// <summary>
         /// Получение индексов из папки
         /// </summary>
-        private IEnumerable<c4XWJsjexxa3wCht9he> LoadAllIndexes()
+        private IEnumerable<ArchiveIndex> LoadAllIndexes()
         {
             IOperationLog log = new OperationLog(AppLogs.InfoLog, encrypt);
 
@@ -256,8 +256,8 @@ namespace App.Archive
             {
                 foreach (Guid indexId in storageDrive.GetIndexes(folderId))
                 {
-                    bB8kwGPzKS3sYM0NeNp indexInitializer = new bB8kwGPzKS3sYM0NeNp(indexId, folderId);
-                    if (TryLoadIndex(indexInitializer, out c4XWJsjexxa3wCht9he result))
+                    IndexInitializer indexInitializer = new IndexInitializer(indexId, folderId);
+                    if (TryLoadIndex(indexInitializer, out ArchiveIndex result))
                     {
                         indexesCount++;
 
@@ -273,17 +273,17 @@ namespace App.Archive
         /// <summary>
         /// Попытка загрузки индекса
         /// /// </summary>
-        private bool TryLoadIndex(bB8kwGPzKS3sYM0NeNp indexInitializer, out c4XWJsjexxa3wCht9he result)
+        private bool TryLoadIndex(IndexInitializer indexInitializer, out ArchiveIndex result)
         {
-            var timerHelper = new RptOKYv0DjIqBMCUnDp(1000);
+            var timerHelper = new DelayLog(1000);
             timerHelper.Start("");
             result = null;
 
             try
             {
-                using (tSmwmu7gqqHYtXNWCNH stream = storageDrive.CreateReadStream(indexInitializer))
+                using (IReadStream stream = storageDrive.CreateReadStream(indexInitializer))
                 {
-                    var timerHelperRead = new RptOKYv0DjIqBMCUnDp(1000);
+                    var timerHelperRead = new DelayLog(1000);
                     timerHelperRead.Start("");
                     // The whole stream is read in one call, so its length is cast to int and must
                     // fit in that range.
@@ -291,7 +291,7 @@ namespace App.Archive
                     timerHelperRead.Stop("TryLoadIndex.streamRead");
                     timerHelperRead.Start("");
                     
-                    fQavvxq7NOUA7HeKCRN.ParseArchiveIndexesAndRepairIfNeeded(bytes, 0, storageDrive.StorageDriveInfo().DriveId, out result, out LKPfjOJz6wnP5rB5rX9[] fileLinks);
+                    BytesConvertingUtils.ParseArchiveIndexesAndRepairIfNeeded(bytes, 0, storageDrive.StorageDriveInfo().DriveId, out result, out FileLinks[] fileLinks);
                     timerHelperRead.Stop("TryLoadIndex.FromBytes");
                     timerHelperRead.Start("");
                     long sumLinksSize = 0;

@@ -8,7 +8,7 @@ namespace App.Archive
         {
             SerializedFrame frame = chunk.Chunk;
             FrameDescriptor descriptor = frame.Descriptor;
-            var timerHelper = new RptOKYv0DjIqBMCUnDp(1500);
+            var timerHelper = new DelayLog(1500);
             timerHelper.Start("");
             int frameSize = frame.GetSerializedSize();
             aa8ILH9kiKYMgyu7VNI mediaHeader = new aa8ILH9kiKYMgyu7VNI(filePosition, frameSize, chunkId, descriptor.PayloadTimeUtc, descriptor.DependenciesCount, chunk.SequenceNumber);

@@ -16,7 +16,7 @@ namespace App.Archive
         /// A link is accepted only if the total would stay at or under maxSize; for example with
         /// 900 used and a max of 1000, a link of 100 fits and one of 101 does not.
         /// </summary>
-        protected override bool CanAdd(ArchiveFile file, LKPfjOJz6wnP5rB5rX9 link)
+        protected override bool CanAdd(ArchiveFile file, FileLinks link)
         {
             return currentSize + link.ToBytesLength() <= maxSize;
         }
