@@ -6,9 +6,9 @@ namespace App.Archive
 {
     internal class InMemoryFileInfoStore : FrameDispatcher
     {
-        private readonly ConcurrentDictionary<FrameSource2, pHj1o9L5Zi7LTmxk8xk> infos = new ConcurrentDictionary<FrameSource2, pHj1o9L5Zi7LTmxk8xk>();
+        private readonly ConcurrentDictionary<FrameSource2, MediaDescriptionInfo> infos = new ConcurrentDictionary<FrameSource2, MediaDescriptionInfo>();
 
-        public void Store(FrameSource2 source, pHj1o9L5Zi7LTmxk8xk info)
+        public void Store(FrameSource2 source, MediaDescriptionInfo info)
         {
             if (info == null)
             {
@@ -19,7 +19,7 @@ namespace App.Archive
             infos[source] = info;
         }
 
-        public bool TryGetInfoForIndex(FrameSource frameSource, out pHj1o9L5Zi7LTmxk8xk info)
+        public bool TryGetInfoForIndex(FrameSource frameSource, out MediaDescriptionInfo info)
         {
             // A FrameSource is checked through each FrameSource2 that GetMediaDescriptionsInternal returns, in that
             // order, and the first stored match wins.
@@ -31,31 +31,31 @@ namespace App.Archive
                 }
             }
 
-            // On a miss the out value is set to pHj1o9L5Zi7LTmxk8xk.DefaulMediaDescriptionInfo rather than left
+            // On a miss the out value is set to MediaDescriptionInfo.DefaulMediaDescriptionInfo rather than left
             // null.
-            info = pHj1o9L5Zi7LTmxk8xk.DefaulMediaDescriptionInfo;
+            info = MediaDescriptionInfo.DefaulMediaDescriptionInfo;
             return false;
         }
 
-        public bool TryGetInfo(FrameSource2 source, out pHj1o9L5Zi7LTmxk8xk info)
+        public bool TryGetInfo(FrameSource2 source, out MediaDescriptionInfo info)
         {
             if (infos.TryGetValue(source, out info))
             {
                 return true;
             }
 
-            info = pHj1o9L5Zi7LTmxk8xk.DefaulMediaDescriptionInfo;
+            info = MediaDescriptionInfo.DefaulMediaDescriptionInfo;
             return false;
         }
 
-        public List<Uj2CtuCIZeF6N0xuhYT> GetLinks(FrameSource frameSource)
+        public List<ThinningRule> GetLinks(FrameSource frameSource)
         {
-            List<Uj2CtuCIZeF6N0xuhYT> list = new List<Uj2CtuCIZeF6N0xuhYT>();
+            List<ThinningRule> list = new List<ThinningRule>();
             // Sources with no stored info are skipped, so the list may come back shorter than the
             // list of sources, or empty.
             foreach (FrameSource2 source in FrameSource2.GetMediaDescriptionsInternal(frameSource))
             {
-                if (TryGetInfo(source, out pHj1o9L5Zi7LTmxk8xk info))
+                if (TryGetInfo(source, out MediaDescriptionInfo info))
                 {
                     list.Add(info.ThinningRule);
                 }
@@ -67,12 +67,12 @@ namespace App.Archive
         /// <summary>
         /// ToArray takes a point-in-time copy of the concurrent dictionary.
         /// </summary>
-        public OYfuyDL9eOC5BtZr9sC Snapshot()
+        public MediaDescriptionList Snapshot()
         {
-            return new OYfuyDL9eOC5BtZr9sC(infos.ToArray());
+            return new MediaDescriptionList(infos.ToArray());
         }
 
-        public void Restore(OYfuyDL9eOC5BtZr9sC snapshot)
+        public void Restore(MediaDescriptionList snapshot)
         {
             // Iterate through the dictionary and add each item to the concurrent dictionary  
             foreach (var item in snapshot.Pairs())

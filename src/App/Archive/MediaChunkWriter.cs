@@ -4,19 +4,19 @@ namespace App.Archive
 {
     class MediaChunkWriter
     {
-        public static PayloadBuffer WriteChunk(H9fnDXLGsZUZF67CLOo chunk, long filePosition, long chunkId, OmNGJeEUd4leAK232gG bytesMemoryManager)
+        public static PayloadBuffer WriteChunk(MediaChunkInternal chunk, long filePosition, long chunkId, IBytesMemoryManager bytesMemoryManager)
         {
             SerializedFrame frame = chunk.Chunk;
             FrameDescriptor descriptor = frame.Descriptor;
             var timerHelper = new DelayLog(1500);
             timerHelper.Start("");
             int frameSize = frame.GetSerializedSize();
-            aa8ILH9kiKYMgyu7VNI mediaHeader = new aa8ILH9kiKYMgyu7VNI(filePosition, frameSize, chunkId, descriptor.PayloadTimeUtc, descriptor.DependenciesCount, chunk.SequenceNumber);
+            FileMediaChunkHeader mediaHeader = new FileMediaChunkHeader(filePosition, frameSize, chunkId, descriptor.PayloadTimeUtc, descriptor.DependenciesCount, chunk.SequenceNumber);
             timerHelper.Stop("new FileMediaChunkHeader");
             timerHelper.Start("");
             // The header's total length has to be set before HeaderTotalLength() is read, because the
             // buffer size and the frame offset both depend on it.
-            mediaHeader.SetHeaderTotalLength(aa8ILH9kiKYMgyu7VNI.ToBytesLength());
+            mediaHeader.SetHeaderTotalLength(FileMediaChunkHeader.ToBytesLength());
             timerHelper.Stop("SetHeaderTotalLength");
 
             int bytesLength = mediaHeader.HeaderTotalLength() + frameSize;

@@ -1,6 +1,6 @@
 namespace App.Archive
 {
-    class SizeLimitedPolicy : NnLcXeqSwUpNdWKjBIX
+    class SizeLimitedPolicy : CacheManagerQueue
     {
         private long currentSize;
 
