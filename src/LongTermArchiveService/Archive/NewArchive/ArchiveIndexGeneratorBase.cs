@@ -20,7 +20,7 @@ namespace LongTermArchiveService.Archive.NewArchive {
 		private readonly ICacheManager _cacheManager;
 		private readonly PendingElements _pendingElements;
 		private readonly List<ValueWithTime<FileWithPtr>> _processingFiles = new List<ValueWithTime<FileWithPtr>>();
-		private readonly List<ValueWithTime<FileWithPtr>> _deletedWhileProcessing = new List<ValueWithTime<FileWithPtr>>();
+		private readonly List<FileWithPtr> _deletedWhileProcessing = new List<FileWithPtr>();
 		private readonly FilesGrouppingByDeepness _filesGrouppingByDeepness;
 		private DateTime _lastProcessTime = DateTime.UtcNow;
 
@@ -131,7 +131,7 @@ namespace LongTermArchiveService.Archive.NewArchive {
 				log.Stop($"_waitingAddingFiles.Find size = {_pendingElements.AdditionFiles.Count}");
 				if (addFileWithTime != null) {
 					if (_processingFiles.Contains(addFileWithTime)) {
-						_deletedWhileProcessing.Add(addFileWithTime);
+						_deletedWhileProcessing.Add(file);
 						return;
 					}
 					log.Start();
@@ -257,26 +257,15 @@ namespace LongTermArchiveService.Archive.NewArchive {
 					}
 					finally
 					{
+						// Deletions that came while the pass indexed their files are made now, the
+						// usual way: a file left unindexed is destroyed, an indexed one is queued.
 						lock (ObjLocker)
 						{
-							foreach (var fileWithTime in _deletedWhileProcessing)
-							{
-								if (_pendingElements.AdditionFiles.Remove(fileWithTime))
-									File.DestroyFile(fileWithTime.Value.IntPtr);
-								else
-									_pendingElements.DeletionFiles.Add(new ValueWithTime<FileWithPtr>(fileWithTime.Value, DateTime.UtcNow));
-							}
-
-							_deletedWhileProcessing.Clear();
 							_processingFiles.Clear();
+							foreach (var file in _deletedWhileProcessing)
+								DeleteFileAsync(file);
+							_deletedWhileProcessing.Clear();
 						}
-					}
-				}
-				else
-				{
-					lock (ObjLocker)
-					{
-						_processingFiles.Clear();
 					}
 				}
 
