@@ -1,5 +1,5 @@
 using System;
-using static LongTermArchiveService.Archive.NewArchive;
+using LongTermArchiveService.Archive.NewArchive;
 namespace ArchiveCatalog
 {
   /// <summary>

@@ -84,8 +84,8 @@ namespace LongTermArchiveService.Archive.NewArchive
 						}
 					}
 				}
-				// Remaining files in each group are saved even when small; these last batches also
-				// reach the returned list.
+				// Remaining files in each group are saved even when small; these last batches, once
+				// saved, also reach the returned list.
 				foreach (var currentlyRepairedFiles in currentlyRepairedFilesByGroups) {
 					if (SaveRepairedFilesAsIndexIfNeed(currentlyRepairedFiles, true))
 						repairedFileInfos.AddRange(currentlyRepairedFiles);
@@ -128,8 +128,7 @@ namespace LongTermArchiveService.Archive.NewArchive
 			bool countIsLarge = currentlyRepairedFiles.Count > 1000;
 
 			if (isLargeIndex || countIsLarge || forceSaveIndex) {
-				SaveRepairedFilesAsIndex(currentlyRepairedFiles);
-				return true;
+				return SaveRepairedFilesAsIndex(currentlyRepairedFiles);
 			}
 			return false;
 		}
@@ -149,9 +148,9 @@ namespace LongTermArchiveService.Archive.NewArchive
 			return filesForRepairSortedByTime;
 		}
 
-		private void SaveRepairedFilesAsIndex(List<RepairingFileInfo> repairedFiles)
+		private bool SaveRepairedFilesAsIndex(List<RepairingFileInfo> repairedFiles)
 		{
-			// An empty batch writes no index.
+			// An empty batch writes no index. A batch whose index is not saved stays in its group.
 			if (repairedFiles.Count > 0) {
 				var repairedFilePtrs =
 					repairedFiles.Select(repairingFileInfo => repairingFileInfo.FilePtr).ToList();
@@ -167,8 +166,10 @@ namespace LongTermArchiveService.Archive.NewArchive
 						string.Format(
 							"Restored an index consisting of {0} files.In order for the recovered archive to be "
 								+ "available, restart the server.", repairedFiles.Count));
+					return true;
 				}
 			}
+			return false;
 		}
 
 		private bool TryRepairFile(IFolderIndexGenerator folderIndexGenerator, IFileInitializer fileInitializer, out IntPtr repairedFile, out FileLinks repairedFileLinks)
